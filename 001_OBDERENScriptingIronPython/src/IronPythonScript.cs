@@ -33,10 +33,9 @@ namespace OBDEREN.Scripting.IronPython
 
         public IronPythonScript() : base()
         {
-            // Makes "/" true division in scripts, so 7 / 2 gives 3.5 rather than 3.
+            // Python 3: "/" is true division in scripts, so 7 / 2 gives 3.5.
             Dictionary<string, object> options = new Dictionary<string, object>
             {
-                { "DivisionOptions", PythonDivisionOptions.New },
             };
 
             m_engine = Python.CreateEngine(options);
@@ -48,9 +47,10 @@ namespace OBDEREN.Scripting.IronPython
             m_runtime.LoadAssembly(typeof(Uri).Assembly);
 
             // Routes script print and error output to this object, which is itself the writer, so
-            // script output reaches the host instead of the console.
-            m_runtime.IO.SetOutput(m_runtime.IO.OutputStream, this);
-            m_runtime.IO.SetErrorOutput(m_runtime.IO.ErrorStream, this);
+            // script output reaches the host instead of the console. Python 3 print writes the
+            // stream, so the stream forwards to the writer too.
+            m_runtime.IO.SetOutput(new WriterStream(this), this);
+            m_runtime.IO.SetErrorOutput(new WriterStream(this), this);
         }
 
         public ICollection<string> GetSearchPaths()

@@ -80,7 +80,7 @@ namespace OBDEREN.ComInterfaces
                     _spiCSPolarity |= SpiCSPol.CSWakeUp;
                 else
                     _spiCSPolarity &= ~SpiCSPol.CSWakeUp;
-                PublishMessage(MsgType.Warn, "Changes will take effect after you execute EnableDeviceSerial(mode: SPI)");
+                PublishMessage(MsgType.Warning, "Changes will take effect after you execute EnableDeviceSerial(mode: SPI)");
             }
         }
         public byte SpiCStoClkDelayUs
@@ -89,7 +89,7 @@ namespace OBDEREN.ComInterfaces
             set
             {
                 _cStoClkDelayUs = value;
-                PublishMessage(MsgType.Warn, "Changes will take effect after you execute EnableDeviceSerial(mode: SPI)");
+                PublishMessage(MsgType.Warning, "Changes will take effect after you execute EnableDeviceSerial(mode: SPI)");
             }
         } 
 
@@ -222,7 +222,7 @@ namespace OBDEREN.ComInterfaces
             if (serReadWriteDelay > 0)
             {
                 if (length > 10)
-                    PublishMessage(MsgType.Warn,"ReadBytes: serReadWriteDelay={0}ms, will increase serial port read timeout", serReadWriteDelay);
+                    PublishMessage(MsgType.Warning,"ReadBytes: serReadWriteDelay={0}ms, will increase serial port read timeout", serReadWriteDelay);
                 // The read timeout grows by the board's per-byte delay. With 20 bytes, 5 ms and a
                 // base of 500 ms this gives 600 ms. It is restored after the transfer.
                 ReadTimeout = length * serReadWriteDelay + oldRdTimeout;
@@ -291,7 +291,7 @@ namespace OBDEREN.ComInterfaces
             if (serReadWriteDelay > 0)
             {
                 if (data.Length > 10)
-                    PublishMessage(MsgType.Warn,"WriteBytes: serReadWriteDelay={0}ms, will increase serial port read timeout", serReadWriteDelay);
+                    PublishMessage(MsgType.Warning,"WriteBytes: serReadWriteDelay={0}ms, will increase serial port read timeout", serReadWriteDelay);
                 ReadTimeout = data.Length * serReadWriteDelay + oldRdTimeout;
             }
             var ret = RW_ASCII(payload, out answer, commandWrite);

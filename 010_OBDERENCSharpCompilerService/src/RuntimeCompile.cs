@@ -193,7 +193,7 @@ OBDEREN.MixedSignalDevices.dll
             {
                 // Blank lines and empty entries are dropped; surrounding spaces are kept as part
                 // of the name.
-                return _userDefinedAssemblies.Split(new[] { Environment.NewLine, ";" }, StringSplitOptions.RemoveEmptyEntries);
+                return _userDefinedAssemblies.Split(new[] { "\r\n", "\n", ";" }, StringSplitOptions.RemoveEmptyEntries);
             }
         }
 

@@ -210,7 +210,7 @@ namespace OBDEREN.MixedSignalDevices
             }
             if (isConfigOk)
             {
-                PublishMessage(MsgType.Success, "Init of OBDEREN2943 succeeded!");
+                PublishMessage(MsgType.Info, "Init of OBDEREN2943 succeeded!");
             }
             else
             {

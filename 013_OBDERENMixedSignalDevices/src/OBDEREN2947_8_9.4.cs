@@ -400,7 +400,7 @@ namespace OBDEREN.MixedSignalDevices
             }
             else
             {
-                PublishMessage(MsgType.Fatal, "Ret_Adcv: Something went wrong with ack for ADCV");
+                PublishMessage(MsgType.Error, "Ret_Adcv: Something went wrong with ack for ADCV");
                 return new byte[0];
             }
         }
@@ -421,7 +421,7 @@ namespace OBDEREN.MixedSignalDevices
             byte[] ret;
             if (noOfRestBytes <= 0)
             {
-                PublishMessage(MsgType.Fatal, "Unable to decode data");
+                PublishMessage(MsgType.Error, "Unable to decode data");
                 ret = new byte[0];
             }
             else
@@ -444,9 +444,9 @@ namespace OBDEREN.MixedSignalDevices
                         // are logged, to keep the log short.
                         if (crcErrorCounter <= 5)
                         {
-                            PublishMessage(MsgType.Fatal, "CRC mismatch, got: 0x{0:X}, expected: 0x{1:X}", reported_pec, calculated_pec);
+                            PublishMessage(MsgType.Error, "CRC mismatch, got: 0x{0:X}, expected: 0x{1:X}", reported_pec, calculated_pec);
                             if (crcErrorCounter == 5)
-                                PublishMessage(MsgType.Fatal, "Max. number of CRC errors reached, will stop reporting now!");
+                                PublishMessage(MsgType.Error, "Max. number of CRC errors reached, will stop reporting now!");
                         }
                     }
                 }
@@ -487,7 +487,7 @@ namespace OBDEREN.MixedSignalDevices
             byte[] outByteComplete;
             if (noOfRestBytes <= 0)
             {
-                PublishMessage(MsgType.Fatal, "Unable to decode data");
+                PublishMessage(MsgType.Error, "Unable to decode data");
                 outByte = new byte[0];
                 outByteComplete = new byte[0];
             }
@@ -583,9 +583,9 @@ namespace OBDEREN.MixedSignalDevices
 
                     if (crcErrorCounter <= 5)
                     {
-                        PublishMessage(MsgType.Fatal, "CRC mismatch, got: 0x{0:X}, expected: 0x{1:X}", reported_pec, calculated_pec);
+                        PublishMessage(MsgType.Error, "CRC mismatch, got: 0x{0:X}, expected: 0x{1:X}", reported_pec, calculated_pec);
                         if (crcErrorCounter == 5)
-                            PublishMessage(MsgType.Fatal, "Max. number of CRC errors reached, will stop reporting now!");
+                            PublishMessage(MsgType.Error, "Max. number of CRC errors reached, will stop reporting now!");
                     }
                 }
 
@@ -741,7 +741,7 @@ namespace OBDEREN.MixedSignalDevices
             }
             else
             {
-                PublishMessage(MsgType.Fatal, "GetDict68xxReg: Out of range!");
+                PublishMessage(MsgType.Error, "GetDict68xxReg: Out of range!");
                 return 0x00;
             }
         }
@@ -760,7 +760,7 @@ namespace OBDEREN.MixedSignalDevices
             }
             else
             {
-                PublishMessage(MsgType.Fatal, "GetDict68xxReg16: Out of range!");
+                PublishMessage(MsgType.Error, "GetDict68xxReg16: Out of range!");
                 return 0x0000;
             }
         }
@@ -776,7 +776,7 @@ namespace OBDEREN.MixedSignalDevices
             }
             else
             {
-                PublishMessage(MsgType.Fatal, "SetDict68xxReg: Out of range!");
+                PublishMessage(MsgType.Error, "SetDict68xxReg: Out of range!");
             }
         }
 
@@ -792,7 +792,7 @@ namespace OBDEREN.MixedSignalDevices
             }
             else
             {
-                PublishMessage(MsgType.Fatal, "SetDict68xxReg16: Out of range!");
+                PublishMessage(MsgType.Error, "SetDict68xxReg16: Out of range!");
             }
         }
 
@@ -923,7 +923,7 @@ namespace OBDEREN.MixedSignalDevices
             }
             else
             {
-                PublishMessage(MsgType.Fatal, string.Format("WriteReg: wrOk:{0}, rdOk:{1}, wrote:0x{3:X}, read:0x{2:X}, rbChkMask:0x{5:X}, addr:0x{4:X}", wrOk, rdOk, rd, value, addr, rbChkMask));
+                PublishMessage(MsgType.Error, string.Format("WriteReg: wrOk:{0}, rdOk:{1}, wrote:0x{3:X}, read:0x{2:X}, rbChkMask:0x{5:X}, addr:0x{4:X}", wrOk, rdOk, rd, value, addr, rbChkMask));
                 return false;
             }
         }
@@ -953,7 +953,7 @@ namespace OBDEREN.MixedSignalDevices
             // Only the low byte of the parsed bit value is stored.
             if (SetRegDefaultsReplace(bmi.Addr, (byte)(bmi.Value)))
                 return true;
-            PublishMessage(MsgType.Fatal, string.Format("Register {0} couldn't be set.", name));
+            PublishMessage(MsgType.Error, string.Format("Register {0} couldn't be set.", name));
             return false;
         }
 

@@ -447,7 +447,7 @@ namespace OBDEREN.MixedSignalDevices
 		/// </summary>
 		public void SetRsnsSingleShunt(double rsns, bool alt)
 		{
-			PublishMessage(MsgType.Information, "Set new nominal sense resistor {0:G5}", rsns);
+			PublishMessage(MsgType.Info, "Set new nominal sense resistor {0:G5}", rsns);
 			// The new LSB is the current LSB scaled by the ratio. For 2949 the ratio is 1/rsns.
 			// For other derivates it is nominal/rsns, so an rsns equal to the nominal value leaves
 			// the LSBs unchanged.

@@ -489,7 +489,7 @@ namespace OBDEREN.MixedSignalDevices
 
         public bool ChkBits(string name, string bitName, bool set)
         {
-            return ChkBits(name, bitName, set ? MessagePublisher.BitsComp.SetA : MessagePublisher.BitsComp.ClearA);
+            return ChkBits(name, bitName, set ? MessagePublisher.BitsComp.Set : MessagePublisher.BitsComp.Clr);
         }
 
         public bool ChkBitsReportFailure { get; set; }
@@ -565,11 +565,11 @@ namespace OBDEREN.MixedSignalDevices
             var data = ReadReg(bmi.Addr);
 
             bool ret;
-            // SetA needs all mask bits set, ClearA needs them all clear, and any other mode
+            // Set needs all mask bits set, Clr needs them all clear, and any other mode
             // compares the whole register with the mask.
-            if (seta == MessagePublisher.BitsComp.SetA)
+            if (seta == MessagePublisher.BitsComp.Set)
                 ret = ((data & bmi.Value) == bmi.Value);
-            else if (seta == MessagePublisher.BitsComp.ClearA)
+            else if (seta == MessagePublisher.BitsComp.Clr)
                 ret = ((data & bmi.Value) == 0);
             else
                 ret = (data == bmi.Value);
@@ -606,9 +606,9 @@ namespace OBDEREN.MixedSignalDevices
             var seta = objcont.Obj;
             var valueToCheck = objcont.Tag;
             bool ret;
-            if (seta == MessagePublisher.BitsComp.SetA)
+            if (seta == MessagePublisher.BitsComp.Set)
                 ret = ((data & valueToCheck) == valueToCheck);
-            else if (seta == MessagePublisher.BitsComp.ClearA)
+            else if (seta == MessagePublisher.BitsComp.Clr)
                 ret = ((data & valueToCheck) == 0);
             else
                 ret = (data == valueToCheck);

@@ -87,7 +87,7 @@ namespace OBDEREN.MixedSignalDevices {
 			// By default the second channel named in the string goes into the first byte; pos1st
 			// keeps the string order.
 			var muxBytes = pos1st ? new [] {(byte)first2949,(byte)second2949} : new [] {(byte)second2949,(byte)first2949} ;
- 			PublishMessage(MsgType.Message, "GetMuxCfgBytes: {0} translated to {1}",cfgStr,muxBytes.EnumerableToString("X"));
+ 			PublishMessage(MsgType.Info, "GetMuxCfgBytes: {0} translated to {1}",cfgStr,muxBytes.EnumerableToString("X"));
 			return muxBytes;
 		}
 		// ReSharper disable once InconsistentNaming

@@ -65,7 +65,7 @@ namespace OBDEREN.Testbench.TbOBDEREN2947_8_9
             }
             catch (Exception e)
             {
-                PublishMessage(MsgType.ERROR, "CleanUp: " + e.Message);
+                PublishMessage(MsgType.Error, "CleanUp: " + e.Message);
                 return false;
             }
             PublishMessage(MsgType.Verbose, "Finished cleaning-up everything");
@@ -103,7 +103,7 @@ namespace OBDEREN.Testbench.TbOBDEREN2947_8_9
             }
             catch (Exception e)
             {
-                PublishMessage(MsgType.ERROR, "CleanUp: " + e.Message);
+                PublishMessage(MsgType.Error, "CleanUp: " + e.Message);
                 return false;
             }
             PublishMessage(MsgType.Verbose, "Finished cleaning-up everything");
@@ -138,7 +138,7 @@ namespace OBDEREN.Testbench.TbOBDEREN2947_8_9
             }
             catch (Exception e)
             {
-                PublishMessage(MsgType.ERROR, "CleanUp: " + e.Message);
+                PublishMessage(MsgType.Error, "CleanUp: " + e.Message);
                 return false;
             }
             PublishMessage(MsgType.Verbose, "Finished cleaning-up everything");
@@ -172,7 +172,7 @@ namespace OBDEREN.Testbench.TbOBDEREN2947_8_9
             }
             catch (Exception e)
             {
-                PublishMessage(MsgType.ERROR, "CleanUp: " + e.Message);
+                PublishMessage(MsgType.Error, "CleanUp: " + e.Message);
                 return false;
             }
             PublishMessage(MsgType.Verbose, "Finished cleaning-up everything");
@@ -221,7 +221,7 @@ namespace OBDEREN.Testbench.TbOBDEREN2947_8_9
             }
             catch (Exception e)
             {
-                PublishMessage(MsgType.ERROR, "CleanUp: " + e.Message);
+                PublishMessage(MsgType.Error, "CleanUp: " + e.Message);
                 return false;
             }
             PublishMessage(MsgType.Verbose, "Finished cleaning-up everything");

@@ -258,7 +258,7 @@ namespace OBDEREN.Testbench.TbOBDEREN2947_8_9
                     retVal = retVal & Board.SetA0A1();
                     break;
                 default:
-                    PublishMessage(MsgType.FAILURE, $"DefaultSerMode {Com.DefaultSerMode} isn't supported in this context!");
+                    PublishMessage(MsgType.Failure, $"DefaultSerMode {Com.DefaultSerMode} isn't supported in this context!");
                     break;
             }
             // The supplies are set before the device init and before the serial link is enabled.
@@ -310,7 +310,7 @@ namespace OBDEREN.Testbench.TbOBDEREN2947_8_9
         /// </summary>
         public override bool CleanUp(bool tbResult)
         {
-            PublishMessage(MsgType.INFO, $"Will clean-up everything now...");
+            PublishMessage(MsgType.Info, $"Will clean-up everything now...");
             try
             {
                 // The board is cleaned first. Serials are disabled only while connected, then the
@@ -326,10 +326,10 @@ namespace OBDEREN.Testbench.TbOBDEREN2947_8_9
             }
             catch (Exception ex)
             {
-                PublishMessage(MsgType.FAILURE, $"CleanUp: {ex.Message}");
+                PublishMessage(MsgType.Failure, $"CleanUp: {ex.Message}");
                 return false;
             }
-            PublishMessage(MsgType.INFO, $"Finished cleaning-up everything");
+            PublishMessage(MsgType.Info, $"Finished cleaning-up everything");
             return true;
         }
         #endregion -------------- init/cfg/cleanup --------------------
@@ -481,7 +481,7 @@ namespace OBDEREN.Testbench.TbOBDEREN2947_8_9
                     Com.I2CFreq = i2CRate.Value;
                     return true;
             }
-            PublishMessage(MsgType.FAILURE,
+            PublishMessage(MsgType.Failure,
                 "ESER mode must be configured before setting ESER frequency!");           
             return false;
         }
@@ -554,7 +554,7 @@ namespace OBDEREN.Testbench.TbOBDEREN2947_8_9
         {
             double d = RandGetDouble(RandListTBC);
 
-            PublishMessage(MsgType.INFO,$"TBC randomly chosen to be {d} seconds...");
+            PublishMessage(MsgType.Info,$"TBC randomly chosen to be {d} seconds...");
             return Measure(d, start ,stop);
         }
         /// <summary>
@@ -607,7 +607,7 @@ namespace OBDEREN.Testbench.TbOBDEREN2947_8_9
             // A parse failure only matters when flags were actually given.
             if(skipTransitions && !enabledParsingBitMask)
             {
-                PublishMessage(MsgType.FAILURE, $"Wrong format for parameter strTestFlags {strTestFlags}, must be set to comma separated string of GPIOSTATCL bit flags." );
+                PublishMessage(MsgType.Failure, $"Wrong format for parameter strTestFlags {strTestFlags}, must be set to comma separated string of GPIOSTATCL bit flags." );
                 return false;
             }
 
@@ -657,11 +657,11 @@ namespace OBDEREN.Testbench.TbOBDEREN2947_8_9
                     gpioTransitions.Add(transition);
                 }
             } while (!BackgrWorker.IsCancellationPending);
-            PublishMessage(MsgType.INFO, $"Coverage report:");
-            PublishMessage(MsgType.INFO, $"{ReportList("GPIOTransitions")}");
+            PublishMessage(MsgType.Info, $"Coverage report:");
+            PublishMessage(MsgType.Info, $"{ReportList("GPIOTransitions")}");
             if (skipTransitions)
             {
-                PublishMessage(MsgType.WARNING,
+                PublishMessage(MsgType.Warning,
                    $"Tested only configurations containing at least one of the following bits: {strTestFlags}, skipped {skippedTransitionsCnt} transitions/configurations");
             }
             // True only when the loop emptied the dictionary. A cancelled run or a skipped
@@ -694,7 +694,7 @@ namespace OBDEREN.Testbench.TbOBDEREN2947_8_9
         {
             if ( dct.IsEmpty())
             {
-                PublishMessage(MsgType.INFO, $"Full coverage met on all possible transitions and combinations of GPIO");
+                PublishMessage(MsgType.Info, $"Full coverage met on all possible transitions and combinations of GPIO");
                 return null;
             }
 
@@ -744,7 +744,7 @@ namespace OBDEREN.Testbench.TbOBDEREN2947_8_9
             var adcV = anaGpioRbCha < Board.ADCCnt ? Board.GetMunduinoAdc(anaGpioRbCha) : ret ? 99 : -99;
             // A readback of 1 V or more on the ADC counts as high.
             bool vred = adcV >= 1;
-            PublishMessage(vred==ret?MsgType.INFO:MsgType.FAILURE, $"{(isIn?"Get":"Set")} munduino's GPIO, reported value: {ret} ({adcV:F2}V){(isIn?"":", set value was: "+isHigh)}");
+            PublishMessage(vred==ret?MsgType.Info:MsgType.Failure, $"{(isIn?"Get":"Set")} munduino's GPIO, reported value: {ret} ({adcV:F2}V){(isIn?"":", set value was: "+isHigh)}");
             return ret;
         }
         /// <summary>
@@ -771,8 +771,8 @@ namespace OBDEREN.Testbench.TbOBDEREN2947_8_9
                 s += " rand add 0x" + ((Mem2947.GPIOSTATCL)(byte)~rwmask).ToString("X") +
                      " GPIOSTATCL=0x" + testCaseCfg.ToString("X");
             }
-            PublishMessage(MsgType.INFO, s);
-            PublishMessage(MsgType.INFO, "GetDictReg:");
+            PublishMessage(MsgType.Info, s);
+            PublishMessage(MsgType.Info, "GetDictReg:");
             var gBefore = (Mem2947.GPIOSTATCL)Device.GetDictReg((int)Regs.GPIOSTATCL);
             bool gpiSet = testCaseCfg.HasFlag(Mem2947.GPIOSTATCL.GPI_RB);
             bool gpoTest = testCaseCfg.HasFlag(Mem2947.GPIOSTATCL.GPOEN);
@@ -799,7 +799,7 @@ namespace OBDEREN.Testbench.TbOBDEREN2947_8_9
                 if (gBefore.HasFlag(Mem2947.GPIOSTATCL.GPOEN))
                 {
                     var gBeforeTemp = (Mem2947.GPIOSTATCL)((byte)gBefore & ~(byte)Mem2947.GPIOSTATCL.GPOEN);
-                    PublishMessage(MsgType.INFO, $"write GPIOSTATCL with {(gBeforeTemp & rwmask)} to disable DUT's gpio driver / EDGESNS-Mode before driving GPIO from munduino");
+                    PublishMessage(MsgType.Info, $"write GPIOSTATCL with {(gBeforeTemp & rwmask)} to disable DUT's gpio driver / EDGESNS-Mode before driving GPIO from munduino");
                     Device.WriteReg((int)Regs.GPIOSTATCL, (byte)gBeforeTemp);
                 }
                 // The pin is first driven to the opposite of the requested GPI level: prepare is
@@ -808,11 +808,11 @@ namespace OBDEREN.Testbench.TbOBDEREN2947_8_9
             } 
             
             SleepIdleCnt();
-            PublishMessage(MsgType.INFO, $"Write test case configuration to GPIOSTATCL: {(testCaseCfg & rwmask)}");
+            PublishMessage(MsgType.Info, $"Write test case configuration to GPIOSTATCL: {(testCaseCfg & rwmask)}");
             Device.WriteReg((int)Regs.GPIOSTATCL, (byte)testCaseCfg);
             SleepIdleCnt();
             var gBefore2 = (Mem2947.GPIOSTATCL)(Device.ReadReg((int)Regs.GPIOSTATCL) & (byte)rwmask);
-            PublishMessage(MsgType.INFO, $"1st read GPIOSTATCL: {gBefore2}");
+            PublishMessage(MsgType.Info, $"1st read GPIOSTATCL: {gBefore2}");
             bool gpiRb = gBefore2.HasFlag(Mem2947.GPIOSTATCL.GPI_RB);
             if (gpoTest==false)
             {
@@ -822,15 +822,15 @@ namespace OBDEREN.Testbench.TbOBDEREN2947_8_9
                 SleepIdleCnt();
                 
                 var gAfter = (Mem2947.GPIOSTATCL)(Device.ReadReg((int)Regs.GPIOSTATCL) & (byte)rwmask);
-                PublishMessage(MsgType.INFO, $"2nd read GPIOSTATCL: {gAfter}");
+                PublishMessage(MsgType.Info, $"2nd read GPIOSTATCL: {gAfter}");
                 bool gpiRbAfter = gAfter.HasFlag(Mem2947.GPIOSTATCL.GPI_RB);
                 // A failure is raised when the first read matches gpiSet, because at this point
                 // the pin holds the inverse level.
                 if (gpiRb == gpiSet)
-                    PublishMessage(MsgType.FAILURE, "Initial GPI value wrong");
+                    PublishMessage(MsgType.Failure, "Initial GPI value wrong");
                 
                 if (gpiRbAfter != gpiSet)
-                    PublishMessage(MsgType.FAILURE, "2nd GPI value wrong");
+                    PublishMessage(MsgType.Failure, "2nd GPI value wrong");
                 
                 return testCaseCfg;
             }
@@ -842,15 +842,15 @@ namespace OBDEREN.Testbench.TbOBDEREN2947_8_9
                 // expected to be the inverse of FANPOL. In GPO mode (fpolSet reflects GPO) it is
                 // expected to equal GPO.
                 if (gpSet && (gpiRb == fctSet))
-                    PublishMessage(MsgType.FAILURE, $"FAN mode: fanpol={fctSet} gpiAfter={gpiRb}");
+                    PublishMessage(MsgType.Failure, $"FAN mode: fanpol={fctSet} gpiAfter={gpiRb}");
                 if (!gpSet && (gpiRb != fpolSet))
-                    PublishMessage(MsgType.FAILURE, $"GPO mode: gpo={fpolSet} gpiAfter={gpiRb}");
+                    PublishMessage(MsgType.Failure, $"GPO mode: gpo={fpolSet} gpiAfter={gpiRb}");
                 var readAfterSet = GpioCtrl(true, false, anaGpioRbCha);
-                PublishMessage(MsgType.INFO, $"GPIO reported by Munduino: {readAfterSet}");
+                PublishMessage(MsgType.Info, $"GPIO reported by Munduino: {readAfterSet}");
                 if (!gpSet && (readAfterSet != fpolSet))
-                    PublishMessage(MsgType.FAILURE, $"GPO mode: gpo={fpolSet} gpi_rb={readAfterSet}");
+                    PublishMessage(MsgType.Failure, $"GPO mode: gpo={fpolSet} gpi_rb={readAfterSet}");
                 if (gpSet && (readAfterSet == fctSet))
-                    PublishMessage(MsgType.FAILURE, $"FAN mode: fanpol={fctSet} gpi_rb={readAfterSet}");
+                    PublishMessage(MsgType.Failure, $"FAN mode: fanpol={fctSet} gpi_rb={readAfterSet}");
 
                 if (i == 0)
                 {
@@ -873,7 +873,7 @@ namespace OBDEREN.Testbench.TbOBDEREN2947_8_9
                     Device.WriteReg((int)Regs.GPIOSTATCL, (byte)gAltered);
                     SleepIdleCnt();
                     var gAltered2 = (Mem2947.GPIOSTATCL)(Device.ReadReg((int)Regs.GPIOSTATCL) & (byte)rwmask);
-                    PublishMessage(MsgType.INFO, $"read GPIOSTATCL: {gAltered2} after changing driving level of DUT's GPIO");
+                    PublishMessage(MsgType.Info, $"read GPIOSTATCL: {gAltered2} after changing driving level of DUT's GPIO");
                     gpiRb = gAltered2.HasFlag(Mem2947.GPIOSTATCL.GPI_RB);
                 }
             }

@@ -77,10 +77,13 @@ namespace OBDEREN.Common.MethodParse
         [Flags]
         public enum SpecialKeyReturnFlags
         {
+            None = 0,
             Strict = 1,
             Poll = 2,
             BitsHigh = 4,
             BitsLow = 8,
+            ErrorBit = 16,
+            WarningBit = 32,
         }
 
         public enum SpecialKeys

@@ -1,4 +1,3 @@
-using OBDERENTrim;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

@@ -26,7 +26,7 @@ namespace OBDEREN.Common.Utils
         /// <param name="value"></param>
         /// <param name="conversionType"></param>
         /// <returns></returns>
-        public static object ChangeTypeLimit(object value, Type conversionType)
+        public static object ChangeTypeLimit(this object value, Type conversionType)
         {
             try
             {
@@ -483,7 +483,7 @@ namespace OBDEREN.Common.Utils
 
 
         //http://stackoverflow.com/questions/3439935/binary-representation-of-c-integers-using-backwards-recursion
-        public static byte Log2(byte x)
+        public static byte Log2(this byte x)
         {
             // Returns the index of the highest set bit; 0 is returned both for x = 1 and for x =
             // 0.

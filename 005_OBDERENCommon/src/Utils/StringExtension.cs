@@ -776,7 +776,7 @@ namespace OBDEREN.Common.Utils {
         /// only for byte, short, int and long; for other types bin stays null. sizeInBytes keeps
         /// only the low 8*n bits.
         /// </summary>
-        public static string ToBinString(object inVal, byte sizeInBytes = 0) {
+        public static string ToBinString(this object inVal, byte sizeInBytes = 0) {
             string bin = null;
             if (inVal is string)
                 return HexToBinString((string) inVal);
@@ -794,7 +794,7 @@ namespace OBDEREN.Common.Utils {
             return bin;
         }
 
-        public static string ToHexString(object inVal, byte sizeInBytes = 0, bool enlargeString = false) {
+        public static string ToHexString(this object inVal, byte sizeInBytes = 0, bool enlargeString = false) {
             string hexval = null;
 
             // Uses the type's own ToString("X"). Negative values come out in two's complement at

@@ -10,10 +10,9 @@ namespace OBDEREN.Observables.Background
     public interface IExecute
     {
         /// <summary>
-        /// The argument and the return value are untyped. Their meaning is left to the
-        /// implementation.
+        /// The argument is untyped. Its meaning is left to the implementation.
         /// </summary>
-        object Execute(object tbX);
+        System.Action<object> Action { get; }
     }
 
 

@@ -5,7 +5,7 @@ namespace OBDEREN.Observables.Background
     using System.Linq;
     using System.Text;
     using Common;
-    using Common.MethodParse.MethodProcessing;
+    using static Common.MethodParse.MethodProcessing;
     using Common.Utils;
     using CSharpCompilerService;
     using Messaging;

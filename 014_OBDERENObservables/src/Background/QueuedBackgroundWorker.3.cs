@@ -4,7 +4,7 @@ using System.Linq;
 using System.Reflection;
 using System.Text;
 using OBDEREN.Observables.Messaging;
-using OBDEREN.Common.MethodParse.MethodProcessing;
+using static OBDEREN.Common.MethodParse.MethodProcessing;
 using OBDEREN.Common.Utils;
 
 namespace OBDEREN.Observables.Background
@@ -29,8 +29,8 @@ namespace OBDEREN.Observables.Background
         /// <param name="compareFlags">Special flags for the check.
         /// None - no flags check.
         /// ErrorBit / WarningBit - a failed check is published as Error / Warning instead of Failure.
-        /// BitAll / BitAny - the result and the expected result are compared as integer bit masks:
-        /// with BitAll all bits of the expected mask must be set in the result, with BitAny none of them may be set.
+        /// BitsHigh / BitsLow - the result and the expected result are compared as integer bit masks:
+        /// with BitsHigh all bits of the expected mask must be set in the result, with BitsLow none of them may be set.
         /// If the result array longer than the expected results only initial elements are checked
         /// </param>
         /// <returns>True if the expected result matches the actual result</returns>
@@ -151,8 +151,8 @@ namespace OBDEREN.Observables.Background
             // element-wise array comparison, in that order.
             if (isResCk && isExpResCk)
             {
-                if ((compareFlags & SpecialKeyReturnFlags.BitAll) == SpecialKeyReturnFlags.BitAll
-                    || (compareFlags & SpecialKeyReturnFlags.BitAny) == SpecialKeyReturnFlags.BitAny)
+                if ((compareFlags & SpecialKeyReturnFlags.BitsHigh) == SpecialKeyReturnFlags.BitsHigh
+                    || (compareFlags & SpecialKeyReturnFlags.BitsLow) == SpecialKeyReturnFlags.BitsLow)
                 {
                     int res;
                     int mask;
@@ -171,15 +171,15 @@ namespace OBDEREN.Observables.Background
                     }
                     var bitRes = res & mask;
                     bool chkRes;
-                    if ((compareFlags & SpecialKeyReturnFlags.BitAll) == SpecialKeyReturnFlags.BitAll)
+                    if ((compareFlags & SpecialKeyReturnFlags.BitsHigh) == SpecialKeyReturnFlags.BitsHigh)
                     {
-                        // BitAll passes only when every bit of the mask is set in the result, e.g.
+                        // BitsHigh passes only when every bit of the mask is set in the result, e.g.
                         // result 0b1011 with mask 0b0011 passes, mask 0b0100 fails.
                         chkRes = (bitRes == mask);
                     }
                     else
                     {
-                        // BitAny passes only when no mask bit is set in the result, e.g. result
+                        // BitsLow passes only when no mask bit is set in the result, e.g. result
                         // 0b1000 with mask 0b0011 passes.
                         chkRes = (bitRes == 0);
                     }

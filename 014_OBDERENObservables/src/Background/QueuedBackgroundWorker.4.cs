@@ -16,7 +16,7 @@ namespace OBDEREN.Observables.Background
     {
         // An argument of [string] will override the type.ToString() method to allow for the
         // creation of strings that are not quoted.
-        public string GetResultString(object result, bool addNewLines)
+        public string GetResultString(object result, bool addNewLines = false)
         {
             if (result == null)
             {
@@ -285,9 +285,9 @@ namespace OBDEREN.Observables.Background
                 {
                     // Same as switch:
                     argType = typeof(double); // setting the argtype not really necessary
-                    // Exceptional keeps its value as object instead of double. It reaches
-                    // ProcessResults only when NoMatchAfter is absent.
-                    if (specialKey == SpecialKeys.Exceptional)
+                    // TolAbsDiscr keeps its value as object instead of double. It reaches
+                    // ProcessResults only when ToleranceAbs is absent.
+                    if (specialKey == SpecialKeys.TolAbsDiscr)
                     {
                         argType = typeof(object);
                     }
@@ -474,13 +474,13 @@ namespace OBDEREN.Observables.Background
                 // Invoke method
                 var call = 0;
 
-                var reInvokeForReturnVal = (returnvalFlags & SpecialKeyReturnFlags.ReInvokeForRetVal)
-                                           == SpecialKeyReturnFlags.ReInvokeForRetVal;
+                var reInvokeForReturnVal = (returnvalFlags & SpecialKeyReturnFlags.Poll)
+                                           == SpecialKeyReturnFlags.Poll;
 
-                // True when TimeoutFail is not requested, which makes a re-invoke timeout a
+                // True when Strict is not requested, which makes a re-invoke timeout a
                 // warning rather than an error.
-                var warnNoMatchAfterTimeout = (returnvalFlags & SpecialKeyReturnFlags.TimeoutFail)
-                                              != SpecialKeyReturnFlags.TimeoutFail;
+                var warnNoMatchAfterTimeout = (returnvalFlags & SpecialKeyReturnFlags.Strict)
+                                              != SpecialKeyReturnFlags.Strict;
 
                 var addDelay = 0.0;
                 var repeatDelay = 0.0;
@@ -492,35 +492,35 @@ namespace OBDEREN.Observables.Background
                 // milliseconds, converted through double.
                 var timeoutTimeSpan = TimeSpan.FromMilliseconds(500);
 
-                if (specialMethodValues.TryGetValue(SpecialKeys.RepeatDelay, out result))
+                if (specialMethodValues.TryGetValue(SpecialKeys.Sleep, out result))
                 {
-                    // RepeatDelay is added before every invocation, while RepeatFinalDelay is
+                    // Sleep is added before every invocation, while SleepAfter is
                     // slept once after the loop. A value that Convert.ChangeType can't turn into a
                     // double throws and is reported by the catch below.
                     addDelay = (double)Convert.ChangeType(result, typeof(double));
                 }
 
-                if (specialMethodValues.TryGetValue(SpecialKeys.RepeatFinalDelay, out result))
+                if (specialMethodValues.TryGetValue(SpecialKeys.SleepAfter, out result))
                 {
                     repeatDelay = (double)Convert.ChangeType(result, typeof(double));
                 }
 
-                if (specialMethodValues.TryGetValue(SpecialKeys.RetryAfter, out result))
+                if (specialMethodValues.TryGetValue(SpecialKeys.Tolerance, out result))
                 {
                     retryAfter = (double)Convert.ChangeType(result, typeof(double));
                 }
 
-                if (specialMethodValues.TryGetValue(SpecialKeys.NoMatchAfter, out result))
+                if (specialMethodValues.TryGetValue(SpecialKeys.ToleranceAbs, out result))
                 {
                     noMatchAfter = (double)Convert.ChangeType(result, typeof(double));
                 }
 
-                if (specialMethodValues.TryGetValue(SpecialKeys.Exceptional, out result))
+                if (specialMethodValues.TryGetValue(SpecialKeys.TolAbsDiscr, out result))
                 {
                     retMultiResultWarnOnExtras = result;
                 }
 
-                if (specialMethodValues.TryGetValue(SpecialKeys.TimeoutTimeSpan,out result))
+                if (specialMethodValues.TryGetValue(SpecialKeys.TimeOut,out result))
                 {
                     timeoutTimeSpan = TimeSpan.FromMilliseconds((double)Convert.ChangeType(result, typeof(double)));
                 }
@@ -618,13 +618,13 @@ namespace OBDEREN.Observables.Background
                         }
                     }
 
-                    // While re-invoking, TimeoutFail is removed from the flags given to
+                    // While re-invoking, Strict is removed from the flags given to
                     // ProcessResults. An early mismatch is then only a retry, and the loop decides
                     // failure on timeout.
                     var compReturn = returnvalFlags;
                     if (reInvokeForReturnVal)
                     {
-                        compReturn &= ~SpecialKeyReturnFlags.TimeoutFail;
+                        compReturn &= ~SpecialKeyReturnFlags.Strict;
                     }
 
                     res = ProcessResults(result, 
@@ -663,7 +663,7 @@ namespace OBDEREN.Observables.Background
                             $"Timeout after {timeoutTimeSpan} when executing {methodInfo.Name} (number of executions: {call})");
 
                         checkPassed = false;
-                        // Without the TimeoutFail flag a timeout is only a warning: the check
+                        // Without the Strict flag a timeout is only a warning: the check
                         // fails but bError stays false, so script execution goes on.
                         bError = !warnNoMatchAfterTimeout;
                         return false;
@@ -684,9 +684,9 @@ namespace OBDEREN.Observables.Background
 
             checkPassed &= res;
 
-            // With TimeoutFail, any failed check, including one from a nested command, becomes an
+            // With Strict, any failed check, including one from a nested command, becomes an
             // error so the caller stops.
-            if (((returnvalFlags & SpecialKeyReturnFlags.TimeoutFail) == SpecialKeyReturnFlags.TimeoutFail) && !checkPassed)
+            if (((returnvalFlags & SpecialKeyReturnFlags.Strict) == SpecialKeyReturnFlags.Strict) && !checkPassed)
             {
                 bError = true;
             }
@@ -720,9 +720,9 @@ namespace OBDEREN.Observables.Background
          * 
          * plus any addition(as passed to Repeat command)
          * 
-         * During Repeats : RepeatDelay
+         * During Repeats : Sleep
          * 
-         * After (all) Repeats: RepeatFinalDelay --> RandomSleep(RepeatFinalDelay)
+         * After (all) Repeats: SleepAfter --> RandomSleep(SleepAfter)
          * 
          * RandomSleep() --> sleep as passed to RandomSleep Command
          */

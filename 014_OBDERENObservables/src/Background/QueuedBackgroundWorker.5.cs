@@ -21,7 +21,6 @@ namespace OBDEREN.Observables.Background
         #region Private objects
 
         public delegate object CallBack();
-        public delegate void ExecutionObjectsChangedEventHandler(object sender, ExecutionObjectsChangedEventArgs e);
 
         
 
@@ -352,7 +351,9 @@ namespace OBDEREN.Observables.Background
         {
             None = 0x00,
             CanBeResumed = 0x01,
-            CanBePostponed = 0x02
+            CanBePostponed = 0x02,
+            Periodic = 0x04,
+            OverrideOnUpdateIdleTime = 0x08
         }
 
         /// <summary>

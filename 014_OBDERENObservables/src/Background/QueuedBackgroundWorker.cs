@@ -7,7 +7,7 @@ using System.Linq;
 using System.Linq.Expressions;
 using System.Threading;
 using OBDEREN.Common;
-using OBDEREN.Common.MethodParse.MethodProcessing;
+using static OBDEREN.Common.MethodParse.MethodProcessing;
 using OBDEREN.Common.Utils;
 using OBDEREN.Observables.Messaging;
 using MathNet.Numerics;

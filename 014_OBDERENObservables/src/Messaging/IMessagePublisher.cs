@@ -6,7 +6,7 @@ namespace OBDEREN.Observables.Messaging
     /// Ret is used to echo deferred commands before they run. Warning is the default for operator
     /// prompts.
     /// </summary>
-    public enum MsgType {Error, Failure, Warning, Info, Cmd, Ret, Verbose, Wrapped }
+    public enum MsgType {Error, Failure, Warning, Info, Cmd, Ret, Verbose, Wrapped, Debug, Fine, Diagnostic, Low, OnlyDebug }
 
     public interface IMessagePublisher
     {

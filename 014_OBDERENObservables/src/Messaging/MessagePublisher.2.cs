@@ -196,12 +196,14 @@ namespace OBDEREN.Observables.Messaging
         #region Bit Hack Tester
 
         /// <summary>
-        /// Set and Clr are aliases of True and False. All is 3, covering both bits.
+        /// Set and Clr are aliases of True and False. All is 3, covering both bits. Val replaces
+        /// the whole value.
         /// </summary>
         public enum BitsComp
         {
             False    = 0,
             True     = 1,
+            Val      = 2,
             All      = 3,
             Set  = True,
             Clr = False,
