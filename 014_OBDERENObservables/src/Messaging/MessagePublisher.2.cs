@@ -807,7 +807,7 @@ namespace OBDEREN.Observables.Messaging
             // The first publish after an observer appears flushes the buffered backlog ahead of
             // the new message. MaxObsBufferInitDone is reset whenever no observer is present, so
             // every new subscription flushes again.
-            if (!MaxObsBufferInitDone && _obsBuffer.Count != 0)
+            if (!MaxObsBufferInitDone)
             {
                 //publish messages stored before connectionor stored during initialisation
                 foreach (var val in _obsBuffer)
