@@ -86,10 +86,12 @@ namespace Keysight.Visa
                         throw new ArgumentException($"VISA stand-in: \"{parts[2]}\" in \"{resourceName}\" is no port number.");
                     }
                     _tcp = new TcpClient { NoDelay = true };
-                    if (!_tcp.ConnectAsync(parts[1], port).Wait(openTimeoutMs))
+                    var connecting = _tcp.BeginConnect(parts[1], port, null, null);
+                    if (!connecting.AsyncWaitHandle.WaitOne(openTimeoutMs))
                     {
                         throw new TimeoutException($"VISA stand-in: no connection to {parts[1]}:{port} within {openTimeoutMs} ms.");
                     }
+                    _tcp.EndConnect(connecting);
                     _stream = _tcp.GetStream();
                 }
                 else
@@ -107,10 +109,11 @@ namespace Keysight.Visa
                 _stream.ReadTimeout = TimeoutMilliseconds;
                 _stream.WriteTimeout = TimeoutMilliseconds;
             }
-            catch (AggregateException e)
+            catch (Exception e) when (e is AggregateException || e is IOException || e is UnauthorizedAccessException)
             {
                 Dispose();
-                throw new IOException($"VISA stand-in: cannot open \"{resourceName}\": {e.InnerException?.Message}", e.InnerException);
+                Exception cause = (e as AggregateException)?.InnerException ?? e;
+                throw new IOException($"VISA stand-in: cannot open \"{resourceName}\": {cause.Message}", cause);
             }
             catch
             {
