@@ -725,7 +725,8 @@ namespace OBDEREN.Controls.Alerts
 
                 _currentRowIndex = 1;
             }
-            else if (_currentRowIndex + noOfCells + 1 > AlertsGrid.RowsCount)
+
+            if (_currentRowIndex + noOfCells + 1 > AlertsGrid.RowsCount)
             {
                 AlertsGrid.Redim(_currentRowIndex + noOfCells + 1, AlertsGrid.ColumnsCount);
             }

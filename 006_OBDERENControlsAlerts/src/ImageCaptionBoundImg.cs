@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Drawing;
 using SourceGrid.Cells.Models;
+using Image = System.Drawing.Image;
 
 namespace OBDEREN.Controls.Alerts
 {

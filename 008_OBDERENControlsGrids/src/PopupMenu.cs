@@ -103,7 +103,7 @@ namespace OBDEREN.Controls.Grids
                 AutoSize = true
             };
             _tsiConfirm = new ToolStripCustom(cmbClear) { AutoSize = true };
-            _tsiConfirm.Click +=ConfirmChangesClicked;
+            _tsiConfirm.ConfirmButton.Click +=ConfirmChangesClicked;
             var label = new Label
             {
                 Text = @"Description",
@@ -237,7 +237,7 @@ namespace OBDEREN.Controls.Grids
         {
             // Enter in the bit list or the strip acts like pressing Confirm changes.
             if (e.KeyChar == '\r')
-                _tsiConfirm.PerformClick();
+                _tsiConfirm.ConfirmButton.PerformClick();
         }
 
         private void ConfirmChangesClicked(object so, EventArgs eva)
