@@ -30,16 +30,31 @@ namespace OBDEREN.Controls.Plots {
 
 
 	public class LineSeriesCircular : LineSeries {
+		private readonly int _maxCount;
 
 		/// <summary>
-		/// A capacity of 0 selects the single-argument LimitedList constructor, so 0 cannot be
-		/// passed through as an explicit capacity.
+		/// Points is a plain list in OxyPlot 2.0, so the cap is kept by dropping the oldest points
+		/// before each update and render. capacity only presizes the list; 0 keeps the default.
 		/// </summary>
 		public LineSeriesCircular(int maxCount, int capacity = 0) {
-			var p = capacity != 0 ? new LimitedList<IDataPoint>(maxCount, capacity) 
-                                  : new LimitedList<IDataPoint>(maxCount);
-			Points = p;
+			_maxCount = maxCount;
+			if (capacity != 0)
+				Points.Capacity = capacity;
 		}
 
+		protected override void UpdateData() {
+			DropOldest();
+			base.UpdateData();
+		}
+
+		public override void Render(IRenderContext rc) {
+			DropOldest();
+			base.Render(rc);
+		}
+
+		private void DropOldest() {
+			if (Points.Count > _maxCount)
+				Points.RemoveRange(0, Points.Count - _maxCount);
+		}
 	}
 }

@@ -378,11 +378,9 @@ namespace OBDEREN.Controls.Plots
             AutoYAxisPanMargin = 0.05;
             _timer.Tick += autoRefreshTimer_Tick;
             _plot = new MyScopePlot();
-            _scopeModel = new MyScopePlotModel { AutoAdjustPlotMargins = true };
+            _scopeModel = new MyScopePlotModel();
             OxyThickness padding = _scopeModel.Padding;
-            padding.Top = 20;
-            padding.Bottom = 20;
-            _scopeModel.Padding = padding;
+            _scopeModel.Padding = new OxyThickness(padding.Left, 20, padding.Right, 20);
             _plot.Model = _scopeModel;
             PlotIndicator(false);
 
@@ -523,7 +521,7 @@ namespace OBDEREN.Controls.Plots
             _scopeModel.Series.Add(new MyScopeColumnSeries { ItemsSource = histogramBins, ValueField = "Value" });
             _scopeModel.Axes.Add(new CategoryAxis { Position = CategoryAxisPosition().First(), ItemsSource = histogramBins, LabelField = "Label", GapWidth = 0 });
             _scopeModel.Axes.Add(new LinearAxis { Position = ValueAxisPosition().First(), MinimumPadding = 0, AbsoluteMinimum = 0 });
-            _scopeModel.Update(true);
+            ((IPlotModel)_scopeModel).Update(true);
         }
 
         public void HistogramExampleInt()
@@ -539,7 +537,7 @@ namespace OBDEREN.Controls.Plots
             _scopeModel.Series.Add(new MyScopeColumnSeries { ItemsSource = histogramBins, ValueField = "Value" });
             _scopeModel.Axes.Add(new CategoryAxis { Position = CategoryAxisPosition().First(), ItemsSource = histogramBins, LabelField = "Label", GapWidth = 0, Angle = -90, AxisDistance = 20 });
             _scopeModel.Axes.Add(new LinearAxis { Position = ValueAxisPosition().First(), MinimumPadding = 0, AbsoluteMinimum = 0 });
-            _scopeModel.Update(true);
+            ((IPlotModel)_scopeModel).Update(true);
         }
 
         private static readonly MyScopeAxisPosition[] _CategoryAxisPositionVertical = { MyScopeAxisPosition.Bottom, MyScopeAxisPosition.Right };
@@ -814,7 +812,7 @@ namespace OBDEREN.Controls.Plots
             }
 
             _scopeModel.Axes.Add(axNew);
-            _scopeModel.Update(false);
+            ((IPlotModel)_scopeModel).Update(false);
             if(axOld == null)
                 UpdatePositionTiers();
         }
@@ -901,7 +899,7 @@ namespace OBDEREN.Controls.Plots
             _tracks[key] = tr;
             _scopeModel.Annotations.Add(aboveMax);
             _scopeModel.Annotations.Add(belowMin);
-            _scopeModel.Update(false);
+            ((IPlotModel)_scopeModel).Update(false);
             // The lookup is keyed by tag, so keyMax and keyMin must be unique across all trackers
             // and thresholds, or Add throws.
             _allTracksAndThresholds.Add((string) aboveMax.Tag, aboveMax);
@@ -978,7 +976,7 @@ namespace OBDEREN.Controls.Plots
                 _scopeModel.Annotations.Add(newThrLow);
                 _allTracksAndThresholds.Add((string)newThrLow.Tag, newThrLow);
             }
-            _scopeModel.Update(false);
+            ((IPlotModel)_scopeModel).Update(false);
             TrackThreshold tr1 = new TrackThreshold {MaxHigh = newThrHigh, MinLow = newThrLow };
             _thresholds[key] = tr1;
             AddTrThChaToContextMenu(title, key, TrThCha.Threshold);
@@ -989,7 +987,7 @@ namespace OBDEREN.Controls.Plots
             // Undoes the fivefold thickness from mouse down. A mouse up without a left-button down
             // would thin the line anyway.
             la.StrokeThickness /= 5;
-            _plot.Model.RefreshPlot(false);
+            _plot.Model.InvalidatePlot(false);
             e.Handled = true;
             // A press and release with no movement raises no update event.
             if (_thresholdChanged)
@@ -1003,7 +1001,7 @@ namespace OBDEREN.Controls.Plots
         {
             _thresholdChanged = true;
             la.Y = la.InverseTransform(e.Position).Y;
-            _plot.Model.RefreshPlot(false);
+            _plot.Model.InvalidatePlot(false);
             e.Handled = true;
         }
         void Thresholds_MouseDown(OxyMouseDownEventArgs e, LineAnnotation la)
@@ -1013,7 +1011,7 @@ namespace OBDEREN.Controls.Plots
             _thresholdChanged = false;
             _thresholdTouch = true;
             la.StrokeThickness *= 5;
-            _plot.Model.RefreshPlot(false);
+            _plot.Model.InvalidatePlot(false);
             e.Handled = true;
         }
         public event ThresholdUpdateEventHandler ThresholdUpdateEvent;
@@ -1126,8 +1124,9 @@ namespace OBDEREN.Controls.Plots
 
                     break;
                 case LineSeriesType.StairStep:
-                    StairStepSeries sss = new StairStepSeries(name)
+                    StairStepSeries sss = new StairStepSeries
                     {
+                        Title = name,
                         YAxisKey = yKey,
                         XAxisKey = xKey,
                     };
@@ -1149,7 +1148,7 @@ namespace OBDEREN.Controls.Plots
             Channel cha = new Channel { XAxis = GetAxis(xKey), YAxis = GetAxis(yKey), Data = data,  LastPoint = new MyScopeDataPoint(double.MinValue, double.MinValue) };
             _channels[key] = cha;
             _scopeModel.Series.Add(data);
-            _scopeModel.Update(true);
+            ((IPlotModel)_scopeModel).Update(true);
             AddTrThChaToContextMenu(name, key, TrThCha.Channel);
             AddExportToContextMenu(name, new[] { key }, _exportDropDown, (s, e) => exportMenuItem_Click(s, false));
             AddExportToContextMenu(name, new[] { key }, _exportFileDropDown, (s, e) => exportMenuItem_Click(s, true));
@@ -1558,7 +1557,7 @@ namespace OBDEREN.Controls.Plots
                             ch => isXAxis ? ch.Value.XAxis == ax : ch.Value.YAxis == ax);
                     // Updates the model so MinX, MaxX, MinY and MaxY reflect the latest points
                     // before they are read.
-                    _scopeModel.Update(true);
+                    ((IPlotModel)_scopeModel).Update(true);
                     //iterate through data
 
                     foreach (KeyValuePair<string, Channel> cha in allChannels)
@@ -1593,7 +1592,7 @@ namespace OBDEREN.Controls.Plots
 
         public void UpdatePlotModel()
         {
-            _scopeModel.Update(true);
+            ((IPlotModel)_scopeModel).Update(true);
         }
 
         /// <summary>
@@ -1672,7 +1671,7 @@ namespace OBDEREN.Controls.Plots
                 }
                 // The model is updated before visibility is set back on the axis. IsAxisVisible is
                 // restored last so the flag matches the final membership.
-                _scopeModel.Update(false);
+                ((IPlotModel)_scopeModel).Update(false);
                 ax.IsAxisVisible = axAnyVis;
             }
         }
@@ -1775,7 +1774,7 @@ namespace OBDEREN.Controls.Plots
             }
             if(! changed)
                 return;
-            _scopeModel.Update(false);
+            ((IPlotModel)_scopeModel).Update(false);
             Refresh();
         }
 
@@ -1939,7 +1938,7 @@ namespace OBDEREN.Controls.Plots
                 return;
             // Block samples continue from the last point's X, spaced ta apart. Example: last X 2.0
             // with ta 0.5 gives 2.5, 3.0 and so on. An empty series starts at the default point.
-            IDataPoint lastPoint = data.Points.Count > 0 ? data.Points[data.Points.Count - 1] : (IDataPoint)new MyScopeDataPoint();
+            DataPoint lastPoint = data.Points.Count > 0 ? data.Points[data.Points.Count - 1] : (DataPoint)new MyScopeDataPoint();
             int count = 0;
             double offs = 0;
             foreach (double yVal in yVals)
@@ -2010,7 +2009,7 @@ namespace OBDEREN.Controls.Plots
             histo.TextAnnotationStatistics.Text = hstat.ToStringExtended();
             // Places the statistics text over the tallest bin at half its height. The X value is
             // the bin index on the category axis, not the bin value.
-            histo.TextAnnotationStatistics.Position = new MyScopeDataPoint(hstat.MaxBinIndex, hstat.MaxValue * 0.5);
+            histo.TextAnnotationStatistics.TextPosition = new MyScopeDataPoint(hstat.MaxBinIndex, hstat.MaxValue * 0.5);
             _refreshRequired = true;
         }
 
@@ -2045,7 +2044,7 @@ namespace OBDEREN.Controls.Plots
             t1 = cha.XAxis.ActualMinimum;
         }
 
-        public IList<IDataPoint> GetChannelData(string key)
+        public IList<DataPoint> GetChannelData(string key)
         {
             LineSeries data = _channels[key].Data as LineSeries;
             return data == null ? null : data.Points.ToArray();

@@ -215,12 +215,12 @@ namespace OBDEREN.Controls.Plots
             if (start < 0)
                 start = 0;
 
-            double t1 = pwlIsoSpiPulses[start].t;
-            double t2 = pwlIsoSpiPulses[end].t;
+            double t1 = pwlIsoSpiPulses[start].Time2 * timeScale;
+            double t2 = pwlIsoSpiPulses[end].Time2 * timeScale;
 
             foreach (var p in pwlByteSamples)
             {
-                _plotCtrl.UpdateChannel(chaByteKey, p.y, p.t * timeScale);
+                _plotCtrl.UpdateChannel(chaByteKey, p.Level, p.Time3 * timeScale);
             }
 
             _plotCtrl.EnableAutoRefresh = true;
@@ -305,7 +305,7 @@ namespace OBDEREN.Controls.Plots
 
         public void UpdatePlotModel()
         {
-            PlotControl.ThePlotModel.Update(true);
+            ((IPlotModel)PlotControl.ThePlotModel).Update(true);
         }
 
         public void AutoPanZoomAll()
