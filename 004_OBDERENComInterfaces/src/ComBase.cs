@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using OBDEREN.Common.Interfaces;
 using OBDEREN.Common.Utils;
 using OBDEREN.Observables.Messaging;
 

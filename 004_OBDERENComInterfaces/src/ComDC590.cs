@@ -99,7 +99,7 @@ namespace OBDEREN.ComInterfaces
 
         private bool BangPin(byte pin, bool set, char command)
         {
-            if (!pin.IsBetweenII(2, 7))
+            if (!pin.IsBetweenII((byte)2, (byte)7))
             {
                 PublishMessage(MsgType.Error, "BangPin: Only Arduino / Linduino pins 2 to 7 can be controlled");
                 return false;
@@ -127,7 +127,7 @@ namespace OBDEREN.ComInterfaces
         public bool GetPin(byte pin, out bool pinLevel)
         {
             pinLevel = false;
-            if(!pin.IsBetweenII(2, 7))
+            if(!pin.IsBetweenII((byte)2, (byte)7))
             {
                 PublishMessage(MsgType.Error, "BangPin: Only Arduino / Linduino pins 2 to 7 can be controlled");
                 return false;

@@ -303,6 +303,44 @@ namespace OBDEREN.ComInterfaces
             if (this.SerPort != null) this.SerPort.Close();
         }
 
+        /// <summary>
+        /// The FPGA word protocol has no command queue, no device serial mode and no alert
+        /// response; only TSleep applies (a plain blocking wait).
+        /// </summary>
+        public override void TSleep(double sec)
+        {
+            System.Threading.Thread.Sleep((int)(sec * 1000));
+        }
+
+        public override TaggedObject LastDequeuedTag => throw new NotSupportedException();
+
+        public override TaggedObject LastEnqueuedTag => throw new NotSupportedException();
+
+        public override TaggedObject Cmd_WriteAndRead(byte[] data)
+        {
+            throw new NotSupportedException();
+        }
+
+        public override byte[] Ret_WriteAndRead()
+        {
+            throw new NotSupportedException();
+        }
+
+        public override byte[] WriteAndRead(byte[] data)
+        {
+            throw new NotSupportedException();
+        }
+
+        public override bool EnableDeviceSerial(SerMode mode)
+        {
+            throw new NotSupportedException();
+        }
+
+        protected override byte GetAlertResponseAddress()
+        {
+            throw new NotSupportedException();
+        }
+
 
 
 

@@ -591,7 +591,7 @@ namespace OBDEREN.ComInterfaces
                 // Whatever is in the receive buffer is consumed and returned as a partial result,
                 // so those bytes are lost to later reads.
                 var cnt = SerPort.BytesToRead;
-                var trem = SerPort.ReadExisting();
+                var trem = cnt > 0 ? SerPort.ReadExisting() : "";
                 _errorTimeStamps.Add(DateTime.Now);
                 if (ComErrorReporting)
                     PublishMessage(MsgType.Error, "Com ReadTo failed:" + ex.Message

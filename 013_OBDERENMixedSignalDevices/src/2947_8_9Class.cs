@@ -525,6 +525,7 @@ namespace OBDEREN.MixedSignalDevices
         private delegate bool WriteBytes(byte addr, byte[] data);
     }
 
+#if AUTOGEN_TEMPLATE // code-generator template with placeholder names, not compiled
     public partial class AUTOGEN_TMPL_CLASS_NAME
     {
         /// <summary>
@@ -647,4 +648,5 @@ namespace OBDEREN.MixedSignalDevices
         }
 
     }
+#endif
 }

@@ -443,7 +443,7 @@ namespace OBDEREN.MixedSignalDevices
                 {
                     tmpSamples[i] = new List<ObjectContainer<SampleTag, int, double>>(capacity);
                 }
-                double[] lsb = _mp.ArrayInt(0, _channels - 1)
+                double[] lsb = _mp.ArrayInt(0, _channels - 1, 1)
                     .Select(_getLsb)
                     .ToArray();
                 // One-based index, so i % BytesPerChannel == 0 lands exactly on each slot's tag

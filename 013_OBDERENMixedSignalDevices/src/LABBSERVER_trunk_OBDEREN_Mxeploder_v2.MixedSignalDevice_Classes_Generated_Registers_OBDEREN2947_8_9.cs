@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics.Contracts;
 using OBDEREN.ComInterfaces;
 using OBDEREN.Common;
-using OBDEREN.Common.Interfaces;
 using OBDEREN.MixedSignalDevices;
 using OBDEREN.Observables;
 

@@ -45,6 +45,11 @@ namespace OBDEREN.MixedSignalDevices
 				REGSCTRL = 0xFF, // multicontroller registers access controls
 			}
 
+			public enum RegsCoR
+			{
+				STATUS = 0x80, STATVT = 0x81, STATIP = 0x82, STATC = 0x83, STATE = 0x84, STATCEOF = 0x85, STATTB = 0x86, STATVCC = 0x87
+			}
+
 			public enum RegsRW
 			{
 				// Energy & Charge Meters

@@ -189,10 +189,31 @@ namespace OBDEREN.MixedSignalDevices
                     BitMasks = Mem2947.BitMasks;
                     break;
 
-                // For this derivative only PageSize is set. The register types, atom tables and
-                // aliases keep whatever values they already had.
                 case Derivates.OBDEREN2948:
                     PageSize = 256;
+                    tSpecialRegs = typeof(Mem2948.SpecialRegs);
+                    tRegDevice = typeof(Mem2948.Regs);
+                    tRegRwDevice = typeof(Mem2948.RegsRW);
+                    tRegCoRDevice = typeof(Mem2948.RegsCoR);
+                    foreach (var sp in tSpecialRegs.GetEnumValues().Cast<int>())
+                    {
+                        AddressAliases[sp | PageSize] = sp;
+                    }
+                    for (var i = PageSize - 0x10; i < PageSize; i++)
+                    {
+                        AddressAliases[i | PageSize] = i;
+                    }
+
+                    AtomFormatSize = Mem2948.AtomFormatSize;
+                    AtomLsb = Mem2948.AtomLSB;
+                    AtomOffset = null;
+                    AtomUnit = Mem2948.AtomUnit;
+                    tAtomValues = typeof(Mem2948.AtomValues);
+                    tAtomRegs = typeof(Mem2948.AtomRegs);
+                    RegDefaults = Mem2948.Defaults;
+                    RegDescriptions = Mem2948.Description;
+                    BitMasksDescriptions = Mem2948.BitMasksDescriptions;
+                    BitMasks = Mem2948.BitMasks;
                     break;
 
                 case Derivates.OBDEREN2949:
@@ -740,8 +761,8 @@ namespace OBDEREN.MixedSignalDevices
 
                 // Two page-select writes are needed to wake the OBDEREN2949 from sleep. The first
                 // one may be lost.
-                if (WritePageSelect() &&
-                    WritePageSelect())      //needed to knock off the OBDEREN2949 of Sleep Mode
+                if (WritePageSelect(true) &&
+                    WritePageSelect(true))      //needed to knock off the OBDEREN2949 of Sleep Mode
                 {
                     var sniff = ReadReg(Regs.DIGINFO);
                     byte bak = sniff;
@@ -844,7 +865,7 @@ namespace OBDEREN.MixedSignalDevices
             // Any other value means a failure, and 0 is returned.
             if (ReadReg(Regs.DEBUG_COMMAND) == 0)
             {
-                WritePageSelect();
+                WritePageSelect(true);
                 var ires = _ICom.Read3Byte((byte)0x40);
                 WritePageSelect(false);
                 return ires;
@@ -857,7 +878,7 @@ namespace OBDEREN.MixedSignalDevices
         {
             // The data goes into the page-1 buffer at 0x40 first. Only then does command 0x03 copy
             // it to the analog die address.
-            WritePageSelect();
+            WritePageSelect(true);
 
             _ICom.Write3Byte((byte)0x40, what);
 

@@ -6,7 +6,6 @@ using System.Reflection;
 using System.Diagnostics.Contracts;
 
 using OBDEREN.Common.Utils;
-using OBDEREN.MixedSignalDevices.Utils;
 using OBDEREN.Observables.Messaging;
 using static OBDEREN.Common.Utils.NumericExtensions;
 
@@ -612,6 +611,17 @@ namespace OBDEREN.MixedSignalDevices
 		public object ReadRegOrAtom(string name)
 		{
 			return EnumNameToAddrDlgt(name, ReadRegOrAtom);
+		}
+		/// <summary>
+		/// Reads a register (returns its byte) or a whole atom (returns its physical value).
+		/// </summary>
+		public object ReadRegOrAtom(int addr)
+		{
+			addr = AddressAliasLookup(addr);
+			if (!Enum.IsDefined(tAtomRegs, addr))
+				return ReadReg(addr);
+			ReadRegs(addr, GetAtomSize(addr));
+			return GetDictPhyValue(addr);
 		}
 		/// <summary>
 		/// Read value from dictionary and publish its set and cleared flags.

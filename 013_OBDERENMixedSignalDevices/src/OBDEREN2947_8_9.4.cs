@@ -382,8 +382,8 @@ namespace OBDEREN.MixedSignalDevices
             // This has to be measured here and NOT within Cmd_WriteAndRead since we can't ensure who called us from outside, ToF might be wrong!
             LastAdcvTimestamp = DateTime.Now;
             var received = (ObjectContainer<byte[], int>)_ICom.LastDequeuedTag.Tag;
-            byte[] reqPayload = received.Obj;
-            int reqPolldBytes = received.Tag;
+            byte[] reqPayload = received.Tag;
+            int reqPolldBytes = received.Obj;
 
             // A reply of exactly 4 bytes means no poll data, so an empty array is returned.
             // Anything longer returns the bytes after the 4-byte echo.
@@ -403,6 +403,137 @@ namespace OBDEREN.MixedSignalDevices
                 PublishMessage(MsgType.Error, "Ret_Adcv: Something went wrong with ack for ADCV");
                 return new byte[0];
             }
+        }
+
+        /// <summary>
+        /// Test switches: InsertPECErrors corrupts one data PEC of each write frame (and, with
+        /// AllowCommandPECErrors and AllowReadPECErrors, the command PEC of read frames).
+        /// </summary>
+        public bool InsertPECErrors { get; set; }
+        public bool AllowCommandPECErrors { get; set; }
+        public bool AllowReadPECErrors { get; set; }
+
+        /// <summary>
+        /// Number of bytes the next 68xx read frame actually clocks out (0: all), see MosiReadNBytes.
+        /// </summary>
+        public int MosiReadNBytesQualifier { get { return _mosiReadNBytesQualifier; } set { _mosiReadNBytesQualifier = value; } }
+        public bool AutoMosiAsReadQualifier { get; set; }
+
+        /// <summary>
+        /// Marks the first n data bytes of a read frame's MOSI (blocks of blockSize bytes plus a
+        /// 2-byte PEC from offset on) with 0xFF; the bytes after them stay 0 and are not read.
+        /// </summary>
+        public void MosiReadNBytes(byte[] frame, int offset, int blockSize, int n)
+        {
+            for (int i = 0; i < n; i++)
+                frame[offset + i / blockSize * (blockSize + 2) + i % blockSize] = 0xFF;
+        }
+
+        /// <summary>
+        /// Direct register access (DCMD frames) to the device at devAddr (0x0F: the single device
+        /// of a board) with noOf68xx OBDEREN68xx on the isoSPI chain.
+        /// </summary>
+        public void ConfigurePayloadGeneratorDirect(byte devAddr, byte noOf68xx)
+        {
+            DeviceAddress = devAddr;
+            IsoDaisyChainLength68xx = noOf68xx;
+            IndirectAddrMode = false;
+        }
+
+        /// <summary>
+        /// Data bytes between two PECs: the largest block of at most 16 bytes (at most force, if
+        /// not 0) that divides length, so that every block ends with its own PEC.
+        /// </summary>
+        public byte CalcBytesPerPec(int length, byte force)
+        {
+            int bytesPerPec = Math.Max(1, Math.Min(force != 0 ? force : 16, length));
+            while (length % bytesPerPec != 0)
+                bytesPerPec--;
+            return (byte)bytesPerPec;
+        }
+
+        public byte[] GeneratePayload68xxRdCmd(byte devAddr, CmdCode68xx cmd, int length, bool only68xx)
+        {
+            return _generatePayload68xxRdCmd(devAddr, cmd, length, _rdcvIaddrRoundUpToMulOf6Bytes, only68xx, out _, out _);
+        }
+
+        /// <summary>
+        /// Direct command frame, the layout ProcessSPIData decodes: command byte with bits 1 and 2
+        /// set and the address in bits 7..3 as for 68xx commands (0: broadcast), register address
+        /// (the page comes from REGSCTRL), PEC of both, mode byte, then noOfPecs blocks of
+        /// bytesPerPec bytes, each followed by its PEC. Mode byte: bits 7..6 01 write / 10 read,
+        /// bytesPerPec-1 in bits 4..3 and 1..0, bit 2 = bit 0 ^ bit 1, bit 5 = bit 3 ^ bit 4.
+        /// </summary>
+        private byte[] GeneratePayload2949(byte devAddr, int addr, byte bytesPerPec, bool write, int noOfPecs)
+        {
+            byte[] tmp = new byte[cmdRegAddrcPECIDBytes + noOfPecs * (bytesPerPec + 2)];
+            tmp[0] = (byte)((devAddr == 0 ? 0 : (devAddr << 3) | (1 << 7)) | 0x06);
+            tmp[1] = (byte)addr;
+            CRCCalculators.AddCANCRC15(tmp, 2);
+            int size = bytesPerPec - 1;
+            int mode = (write ? 0x40 : 0x80) | ((size & 0x0C) << 1) | (size & 0x03);
+            tmp[4] = (byte)(mode | (((mode << 1) ^ (mode << 2)) & 0x24));
+            return tmp;
+        }
+
+        /// <summary>
+        /// Read frame for length bytes; MOSI after the header stays zero while the reply is
+        /// clocked back (see DecodePayload2949).
+        /// </summary>
+        public PayloadSet GeneratePayload2949Rd(byte devAddr, int addr, int length, byte bytesPerPec, bool insertPecErrors)
+        {
+            int noOfPecs = (length + bytesPerPec - 1) / bytesPerPec;
+            var set = new PayloadSet { rawData = GeneratePayload2949(devAddr, addr, bytesPerPec, false, noOfPecs), addr = addr, bytesPerPec = bytesPerPec, noOfPecs = noOfPecs };
+            if (insertPecErrors)
+            {
+                set.rawData[RandByteII(2, 3)] ^= (byte)(1 << RandByteII(1, 7));
+                PublishMessage(MsgType.Warning, "GeneratePayload2949Rd: Inserted error into command PEC: 0x{0}", set.rawData.Take(5).ByteArrayToHex());
+            }
+            PublishMessage(MsgType.Debug, "GeneratePayload2949Rd: Read {0} bytes from 0x{1:X} (bytesPerPec:{2}, payload:0x{3})", length, addr, bytesPerPec, set.rawData.ByteArrayToHex());
+            return set;
+        }
+
+        /// <summary>
+        /// Frames of one queued register read: a REGSCTRL write first if the page must change (the
+        /// cached page follows at once, as in Cmd_WriteRegs), then the read frame.
+        /// </summary>
+        private PayloadSet[] GeneratePayload2949Rd(PayloadPageCfg cfg, int addr, int length, out byte bytesPerPec)
+        {
+            if (IndirectAddrMode)
+                throw new NotSupportedException("GeneratePayload2949Rd: reads through RDCVIADDR are not generated, use ConfigurePayloadGeneratorDirect");
+            var sets = new List<PayloadSet>(2);
+            if (cfg != PayloadPageCfg.NoChange)
+            {
+                GetDictPage = cfg == PayloadPageCfg.Page1;
+                sets.Add(GeneratePayload2949Wr(DeviceAddress, (int)Regs.REGS_CTRL, 1, new[] { RegDictionary[(int)Regs.REGS_CTRL] }, false));
+            }
+            bytesPerPec = CalcBytesPerPec(length, _forceBytesPerPec);
+            sets.Add(GeneratePayload2949Rd(DeviceAddress, addr, length, bytesPerPec, InsertPECErrors && AllowCommandPECErrors && AllowReadPECErrors));
+            return sets.ToArray();
+        }
+
+        /// <summary>
+        /// Write frame. With insertPecErrors one data PEC is corrupted and its block index is
+        /// listed in iWrongPecs, so SortIntoDictionary skips what the device discards.
+        /// </summary>
+        public PayloadSet GeneratePayload2949Wr(byte devAddr, int addr, byte bytesPerPec, byte[] data, bool insertPecErrors)
+        {
+            int noOfPecs = (data.Length + bytesPerPec - 1) / bytesPerPec;
+            var set = new PayloadSet { rawData = GeneratePayload2949(devAddr, addr, bytesPerPec, true, noOfPecs), data = data, addr = addr, bytesPerPec = bytesPerPec, noOfPecs = noOfPecs };
+            for (int i = 0, n = cmdRegAddrcPECIDBytes; i < noOfPecs; i++, n += bytesPerPec + 2)
+            {
+                Buffer.BlockCopy(data, i * bytesPerPec, set.rawData, n, Math.Min(bytesPerPec, data.Length - i * bytesPerPec));
+                CRCCalculators.AddCANCRC15(set.rawData, n + bytesPerPec, n);
+            }
+            if (insertPecErrors)
+            {
+                int wrongPec = RandIntIE(0, noOfPecs);
+                set.rawData[cmdRegAddrcPECIDBytes + wrongPec * (bytesPerPec + 2) + bytesPerPec] ^= 0x80;
+                set.iWrongPecs = new[] { wrongPec };
+                PublishMessage(MsgType.Warning, "GeneratePayload2949Wr: Inserted error into PEC[{0}]", wrongPec);
+            }
+            PublishMessage(MsgType.Debug, "GeneratePayload2949Wr: Write {0} bytes to 0x{1:X} (bytesPerPec:{2}, payload:0x{3})", data.Length, addr, bytesPerPec, set.rawData.ByteArrayToHex());
+            return set;
         }
 
         /// <summary>
@@ -903,6 +1034,11 @@ namespace OBDEREN.MixedSignalDevices
         #endregion
 
         #region IMemDerivate & MessagePublisher
+        public bool WriteReg(Regs rName, byte value)
+        {
+            return WriteReg((int)rName, value);
+        }
+
         public bool WriteReg(int addr, byte value)
         {
             return WriteRegs(addr, new byte[] { value });

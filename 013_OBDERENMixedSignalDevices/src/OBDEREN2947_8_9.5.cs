@@ -385,7 +385,7 @@ namespace OBDEREN.MixedSignalDevices
 			// Slot LSBs and units are changed only when the unit actually switches. This stops
 			// repeated calls from rescaling again. In NTC mode the matching TEMP register supplies
 			// the LSB.
-			if (AtomUnit[(int)Mem2949.Reg.SLOT1H] != newUnitSlot1)
+			if (AtomUnit[(int)Mem2949.AtomRegs.SLOT1] != newUnitSlot1)
 				foreach (string regName in Enum.GetNames(tAtomRegs).Where(reg => Regex.IsMatch(reg, @"^\s*SLOT1\w*$")))
 				{
 					double newLsb = ntc1 ? GetPhyLsb(regName.Replace("SLOT1", "TEMP"), false) : GetPhyLsb(regName, false);
@@ -394,7 +394,7 @@ namespace OBDEREN.MixedSignalDevices
 					AtomUnit[addr] = newUnitSlot1;
 				}
 
-			if (AtomUnit[(int)Mem2949.Reg.SLOT2H] != newUnitSlot2)
+			if (AtomUnit[(int)Mem2949.AtomRegs.SLOT2] != newUnitSlot2)
 				foreach (string regName in Enum.GetNames(tAtomRegs).Where(reg => Regex.IsMatch(reg, @"^\s*SLOT2\w*$")))
 				{
 					double newLsb = ntc2 ? GetPhyLsb(regName.Replace("SLOT2", "TEMP"), false) : GetPhyLsb(regName, false);
@@ -411,7 +411,7 @@ namespace OBDEREN.MixedSignalDevices
 			string unit1 = pow1vs ? "V" : "W";
 			string unit2 = pow2vs ? "V" : "W";
 
-			if (AtomUnit[(int)Mem2949.Reg.P1H] != unit1)
+			if (AtomUnit[(int)Mem2949.AtomRegs.P1] != unit1)
 				foreach (string regName in Enum.GetNames(tAtomRegs).Where(reg => Regex.IsMatch(reg, @"^\s*P1\w*$")))
 				{
 					int addr = EnumNameToAddr(regName);
@@ -422,7 +422,7 @@ namespace OBDEREN.MixedSignalDevices
 					SetPhyLsb(addr, newLsb, true);
 					AtomUnit[addr] = unit1;
 				}
-			if (AtomUnit[(int)Mem2949.Reg.P2H] != unit2)
+			if (AtomUnit[(int)Mem2949.AtomRegs.P2] != unit2)
 				foreach (string regName in Enum.GetNames(tAtomRegs).Where(reg => Regex.IsMatch(reg, @"^\s*P2\w*$")))
 				{
 					int addr = EnumNameToAddr(regName);
@@ -653,7 +653,7 @@ namespace OBDEREN.MixedSignalDevices
 
 			BackgrWorker.EnqueueRun(() =>
 			{
-				Communicator.Ara();
+				Communicator.PollAlertResponse();
 				return true;
 			});
 			return true;

@@ -705,8 +705,8 @@ namespace OBDEREN.MixedSignalDevices
         #region trim&test
         public double IsoChainWakeReady { get { return !_vregup ? IsoTWake : IsoTReady; } }
 
-        private void SortIntoDictionary(byte[] data, int addrOffs, bool readNotWrite, bool publishAtomsInRange,
-                                        PayloadSet payloadSet)
+        private void SortIntoDictionary(byte[] data, int addrOffs, bool readNotWrite = true, bool publishAtomsInRange = true,
+                                        PayloadSet payloadSet = null)
         {
             // Once one PEC block is flagged as wrong, every later byte of the transfer is dropped
             // too, because OBDEREN2949 discards all data after the first PEC error.
@@ -774,9 +774,9 @@ namespace OBDEREN.MixedSignalDevices
                 }
 
 
-                // Bytes outside the device register map are still recorded in
-                // _regAddresses/_regData but never stored in RegDictionary or published.
-                if (!Enum.IsDefined(tRegDevice, aliasedAddr)) continue;
+                // Bytes outside the device register map (other than a FIFO address) are still
+                // recorded in _regAddresses/_regData but never stored in RegDictionary or published.
+                if (!Enum.IsDefined(tRegDevice, aliasedAddr) && !IsFifoReg(aliasedAddr)) continue;
 
                 var addrEnum = Enum.ToObject(tRegDevice, aliasedAddr);
                 RegDictionary[aliasedAddr] = dat;

@@ -199,7 +199,7 @@ namespace OBDEREN.MixedSignalDevices
 					// published and the frame ends.
 					var adCmdEnum = GetAdCmd((ushort)cmdWord, out bSd);
 
-					if (adCmdEnum != CmdCode68xx.Undefined)
+					if (adCmdEnum != CmdCode68xx.None68xx)
 					{
 						if (publishData) PublishMessage(adCmdEnum, spiData);
 						continue;

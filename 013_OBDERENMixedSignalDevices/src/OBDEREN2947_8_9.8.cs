@@ -1,10 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using OBDEREN.Base.Common;
-using OBDEREN.Base.Communication;
-using OBDEREN.Base.Visualizer;
-using OBDEREN.Framework;
 using OBDEREN.Observables;
 
 namespace OBDEREN.MixedSignalDevices

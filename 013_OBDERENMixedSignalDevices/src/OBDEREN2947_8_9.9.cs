@@ -1,14 +1,6 @@
 using System;
-using OBDEREN.Common.Attributes;
-using OBDEREN.ComInterfaces.ReadClasses;
 using static OBDEREN.MixedSignalDevices.OBDEREN2947_8_9.Mem2949;
-using OBDEREN.ComInterfaces.WriteClasses;
 using OBDEREN.ComInterfaces;
-using OBDEREN.ComInterfaces.MemClasses.MemEntry;
-using OBDEREN.MixedSignalDevices.Intern.Values;
-using OBDEREN.ComInterfaces.Attributes;
-using OBDEREN.ComInterfaces.MemClasses.RegClasses;
-using OBDEREN.ComInterfaces.MemClasses.MemEntry.AtomEntry;
 
 namespace OBDEREN.MixedSignalDevices
 {
@@ -431,10 +423,11 @@ namespace OBDEREN.MixedSignalDevices
             public enum REGSCTRL : byte
             {
                 /// <summary>
-                /// MLK0 and MLK1 form a two-bit field in bits 4 and 5. Bits 1, 3 and 6 have no
-                /// name.
+                /// MLK0 and MLK1 form a two-bit field in bits 4 and 5. RFU (bits 1 and 3) and RFU2
+                /// (bit 6) are reserved.
                 /// </summary>
-                PAGE = 0b0000_0001, BCREN = 0b0000_0100, MLK0 = 0b0001_0000, MLK1 = 0b0010_0000, RDCVCONF = 0b1000_0000
+                PAGE = 0b0000_0001, BCREN = 0b0000_0100, MLK0 = 0b0001_0000, MLK1 = 0b0010_0000, RDCVCONF = 0b1000_0000,
+                RFU = 0b0000_1010, RFU2 = 0b0100_0000
             }
 
             [Flags]

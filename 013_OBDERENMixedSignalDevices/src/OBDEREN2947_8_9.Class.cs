@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO.Ports;
 using System.Linq;
 using System.Reflection;
-using OBDEREN.Common.Comms;
 using OBDEREN.Common.Utils;
 using OBDEREN.Observables;
 using OBDEREN.Observables.Messaging;
@@ -73,7 +72,7 @@ namespace OBDEREN.MixedSignalDevices
                 // Decodes the cached TBC byte, not the device: bits 0..2 hold the prescaler and
                 // bits 3 and up hold the divider. Call ReadReg or ReadTbc first if the device
                 // value is needed.
-                var rawTbc = RegDictionary[(int)OBDEREN2947_8_9.Regs.TBC];
+                var rawTbc = RegDictionary[(int)OBDEREN2947_8_9.Regs.TBCTL];
                 // _tbcValues is a shared field, so every call returns the same struct instance
                 // state, overwritten by the most recent read.
                 _tbcValues.Pre = (byte)((rawTbc >> 0) & _pre_Mask);
@@ -103,7 +102,7 @@ namespace OBDEREN.MixedSignalDevices
             // Packs div into bits 3..7 and pre into bits 0..2, the mirror of the Tbc getter. div *
             // 8 equals div << 3. A pre above 7 would spill into the divider bits.
             byte n = (byte)((div * 8) | pre);
-            var ok = WriteReg((int)OBDEREN2947_8_9.Regs.TBC, n);
+            var ok = WriteReg((int)OBDEREN2947_8_9.Regs.TBCTL, n);
             // Re-decodes the cached register after the write. The value in a is not used; only the
             // write result is returned.
             var a = this.Tbc;
@@ -214,8 +213,8 @@ namespace OBDEREN.MixedSignalDevices
             {
                 // The getter masks the RFU bits before reading the page bit. This writes back into
                 // the dictionary, so reading the property also changes the cached byte.
-                RegDictionary[(int)Regs.REGSCTRL] &= unchecked((byte)~((int)Mem2949.REGSCTRL.RFU | (int)Mem2949.REGSCTRL.RFU2));
-                return ((Mem2949.REGSCTRL)RegDictionary[(int)Regs.REGSCTRL]).HasFlag(Mem2949.REGSCTRL.PAGE);
+                RegDictionary[(int)Regs.REGS_CTRL] &= unchecked((byte)~((int)Mem2949.REGSCTRL.RFU | (int)Mem2949.REGSCTRL.RFU2));
+                return ((Mem2949.REGSCTRL)RegDictionary[(int)Regs.REGS_CTRL]).HasFlag(Mem2949.REGSCTRL.PAGE);
             }
             set
             {
@@ -223,15 +222,15 @@ namespace OBDEREN.MixedSignalDevices
                 // WritePageSelect or Cmd_WritePageSelect sends it to the device.
                 if (value)
                 {
-                    RegDictionary[(int)Regs.REGSCTRL] |= 0x01;
+                    RegDictionary[(int)Regs.REGS_CTRL] |= 0x01;
                 }
                 else
                 {
-                    RegDictionary[(int)Regs.REGSCTRL] &= unchecked((byte)~0x01);
+                    RegDictionary[(int)Regs.REGS_CTRL] &= unchecked((byte)~0x01);
                 }
 
                 // clear out RFU fields because of write resp. cmd/ret protocol
-                RegDictionary[(int)Regs.REGSCTRL] &= unchecked((byte)~((int)Mem2949.REGSCTRL.RFU | (int)Mem2949.REGSCTRL.RFU2));
+                RegDictionary[(int)Regs.REGS_CTRL] &= unchecked((byte)~((int)Mem2949.REGSCTRL.RFU | (int)Mem2949.REGSCTRL.RFU2));
             }
         }
 
@@ -265,23 +264,23 @@ namespace OBDEREN.MixedSignalDevices
             {
                 // Same side effect as GetDictPage: reading the property clears the RFU bits in the
                 // cached REGSCTRL.
-                RegDictionary[(int)Regs.REGSCTRL] &= unchecked((byte)~((int)Mem2949.REGSCTRL.RFU | (int)Mem2949.REGSCTRL.RFU2));
-                return ((Mem2949.REGSCTRL)RegDictionary[(int)Regs.REGSCTRL]).HasFlag(Mem2949.REGSCTRL.BCREN);
+                RegDictionary[(int)Regs.REGS_CTRL] &= unchecked((byte)~((int)Mem2949.REGSCTRL.RFU | (int)Mem2949.REGSCTRL.RFU2));
+                return ((Mem2949.REGSCTRL)RegDictionary[(int)Regs.REGS_CTRL]).HasFlag(Mem2949.REGSCTRL.BCREN);
             }
             set
             {
                 if (value)
                 {
                     // 0x04 is the broadcast read enable bit within REGSCTRL.
-                    RegDictionary[(int)Regs.REGSCTRL] |= 0x04;
+                    RegDictionary[(int)Regs.REGS_CTRL] |= 0x04;
                 }
                 else
                 {
-                    RegDictionary[(int)Regs.REGSCTRL] &= unchecked((byte)~0x04);
+                    RegDictionary[(int)Regs.REGS_CTRL] &= unchecked((byte)~0x04);
                 }
 
                 // clear out RFU fields because of write resp. cmd/ret protocol
-                RegDictionary[(int)Regs.REGSCTRL] &= unchecked((byte)~((int)Mem2949.REGSCTRL.RFU | (int)Mem2949.REGSCTRL.RFU2));
+                RegDictionary[(int)Regs.REGS_CTRL] &= unchecked((byte)~((int)Mem2949.REGSCTRL.RFU | (int)Mem2949.REGSCTRL.RFU2));
             }
         }
 
@@ -292,23 +291,23 @@ namespace OBDEREN.MixedSignalDevices
         {
             get
             {
-                RegDictionary[(int)Regs.REGSCTRL] &= unchecked((byte)~((int)Mem2949.REGSCTRL.RFU | (int)Mem2949.REGSCTRL.RFU2));
-                return ((Mem2949.REGSCTRL)RegDictionary[(int)Regs.REGSCTRL]).HasFlag(Mem2949.REGSCTRL.RDCVCONF);
+                RegDictionary[(int)Regs.REGS_CTRL] &= unchecked((byte)~((int)Mem2949.REGSCTRL.RFU | (int)Mem2949.REGSCTRL.RFU2));
+                return ((Mem2949.REGSCTRL)RegDictionary[(int)Regs.REGS_CTRL]).HasFlag(Mem2949.REGSCTRL.RDCVCONF);
             }
             set
             {
                 if (value)
                 {
                     // 0x80 is the RDCVCONF bit within REGSCTRL.
-                    RegDictionary[(int)Regs.REGSCTRL] |= 0x80;
+                    RegDictionary[(int)Regs.REGS_CTRL] |= 0x80;
                 }
                 else
                 {
-                    RegDictionary[(int)Regs.REGSCTRL] &= unchecked((byte)~0x80);
+                    RegDictionary[(int)Regs.REGS_CTRL] &= unchecked((byte)~0x80);
                 }
 
                 // clear out RFU fields because of write resp. cmd/ret protocol
-                RegDictionary[(int)Regs.REGSCTRL] &= unchecked((byte)~((int)Mem2949.REGSCTRL.RFU | (int)Mem2949.REGSCTRL.RFU2));
+                RegDictionary[(int)Regs.REGS_CTRL] &= unchecked((byte)~((int)Mem2949.REGSCTRL.RFU | (int)Mem2949.REGSCTRL.RFU2));
             }
         }
 
@@ -349,7 +348,7 @@ namespace OBDEREN.MixedSignalDevices
         {
             get
             {
-                var x = (Mem2949.FACTRL)RegDictionary[(int)Regs.FACTRL];
+                var x = (Mem2949.FACTRL)RegDictionary[(int)Regs.FCA];
                 // Fast single shot means at least one fast channel is selected and FACONV is
                 // clear. FACONV set means fast continuous conversion instead.
                 return ((!x.HasFlag(Mem2949.FACTRL.FACONV)) && ((x & (Mem2949.FACTRL.FACHA | Mem2949.FACTRL.FACH1 | Mem2949.FACTRL.FACH2)) != 0));
@@ -364,7 +363,7 @@ namespace OBDEREN.MixedSignalDevices
         {
             get
             {
-                Mem2949.FACTRL x = (Mem2949.FACTRL)RegDictionary[(int)Regs.FACTRL];
+                Mem2949.FACTRL x = (Mem2949.FACTRL)RegDictionary[(int)Regs.FCA];
                 // The fast channel flags below all also require continuous mode, because the FIFO
                 // packet layout depends on both settings together.
                 return ((x.HasFlag(Mem2949.FACTRL.FACH1)) && (GetDictCNTMode));
@@ -379,7 +378,7 @@ namespace OBDEREN.MixedSignalDevices
         {
             get
             {
-                var x = (Mem2949.FACTRL)RegDictionary[(int)Regs.FACTRL];
+                var x = (Mem2949.FACTRL)RegDictionary[(int)Regs.FCA];
                 return ((x.HasFlag(Mem2949.FACTRL.FACH2)) && (GetDictCNTMode));
             }
         }
@@ -392,7 +391,7 @@ namespace OBDEREN.MixedSignalDevices
         {
             get
             {
-                var x = (Mem2949.FACTRL)RegDictionary[(int)Regs.FACTRL];
+                var x = (Mem2949.FACTRL)RegDictionary[(int)Regs.FCA];
                 return ((x.HasFlag(Mem2949.FACTRL.FACHA)) && (GetDictCNTMode));
             }
         }
@@ -405,7 +404,7 @@ namespace OBDEREN.MixedSignalDevices
         {
             get
             {
-                var x = (Mem2949.FACTRL)RegDictionary[(int)Regs.FACTRL];
+                var x = (Mem2949.FACTRL)RegDictionary[(int)Regs.FCA];
                 return ((x.HasFlag(Mem2949.FACTRL.FACONV)) && (GetDictCNTMode));
             }
         }
@@ -418,7 +417,7 @@ namespace OBDEREN.MixedSignalDevices
             get
             {
 
-                var x = (Mem2949.FACTRL)RegDictionary[(int)Regs.FACTRL];
+                var x = (Mem2949.FACTRL)RegDictionary[(int)Regs.FCA];
                 // pcfg and pvfg are the FACH1 and FACH2 enables. The result says whether a fast
                 // power channel carries battery voltage, depending on which P1/P2 "as voltage"
                 // bits are set.
@@ -457,7 +456,7 @@ namespace OBDEREN.MixedSignalDevices
         {
             get
             {
-                var x = (Mem2949.ADCCONF)RegDictionary[(int)Regs.ADCCONF];
+                var x = (Mem2949.ADCCONF)RegDictionary[(int)Regs.PASV_BOOST_NTC];
                 return x.HasFlag(Mem2949.ADCCONF.P1ASV);
             }
         }
@@ -469,7 +468,7 @@ namespace OBDEREN.MixedSignalDevices
         {
             get
             {
-                var x = (Mem2949.ADCCONF)RegDictionary[(int)Regs.ADCCONF];
+                var x = (Mem2949.ADCCONF)RegDictionary[(int)Regs.PASV_BOOST_NTC];
                 return x.HasFlag(Mem2949.ADCCONF.P2ASV);
             }
         }
@@ -511,7 +510,7 @@ namespace OBDEREN.MixedSignalDevices
         {
             // Refreshes the cached REGSCTRL from the device, then returns the page bit from the
             // cache. The success of the read is not reflected in the result.
-            ReadReg((int)Regs.REGSCTRL);
+            ReadReg((int)Regs.REGS_CTRL);
             return (GetDictPage);
         }
 
@@ -524,7 +523,7 @@ namespace OBDEREN.MixedSignalDevices
             // The cache is updated before the command is queued, so the cache reports the new page
             // even if the queued write later fails.
             this.GetDictPage = page;
-            return Cmd_WriteReg((int)Regs.REGSCTRL, RegDictionary[(int)Regs.REGSCTRL]);
+            return Cmd_WriteReg((int)Regs.REGS_CTRL, RegDictionary[(int)Regs.REGS_CTRL]);
         }
 
         /// <summary>
@@ -545,7 +544,7 @@ namespace OBDEREN.MixedSignalDevices
             // byte written carries the right control bits for the current device.
             AdjustRegsCtrlForCurrentDevice();
             this.GetDictPage = page;
-            return WriteReg((int)Regs.REGSCTRL, RegDictionary[(int)Regs.REGSCTRL]);
+            return WriteReg((int)Regs.REGS_CTRL, RegDictionary[(int)Regs.REGS_CTRL]);
         }
 
         /// <summary>
@@ -559,7 +558,7 @@ namespace OBDEREN.MixedSignalDevices
             if (Derivate == Derivates.OBDEREN2947)
             {
                 // The 2947 returns two single-byte bursts, OPCTL then REGSCTRL, in that order.
-                return this.ReadRegs(new int[] { (int)Regs.OPCTL, (int)Regs.REGSCTRL }, new int[] { 1, 1 });
+                return this.ReadRegs(new int[] { (int)Regs.OPCTL, (int)Regs.REGS_CTRL }, new int[] { 1, 1 });
             }
             //if its the 2949, read registers 240 to 245 and 252 to 255
             else if (this.Derivate == Derivates.OBDEREN2949)
@@ -656,7 +655,7 @@ namespace OBDEREN.MixedSignalDevices
                 string addInfo = "";
 
                 //ignore all GPI registers, we cant set them
-                if (key == (int)OBDEREN2947_8_9.Regs.GPIOSTATCL)
+                if (key == (int)OBDEREN2947_8_9.Regs.GPIOCTL)
                 {
                     // GPI bits follow the pin inputs and cannot be set, so they are masked out of
                     // both sides. Only the remaining bits must match.
@@ -685,7 +684,7 @@ namespace OBDEREN.MixedSignalDevices
         public StructTbc ReadTbc()
         {
             //Read back TBC register to check for bit errors
-            this.ReadReg((int)Regs.TBC);
+            this.ReadReg((int)Regs.TBCTL);
             //get correct value
             return this.Tbc;
         }
@@ -1444,7 +1443,7 @@ namespace OBDEREN.MixedSignalDevices
 
             // The page switch, if one is needed, goes into the same payload as the read, so the
             // cached page bit is not changed here.
-            var sets = GeneratePayload2949Rd(pageSel ? dictPage ? PayloadPageCfg.SecondPage : PayloadPageCfg.FirstPage : PayloadPageCfg.NoPageSwitch, addr, length, out pec);
+            var sets = GeneratePayload2949Rd(pageSel ? dictPage ? PayloadPageCfg.Page1 : PayloadPageCfg.Page0 : PayloadPageCfg.NoChange, addr, length, out pec);
 
             PublishMessage(MsgType.Debug, "...{1}@0x{0:X}", addr, length);
 

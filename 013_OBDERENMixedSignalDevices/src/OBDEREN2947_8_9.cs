@@ -5,7 +5,6 @@ using System.Text.RegularExpressions;
 using OBDEREN.ComInterfaces;
 using OBDEREN.Common;
 using OBDEREN.Common.Utils;
-using OBDEREN.MixedSignalDevices.Annotations;
 using OBDEREN.Observables.Messaging;
 
 
@@ -537,7 +536,7 @@ namespace OBDEREN.MixedSignalDevices {
 				cfga &= 0xFE;
 			cfga |= 0x04;
 			SetDict68xxChain(0, CmdCode68xx.WRCFGA, cfga);
-			var wc = WrCmd68xx(0, CmdCode68xx.WRCFGA);
+			var wc = WrCmd68xx(0, CmdCode68xx.WRCFGA, 0, true);
 			return rc != null && wc;
 		}
 
@@ -635,7 +634,7 @@ namespace OBDEREN.MixedSignalDevices {
 			foreach (var rdcvx in AutoUpdateReadCellMonitorsRdcvs) {
 				if(skip2949 && Obderen2949OnTopOfIsoDaisyChain && RDCmdCode == rdcvx)
 					continue;
-				RdCmd68xx(0, 0, rdcvx);
+				RdCmd68xx(0, 0, rdcvx, false);
 			}
 			// publish cell monitor voltages to DMM
 			var idx = 0;

@@ -1,4 +1,3 @@
-using OBDEREN.Base;
 using OBDEREN.Common.Utils;
 using System;
 using System.Linq;
