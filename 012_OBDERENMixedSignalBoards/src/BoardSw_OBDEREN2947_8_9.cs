@@ -257,6 +257,11 @@ namespace OBDEREN.MixedSignalBoards
             return 4.8828125 / 1000 * refTemp / refInV;
         }
 
+        /// <summary>
+        /// Number of Munduino analog inputs that GetMunduinoAdc reads (ReadAIN takes pins 0 to 6).
+        /// </summary>
+        public byte ADCCnt => 7;
+
         public double GetMunduinoAdc(byte cha)
         {
             if (!IsComMunduino)
@@ -498,15 +503,15 @@ namespace OBDEREN.MixedSignalBoards
         /// </summary>
         public bool FPGASetSPI()
         {
-            return FPGASetA0A1(ComBase.SerMode.eSPI);
+            return FPGASetA0A1(ComBase.SerMode.SPI);
         }
 
         public bool FPGASetA0A1()
         {
             ComBase.SerMode[] valueStore =
             {
-                ComBase.SerMode.eI2C,
-                ComBase.SerMode.eSPI
+                ComBase.SerMode.I2C,
+                ComBase.SerMode.SPI
             };
 
             // One of the two bus modes is picked at random, each with equal chance.
@@ -520,16 +525,16 @@ namespace OBDEREN.MixedSignalBoards
         {
             switch (mode)
             {
-                case ComBase.SerMode.eSPI:
+                case ComBase.SerMode.SPI:
                     return FPGASetA0A1(A0A1.High, A0A1.Float);
-                case ComBase.SerMode.eI2C:
+                case ComBase.SerMode.I2C:
 
                     // For I2C, A0 is drawn at random but cannot be High, because High would select
                     // SPI. A1 may take any value. With the A0 choice limited this way, every pair
                     // matches one of the six I2C addresses.
                     var ax0 =
-                        (A0A1) NumericExtensions.GetEnumRandom(typeof (A0A1), Rand, A0A1.Low.ToString(),
-                            A0A1.Float.ToString());
+                        (A0A1) NumericExtensions.GetEnumRandom(typeof (A0A1), Rand, new[] {A0A1.Low.ToString(),
+                            A0A1.Float.ToString()});
 
                     var ax1 =
                         (A0A1) NumericExtensions.GetEnumRandom(typeof (A0A1), Rand, null);
@@ -1056,13 +1061,13 @@ namespace OBDEREN.MixedSignalBoards
 
             var cr = _obderen2943.GetControlReg();
 
-            if (cr.adcmode != OBDEREN2943.ADCMode.Automatic)
+            if (cr.adcmode != OBDEREN2943.ADCMode.Auto)
             {
                 PublishMessage(MsgType.Debug, "GetAdvccCurrent: Set OBDEREN2943 to AUTO mode");
                 // The mode is switched to Automatic while the prescaler and ALCC mode from the
                 // current register value are kept. The 10 ms wait gives the ADC time to produce a
                 // first result.
-                var r = _obderen2943.SetControlReg(OBDEREN2943.ADCMode.Automatic, cr.CCPrescaler, cr.alccmode, false, true);
+                var r = _obderen2943.SetControlReg(OBDEREN2943.ADCMode.Auto, cr.CCPrescaler, cr.alccmode, false, true);
                 Sleep(10); //ADC needs some time
             }
             return _obderen2943.GetCurrent(publish)*rsnsCorr;
@@ -1198,41 +1203,41 @@ namespace OBDEREN.MixedSignalBoards
             {
                 if (_a0 == A0A1.High && IsFloat(_a1))
                 {
-                    return new EserModeAddr {SlaveAddress = 0, EserMode = ComBase.SerMode.eSPI};
+                    return new EserModeAddr {SlaveAddress = 0, EserMode = ComBase.SerMode.SPI};
                 }
 
                 if (_a0 == A0A1.Low && _a1 == A0A1.Low)
                 {
-                    return new EserModeAddr {SlaveAddress = 0x5C, EserMode = ComBase.SerMode.eI2C};
+                    return new EserModeAddr {SlaveAddress = 0x5C, EserMode = ComBase.SerMode.I2C};
                 }
 
                 if (_a0 == A0A1.Low && _a1 == A0A1.High)
                 {
-                    return new EserModeAddr {SlaveAddress = 0x5D, EserMode = ComBase.SerMode.eI2C};
+                    return new EserModeAddr {SlaveAddress = 0x5D, EserMode = ComBase.SerMode.I2C};
                 }
 
                 if (_a0 == A0A1.Low && IsFloat(_a1))
                 {
-                    return new EserModeAddr {SlaveAddress = 0x5E, EserMode = ComBase.SerMode.eI2C};
+                    return new EserModeAddr {SlaveAddress = 0x5E, EserMode = ComBase.SerMode.I2C};
                 }
 
                 if (IsFloat(_a0) && _a1 == A0A1.Low)
                 {
-                    return new EserModeAddr { SlaveAddress = 0x64, EserMode = ComBase.SerMode.eI2C };
+                    return new EserModeAddr { SlaveAddress = 0x64, EserMode = ComBase.SerMode.I2C };
                 }
 
                 if (IsFloat(_a0) && _a1 == A0A1.High)
                 {
-                    return new EserModeAddr { SlaveAddress = 0x65, EserMode = ComBase.SerMode.eI2C };
+                    return new EserModeAddr { SlaveAddress = 0x65, EserMode = ComBase.SerMode.I2C };
                 }
                 if (IsFloat(_a0) && IsFloat(_a1))
                 {
-                    return new EserModeAddr { SlaveAddress = 0x66, EserMode = ComBase.SerMode.eI2C };
+                    return new EserModeAddr { SlaveAddress = 0x66, EserMode = ComBase.SerMode.I2C };
                 }
                 PublishMessage(MsgType.Error, "Unsupported slave address / ESER config");
-                // 0xFF with eDefaultMode marks a pin pair that has no mapping, for example A0 High
+                // 0xFF with None marks a pin pair that has no mapping, for example A0 High
                 // with A1 Low, or both still at their default of zero before the first set.
-                return new EserModeAddr { SlaveAddress = 0xFF, EserMode = ComBase.SerMode.eDefaultMode};
+                return new EserModeAddr { SlaveAddress = 0xFF, EserMode = ComBase.SerMode.None};
             }
         }
 
@@ -1290,7 +1295,7 @@ namespace OBDEREN.MixedSignalBoards
         public bool SetSPI()
         {
             //a0 needs to be high, a1 = float, address setting will be ignored
-            return SetA0A1(ComBase.SerMode.eSPI);
+            return SetA0A1(ComBase.SerMode.SPI);
         }
 
         public bool SetA0A1()
@@ -1302,8 +1307,8 @@ namespace OBDEREN.MixedSignalBoards
 
             ComBase.SerMode[] valueStore =
             {
-                ComBase.SerMode.eI2C,
-                ComBase.SerMode.eSPI
+                ComBase.SerMode.I2C,
+                ComBase.SerMode.SPI
             };
 
             var index = Rand.Next(valueStore.Length);
@@ -1323,16 +1328,16 @@ namespace OBDEREN.MixedSignalBoards
 
             switch (mode)
             {
-                case ComBase.SerMode.eSPI:
+                case ComBase.SerMode.SPI:
                     // The result of this call is ignored, so SetA0A1(mode) returns true even when
                     // the pin write failed. Check SlaveAddress afterwards if that matters.
                     SetA0A1(A0A1.High, A0A1.Float);
                     break;
-                case ComBase.SerMode.eI2C:
+                case ComBase.SerMode.I2C:
 
                     var ax0 =
-                        (A0A1) NumericExtensions.GetEnumRandom(typeof (A0A1), Rand, A0A1.Low.ToString(),
-                            A0A1.Float.ToString());
+                        (A0A1) NumericExtensions.GetEnumRandom(typeof (A0A1), Rand, new[] {A0A1.Low.ToString(),
+                            A0A1.Float.ToString()});
 
                     var ax1 =
                         (A0A1) NumericExtensions.GetEnumRandom(typeof (A0A1), Rand, null);

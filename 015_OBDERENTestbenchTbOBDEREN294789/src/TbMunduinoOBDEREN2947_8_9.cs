@@ -117,13 +117,13 @@ namespace OBDEREN.Testbench.TbOBDEREN2947_8_9
         /// </summary>
         private readonly Func<StructA0A1[]> _allowedA0A1 = () => new[]
         {
-            new StructA0A1() {A0 = BoardSw_OBDEREN2947_8_9.A0A1.I2C_H, A1 = BoardSw_OBDEREN2947_8_9.A0A1.I2C_L},
-            new StructA0A1() {A0 = BoardSw_OBDEREN2947_8_9.A0A1.SPI_L, A1 = BoardSw_OBDEREN2947_8_9.A0A1.SPI_L},
-            new StructA0A1() {A0 = BoardSw_OBDEREN2947_8_9.A0A1.SPI_L, A1 = BoardSw_OBDEREN2947_8_9.A0A1.I2C_H},
-            new StructA0A1() {A0 = BoardSw_OBDEREN2947_8_9.A0A1.SPI_L, A1 = BoardSw_OBDEREN2947_8_9.A0A1.I2C_L},
-            new StructA0A1() {A0 = BoardSw_OBDEREN2947_8_9.A0A1.I2C_L, A1 = BoardSw_OBDEREN2947_8_9.A0A1.SPI_L},
-            new StructA0A1() {A0 = BoardSw_OBDEREN2947_8_9.A0A1.I2C_L, A1 = BoardSw_OBDEREN2947_8_9.A0A1.I2C_H},
-            new StructA0A1() {A0 = BoardSw_OBDEREN2947_8_9.A0A1.I2C_L, A1 = BoardSw_OBDEREN2947_8_9.A0A1.I2C_L}
+            new StructA0A1() {A0 = BoardSw_OBDEREN2947_8_9.A0A1.High, A1 = BoardSw_OBDEREN2947_8_9.A0A1.Float},
+            new StructA0A1() {A0 = BoardSw_OBDEREN2947_8_9.A0A1.Low, A1 = BoardSw_OBDEREN2947_8_9.A0A1.Low},
+            new StructA0A1() {A0 = BoardSw_OBDEREN2947_8_9.A0A1.Low, A1 = BoardSw_OBDEREN2947_8_9.A0A1.High},
+            new StructA0A1() {A0 = BoardSw_OBDEREN2947_8_9.A0A1.Low, A1 = BoardSw_OBDEREN2947_8_9.A0A1.Float},
+            new StructA0A1() {A0 = BoardSw_OBDEREN2947_8_9.A0A1.Float, A1 = BoardSw_OBDEREN2947_8_9.A0A1.Low},
+            new StructA0A1() {A0 = BoardSw_OBDEREN2947_8_9.A0A1.Float, A1 = BoardSw_OBDEREN2947_8_9.A0A1.High},
+            new StructA0A1() {A0 = BoardSw_OBDEREN2947_8_9.A0A1.Float, A1 = BoardSw_OBDEREN2947_8_9.A0A1.Float}
         };
 
         /// <summary>
@@ -254,7 +254,7 @@ namespace OBDEREN.Testbench.TbOBDEREN2947_8_9
                 case ComBase.SerMode.SPI:
                     retVal = retVal & Board.SetA0A1(ComBase.SerMode.SPI);
                         break;
-                case ComBase.SerMode.AUTO:
+                case ComBase.SerMode.None:
                     retVal = retVal & Board.SetA0A1();
                     break;
                 default:
@@ -268,9 +268,9 @@ namespace OBDEREN.Testbench.TbOBDEREN2947_8_9
                 & Board.SetAdvcc(5.0, 1E-3)
                 & Board.InitOBDEREN2943()
                 & Com.EnableDeviceSerial(Board.EserMode)
-                & Board.SetCurrSign()
+                & Board.SetCurrSign(true)
                 & Board.SetVp(0.0, 1E-3)
-                & Board.SetCurrent(0.0, 1E-3, 0.0);
+                & Board.SetCurrent(0.0, 1E-3, 0.0, true);
             
             // This is copied after A0/A1 are set, because the board decides the slave address from
             // them.
@@ -289,8 +289,8 @@ namespace OBDEREN.Testbench.TbOBDEREN2947_8_9
             // cycled, so the device is not back-driven while unpowered.
             retVal = retVal & Com.DisableAllSerials() & Com.SetAuxSerialDelay(30) ;
             Sleep(50);
-            Board.GpioCtrl(true, false );
-            Board.AlertBCtrl(true, false );
+            Board.GpioCtrl(true, false, false);
+            Board.AlertBCtrl(true, false, false);
             retVal = retVal
                 & Board.SetLevelShifter(false)
                 & Board.SetVcc(false);
@@ -465,7 +465,7 @@ namespace OBDEREN.Testbench.TbOBDEREN2947_8_9
         /// </summary>
         public bool RandSetEserFreq()
         {
-            // Only SPI and I2C have a rate list. Any other mode, including AUTO, fails here.
+            // Only SPI and I2C have a rate list. Any other mode, including None, fails here.
             switch (Board.EserMode)
             {
                 case ComBase.SerMode.SPI:
@@ -738,7 +738,7 @@ namespace OBDEREN.Testbench.TbOBDEREN2947_8_9
         /// <param name="anaGpioRbCha">Analog channel which may be used to feedback the gpio signal</param>
         public bool GpioCtrl(bool isIn, bool isHigh, byte anaGpioRbCha = 255)
         {
-            bool ret = Board.GpioCtrl(isIn, isHigh);
+            bool ret = Board.GpioCtrl(isIn, isHigh, false);
             // Without a valid ADC channel, adcV is set to ±99 following ret, so the level check
             // agrees with ret and the message is INFO.
             var adcV = anaGpioRbCha < Board.ADCCnt ? Board.GetMunduinoAdc(anaGpioRbCha) : ret ? 99 : -99;
@@ -773,11 +773,11 @@ namespace OBDEREN.Testbench.TbOBDEREN2947_8_9
             }
             PublishMessage(MsgType.Info, s);
             PublishMessage(MsgType.Info, "GetDictReg:");
-            var gBefore = (Mem2947.GPIOSTATCL)Device.GetDictReg((int)Regs.GPIOSTATCL);
-            bool gpiSet = testCaseCfg.HasFlag(Mem2947.GPIOSTATCL.GPI_RB);
+            var gBefore = (Mem2947.GPIOSTATCL)Device.GetDictReg((int)Mem2947.Regs.GPIOSTATCL);
+            bool gpiSet = testCaseCfg.HasFlag(Mem2947.GPIOSTATCL.GPI);
             bool gpoTest = testCaseCfg.HasFlag(Mem2947.GPIOSTATCL.GPOEN);
             bool fpolSet = testCaseCfg.HasFlag(Mem2947.GPIOSTATCL.GPO);
-            bool gpSet = testCaseCfg.HasFlag(Mem2947.GPIOSTATCL.FANCTL);
+            bool gpSet = testCaseCfg.HasFlag(Mem2947.GPIOSTATCL.FANEN);
             bool fctSet = testCaseCfg.HasFlag(Mem2947.GPIOSTATCL.FANPOL);
             bool hasFlags = false;
             // When GPOEN is requested the DUT drives the pin, so the Munduino side is set to
@@ -800,7 +800,7 @@ namespace OBDEREN.Testbench.TbOBDEREN2947_8_9
                 {
                     var gBeforeTemp = (Mem2947.GPIOSTATCL)((byte)gBefore & ~(byte)Mem2947.GPIOSTATCL.GPOEN);
                     PublishMessage(MsgType.Info, $"write GPIOSTATCL with {(gBeforeTemp & rwmask)} to disable DUT's gpio driver / EDGESNS-Mode before driving GPIO from munduino");
-                    Device.WriteReg((int)Regs.GPIOSTATCL, (byte)gBeforeTemp);
+                    Device.WriteReg((int)Mem2947.Regs.GPIOSTATCL, (byte)gBeforeTemp);
                 }
                 // The pin is first driven to the opposite of the requested GPI level: prepare is
                 // !gpiSet. The first read must then differ from gpiSet.
@@ -809,11 +809,11 @@ namespace OBDEREN.Testbench.TbOBDEREN2947_8_9
             
             SleepIdleCnt();
             PublishMessage(MsgType.Info, $"Write test case configuration to GPIOSTATCL: {(testCaseCfg & rwmask)}");
-            Device.WriteReg((int)Regs.GPIOSTATCL, (byte)testCaseCfg);
+            Device.WriteReg((int)Mem2947.Regs.GPIOSTATCL, (byte)testCaseCfg);
             SleepIdleCnt();
-            var gBefore2 = (Mem2947.GPIOSTATCL)(Device.ReadReg((int)Regs.GPIOSTATCL) & (byte)rwmask);
+            var gBefore2 = (Mem2947.GPIOSTATCL)(Device.ReadReg((int)Mem2947.Regs.GPIOSTATCL) & (byte)rwmask);
             PublishMessage(MsgType.Info, $"1st read GPIOSTATCL: {gBefore2}");
-            bool gpiRb = gBefore2.HasFlag(Mem2947.GPIOSTATCL.GPI_RB);
+            bool gpiRb = gBefore2.HasFlag(Mem2947.GPIOSTATCL.GPI);
             if (gpoTest==false)
             {
                 // The pin is now driven to the requested level, so the second read must equal
@@ -821,9 +821,9 @@ namespace OBDEREN.Testbench.TbOBDEREN2947_8_9
                 GpioCtrl(false, hasFlags, anaGpioRbCha);
                 SleepIdleCnt();
                 
-                var gAfter = (Mem2947.GPIOSTATCL)(Device.ReadReg((int)Regs.GPIOSTATCL) & (byte)rwmask);
+                var gAfter = (Mem2947.GPIOSTATCL)(Device.ReadReg((int)Mem2947.Regs.GPIOSTATCL) & (byte)rwmask);
                 PublishMessage(MsgType.Info, $"2nd read GPIOSTATCL: {gAfter}");
-                bool gpiRbAfter = gAfter.HasFlag(Mem2947.GPIOSTATCL.GPI_RB);
+                bool gpiRbAfter = gAfter.HasFlag(Mem2947.GPIOSTATCL.GPI);
                 // A failure is raised when the first read matches gpiSet, because at this point
                 // the pin holds the inverse level.
                 if (gpiRb == gpiSet)
@@ -838,7 +838,7 @@ namespace OBDEREN.Testbench.TbOBDEREN2947_8_9
             // The second checks the flipped level.
             for (int i = 0; i < 2; i++)
             {
-                // gpSet reflects FANCTL and fctSet reflects FANPOL. In fan mode the pin is
+                // gpSet reflects FANEN and fctSet reflects FANPOL. In fan mode the pin is
                 // expected to be the inverse of FANPOL. In GPO mode (fpolSet reflects GPO) it is
                 // expected to equal GPO.
                 if (gpSet && (gpiRb == fctSet))
@@ -857,7 +857,7 @@ namespace OBDEREN.Testbench.TbOBDEREN2947_8_9
                     // Only the bit for the active mode is toggled, starting from the cached
                     // register value. The expected flags are updated before the write so that pass
                     // two checks the new level.
-                    var gAltered= (Mem2947.GPIOSTATCL) Device.GetDictReg((int)Regs.GPIOSTATCL);
+                    var gAltered= (Mem2947.GPIOSTATCL) Device.GetDictReg((int)Mem2947.Regs.GPIOSTATCL);
                     if (gpSet && fctSet)                        
                         gAltered &= ~Mem2947.GPIOSTATCL.FANPOL;                        
                     else if (gpSet)
@@ -870,11 +870,11 @@ namespace OBDEREN.Testbench.TbOBDEREN2947_8_9
                     fctSet = gAltered.HasFlag(Mem2947.GPIOSTATCL.FANPOL);
                     fpolSet = gAltered.HasFlag(Mem2947.GPIOSTATCL.GPO);
                     
-                    Device.WriteReg((int)Regs.GPIOSTATCL, (byte)gAltered);
+                    Device.WriteReg((int)Mem2947.Regs.GPIOSTATCL, (byte)gAltered);
                     SleepIdleCnt();
-                    var gAltered2 = (Mem2947.GPIOSTATCL)(Device.ReadReg((int)Regs.GPIOSTATCL) & (byte)rwmask);
+                    var gAltered2 = (Mem2947.GPIOSTATCL)(Device.ReadReg((int)Mem2947.Regs.GPIOSTATCL) & (byte)rwmask);
                     PublishMessage(MsgType.Info, $"read GPIOSTATCL: {gAltered2} after changing driving level of DUT's GPIO");
-                    gpiRb = gAltered2.HasFlag(Mem2947.GPIOSTATCL.GPI_RB);
+                    gpiRb = gAltered2.HasFlag(Mem2947.GPIOSTATCL.GPI);
                 }
             }
             return testCaseCfg;

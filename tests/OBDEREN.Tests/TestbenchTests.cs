@@ -19,7 +19,7 @@ using Xunit;
 namespace OBDEREN.Tests
 {
     /// <summary>The board stand-in of stubs/board, serving its pseudo terminal(s) while alive.</summary>
-    public sealed class StandIn : IDisposable
+    internal sealed class StandIn : IDisposable
     {
         private readonly Process _process;
         public readonly string Port;
@@ -45,7 +45,8 @@ namespace OBDEREN.Tests
 
         public void Dispose()
         {
-            if (!_process.HasExited) _process.Kill();
+            // SIGTERM, so that the stand-in removes its /dev/ttyUSB links.
+            if (!_process.HasExited) Process.Start("kill", "-TERM " + _process.Id)?.WaitForExit();
             _process.WaitForExit(5000);
         }
     }

@@ -62,6 +62,8 @@ namespace OBDEREN.Controls.Console
             _internalRichTextBox.SelectionStart = startIndex;
             _internalRichTextBox.SelectionLength = output.Length;
             _internalRichTextBox.SelectionColor = color;
+            // Collapse the selection to the end, or the new line stays highlighted.
+            _internalRichTextBox.Select(_internalRichTextBox.TextLength, 0);
             _internalRichTextBox.ScrollToCaret();
             _internalRichTextBox.StartRepaint(false);
         }

@@ -250,7 +250,6 @@ namespace OBDEREN.Observables.Messaging
         
         public MessagePublisher()
         {
-            MaxObsBufferInitDone = false;
             Sender               = this;
         }
         
@@ -798,24 +797,39 @@ namespace OBDEREN.Observables.Messaging
             //if there is no observer, don't publish messages
             if (!IsObserved)
             {
-                MaxObsBufferInitDone = false;
-                if(_obsBuffer.Count<MaxObsBufferCount)
-                    _obsBuffer.Enqueue(new ObsVal<object, object>(Sender, name, value));
+                // The buffer is shared by all publishers and threads, so it is only touched
+                // under its lock.
+                lock (_obsBuffer)
+                {
+                    // What the buffer holds after a flush was delivered already and must not be
+                    // flushed again.
+                    if (MaxObsBufferInitDone)
+                        _obsBuffer.Clear();
+                    MaxObsBufferInitDone = false;
+                    if(_obsBuffer.Count<MaxObsBufferCount)
+                        _obsBuffer.Enqueue(new ObsVal<object, object>(Sender, name, value));
+                }
                 return;
             }
 
             // The first publish after an observer appears flushes the buffered backlog ahead of
             // the new message. MaxObsBufferInitDone is reset whenever no observer is present, so
             // every new subscription flushes again.
-            if (!MaxObsBufferInitDone)
+            ObsVal<object, object>[] backlog = null;
+            lock (_obsBuffer)
             {
-                //publish messages stored before connectionor stored during initialisation
-                foreach (var val in _obsBuffer)
-                    Obsrv.OnNext(val);
-                _obsBuffer.Clear();
+                if (!MaxObsBufferInitDone)
+                {
+                    backlog = _obsBuffer.ToArray();
+                    _obsBuffer.Clear();
 
-                MaxObsBufferInitDone = true;
+                    MaxObsBufferInitDone = true;
+                }
             }
+            //publish messages stored before connectionor stored during initialisation
+            if (backlog != null)
+                foreach (var val in backlog)
+                    Obsrv.OnNext(val);
 
             // Blocking tests only whether name is a MsgType. Messages published with any other
             // name object, such as "S" from Console output, still pass through.
@@ -829,13 +843,13 @@ namespace OBDEREN.Observables.Messaging
             // While observed, the buffer doubles as a rolling history for
             // GetPublishMessageHistory. It holds at most MaxObsBufferCount entries because one
             // oldest entry is dropped for each new one once the limit is reached.
-            _obsBuffer.Enqueue(msg);
+            lock (_obsBuffer)
+            {
+                _obsBuffer.Enqueue(msg);
+                if(_obsBuffer.Count>=MaxObsBufferCount)
+                    _obsBuffer.Dequeue();
+            }
             Obsrv.OnNext(msg);
-
-            if(_obsBuffer.Count<MaxObsBufferCount)
-                return;
-
-            _obsBuffer.Dequeue();
         } // PublishMessage
 
         /// <summary>
@@ -844,9 +858,12 @@ namespace OBDEREN.Observables.Messaging
         /// </summary>
         public ObsVal<object, object>[] GetPublishMessageHistory()
         {
-            var arr = _obsBuffer.ToArray();
-            _obsBuffer.Clear();
-            return arr;
+            lock (_obsBuffer)
+            {
+                var arr = _obsBuffer.ToArray();
+                _obsBuffer.Clear();
+                return arr;
+            }
         }
         
         public bool IsObserved => Obsrv != null;
