@@ -960,7 +960,7 @@ namespace OBDEREN.Controls.Alerts
             string[] s1 = { "Mask", "Alert", "Alert*", null };
             string[] s2 =
             {
-                "Mask enables (checked) or disables (unchecked) the alert",
+                "Mask disables (checked) or enables (unchecked) the alert",
                 "Current status of the alert bit within corresponding status register",
                 "Current status of the alert bit within corresponding status register." + Environment.NewLine +
                 "*: Warning symbol is shown if alert occurred in the past.", null
@@ -1087,11 +1087,12 @@ namespace OBDEREN.Controls.Alerts
 
             int maskVal = (int)maskEnVal;
             // The new mask starts from the device dictionary's raw value, so the register's other
-            // bits are kept and only this cell's bit changes. The (byte) cast keeps the low 8
-            // bits. Example: raw 0x05, bit 0x02 and Checked false write 0x07. The grid itself is
-            // not updated here.
+            // bits are kept and only this cell's bit changes. A checked box is a set mask bit, as
+            // UpdateBits shows it and WriteAll writes it. The (byte) cast keeps the low 8 bits.
+            // Example: raw 0x05, bit 0x02 and Checked true write 0x07. The grid itself is not
+            // updated here.
             int dictVal = (int)Convert.ChangeType(DeviceAccess.GetDictRawValue(maskVal), typeof(int));
-            if (cell.Checked == false)
+            if (cell.Checked == true)
             {
                 dictVal |= byteVal;
             }

@@ -10,7 +10,6 @@ using OBDEREN.Controls.Grids;
 using OBDEREN.Controls.Multimeter;
 using OBDEREN.Controls.Plots;
 using OBDEREN.MixedSignalDevices;
-using OxyPlot;
 using OxyPlot.Annotations;
 using SourceGrid;
 using SourceGrid.Cells.Models;
@@ -119,7 +118,10 @@ namespace OBDEREN.Tests
             return new Position(addr / 256 * 34 + 3 + addr % 256 / 16 * 2, addr % 16 + 1);
         }
 
-        /// <summary>The register grid's Format menu (Hexadecimal, Decimal, Binary, Physical).</summary>
+        /// <summary>
+        /// The Format items (Hexadecimal, Decimal, Binary, Physical) of the menu a right click on a
+        /// register opens; that menu is modal, so the tests select the cells and click its items.
+        /// </summary>
         private static Dictionary<string, MenuItem> FormatMenu(Grid grid, Position cell)
         {
             var popup = grid[cell].FindController(typeof(PopupMenu));
@@ -576,7 +578,7 @@ namespace OBDEREN.Tests
                     Assert.Equal(new[] { "0xA5", "0xFF", "Valid" }, new[] { first.Mosi, first.Miso, first.Note });
                     Assert.Equal(1.5e-6, double.Parse(first.Time), 9);
                     Assert.Contains(scope.PltTbl.Table.Rows.Cast<DataGridViewRow>(), r => r.DataBoundItem == frame);
-                    // The decoded level trace: two edges per half pulse of the 10 pulses, plus the start.
+                    // The level trace: the idle start, then three level changes for each of the 10 pulses.
                     Assert.Equal(31, scope.PlotControl.GetChannelData("ChBKey").Count);
                 }
             }
