@@ -96,7 +96,7 @@ namespace OBDEREN2947_8_9_GUI {
                 switch (eser) {
                     case "I2C": _testbench.ComB.DefaultSerMode = SerMode.I2C; break;
                     case "SPI": _testbench.ComB.DefaultSerMode = SerMode.SPI; break;
-                    case "Auto": _testbench.ComB.DefaultSerMode = SerMode.Any; break;
+                    case "Auto": _testbench.ComB.DefaultSerMode = SerMode.None; break;
                     default: break;
                 }
             }

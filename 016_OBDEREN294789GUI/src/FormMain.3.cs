@@ -21,12 +21,12 @@ namespace OBDEREN2947_8_9_GUI
 			// Initialize the dictionary holding the mapping of converted values, channels and array index
 			this._dictChannelIndex = new Dictionary<object, ChannelIndex>(6)
 			{
-				{ Mem2947.AtomValues.C1, new ChannelIndex{ Channel = 0, Index = 0 } },
-				{ Mem2947.AtomValues.E1, new ChannelIndex{ Channel = 0, Index = 1 } },
-				{ Mem2947.AtomValues.Ctb1, new ChannelIndex{ Channel = 0, Index = 2 } },
-				{ Mem2947.AtomValues.C2, new ChannelIndex{ Channel = 1, Index = 0 } },
-				{ Mem2947.AtomValues.E2, new ChannelIndex{ Channel = 1, Index = 1 } },
-				{ Mem2947.AtomValues.Ctb2, new ChannelIndex{ Channel = 1, Index = 2 } }
+				{ Mem2947.AtomValues.C1Phy, new ChannelIndex{ Channel = 0, Index = 0 } },
+				{ Mem2947.AtomValues.E1Phy, new ChannelIndex{ Channel = 0, Index = 1 } },
+				{ Mem2947.AtomValues.TB1Phy, new ChannelIndex{ Channel = 0, Index = 2 } },
+				{ Mem2947.AtomValues.C2Phy, new ChannelIndex{ Channel = 1, Index = 0 } },
+				{ Mem2947.AtomValues.E2Phy, new ChannelIndex{ Channel = 1, Index = 1 } },
+				{ Mem2947.AtomValues.TB2Phy, new ChannelIndex{ Channel = 1, Index = 2 } }
 			};
 
 			// Initialize the struct array holding the info for Charge and SSHT converted values
@@ -40,8 +40,8 @@ namespace OBDEREN2947_8_9_GUI
 					Cetb = new double[3],
 					Flags = 0x00,
 					FlagsFull = 0x07,
-					CKey = Mem2947.AtomValues.C1.ToString(),
-					EKey = Mem2947.AtomValues.E1.ToString()
+					CKey = Mem2947.AtomValues.C1Phy.ToString(),
+					EKey = Mem2947.AtomValues.E1Phy.ToString()
 				},
 				new ValueEc
 				{
@@ -49,27 +49,27 @@ namespace OBDEREN2947_8_9_GUI
 					Cetb = new double[3],
 					Flags = 0x00,
 					FlagsFull = 0x07,
-					CKey = Mem2947.AtomValues.C2.ToString(),
-					EKey = Mem2947.AtomValues.E2.ToString()
+					CKey = Mem2947.AtomValues.C2Phy.ToString(),
+					EKey = Mem2947.AtomValues.E2Phy.ToString()
 				}
 			};
 
 			// Convenience arrays holding values needed for (re)setting the plot.
 			var names = new string[]
 			{
-				Mem2947.Description[(int)Mem2947.AtomValues.C1],
-				Mem2947.Description[(int)Mem2947.AtomValues.E1],
-				Mem2947.Description[(int)Mem2947.AtomValues.C2],
-				Mem2947.Description[(int)Mem2947.AtomValues.E2]
+				Mem2947.Description[(int)Mem2947.AtomValues.C1Phy],
+				Mem2947.Description[(int)Mem2947.AtomValues.E1Phy],
+				Mem2947.Description[(int)Mem2947.AtomValues.C2Phy],
+				Mem2947.Description[(int)Mem2947.AtomValues.E2Phy]
 			};
 
 			var pans = new[] { true, true, true, true };
 
-			var nameValues = new[] { Mem2947.AtomValues.C1, Mem2947.AtomValues.E1, Mem2947.AtomValues.C2, Mem2947.AtomValues.E2 };
+			var nameValues = new[] { Mem2947.AtomValues.C1Phy, Mem2947.AtomValues.E1Phy, Mem2947.AtomValues.C2Phy, Mem2947.AtomValues.E2Phy };
 			var trackThreshValues = new[]
 			{
-				Mem2947.AtomValues.CThreshL1, Mem2947.AtomValues.CThreshH1, Mem2947.AtomValues.EThreshL1, Mem2947.AtomValues.EThreshH1,
-				Mem2947.AtomValues.CThreshL2, Mem2947.AtomValues.CThreshH2, Mem2947.AtomValues.EThreshL2, Mem2947.AtomValues.EThreshH2
+				Mem2947.AtomValues.C1TLPhy, Mem2947.AtomValues.C1THPhy, Mem2947.AtomValues.E1TLPhy, Mem2947.AtomValues.E1THPhy,
+				Mem2947.AtomValues.C2TLPhy, Mem2947.AtomValues.C2THPhy, Mem2947.AtomValues.E2TLPhy, Mem2947.AtomValues.E2THPhy
 			};
 
 			// These strings are y-axis names from axesNames. Both channels plot C on the left axis
@@ -78,21 +78,21 @@ namespace OBDEREN2947_8_9_GUI
 			// The x axis of each channel is its own timebase axis, CTb1 or CTb2.
 			var trackValues = new[]
 			{
-				Mem2947.AtomRegs.CTb1.ToString(),
-				Mem2947.AtomRegs.CTb1.ToString(),
-				Mem2947.AtomRegs.CTb2.ToString(),
-				Mem2947.AtomRegs.CTb2.ToString()
+				Mem2947.AtomRegs.TB1.ToString(),
+				Mem2947.AtomRegs.TB1.ToString(),
+				Mem2947.AtomRegs.TB2.ToString(),
+				Mem2947.AtomRegs.TB2.ToString()
 			};
 
 			var axesNames = new[]
 			{
 				"C",
 				"E",
-				Mem2947.AtomRegs.CTb1.ToString(),
-				Mem2947.AtomRegs.CTb2.ToString()
+				Mem2947.AtomRegs.TB1.ToString(),
+				Mem2947.AtomRegs.TB2.ToString()
 			};
 
-			var tbDescriptions = new[] { Mem2947.Description[(int)Mem2947.AtomRegs.CTb1], Mem2947.Description[(int)Mem2947.AtomRegs.CTb2] };
+			var tbDescriptions = new[] { Mem2947.Description[(int)Mem2947.AtomRegs.TB1], Mem2947.Description[(int)Mem2947.AtomRegs.TB2] };
 
 			// This is kind of "trick" to make sure the plot axes names match the descriptions in Mem2947.
 			var axesDescription = new[] 
@@ -105,10 +105,10 @@ namespace OBDEREN2947_8_9_GUI
 
 			var axesUnits = new[]
 			{
-				Mem2947.AtomUnit[(int)Mem2947.AtomValues.C1],
-				Mem2947.AtomUnit[(int)Mem2947.AtomValues.E1],
-				Mem2947.AtomUnit[(int)Mem2947.AtomRegs.CTb1],
-				Mem2947.AtomUnit[(int)Mem2947.AtomRegs.CTb2]
+				Mem2947.AtomUnit[(int)Mem2947.AtomValues.C1Phy],
+				Mem2947.AtomUnit[(int)Mem2947.AtomValues.E1Phy],
+				Mem2947.AtomUnit[(int)Mem2947.AtomRegs.TB1],
+				Mem2947.AtomUnit[(int)Mem2947.AtomRegs.TB2]
 			};
 
 			// Both timebase axes sit at the bottom; they are told apart by their names.
@@ -117,7 +117,7 @@ namespace OBDEREN2947_8_9_GUI
 			// Make the scope look nice.
 			for (var i = 0; i < axesNames.Length; i++)
 			{
-				this._plotEc.PlotControl.SetOrAddAxis(axesDescription[i], axesUnits[i], axesNames[i], axesPos[i]);
+				this._plotEc.PlotControl.SetOrAddAxis(axesDescription[i], axesUnits[i], axesNames[i], axesPos[i], PlotCtrl.AxisType.Linear);
 			}
 
 			// Add channels to the scope
@@ -129,21 +129,21 @@ namespace OBDEREN2947_8_9_GUI
 				var c = cetbString[i];
 				var track = trackValues[i];
 
-				this._plotEc.PlotControl.SetOrAddChannel(name, nameAsString, c, track);
+				this._plotEc.PlotControl.SetOrAddChannel(name, nameAsString, c, track, PlotCtrl.LineSeriesType.Circular);
 				this._plotEc.PlotControl.SetXAxisPan(nameAsString, pans[i]);
 				this._plotEc.PlotControl.SetYAxisPan(nameAsString, pans[i]);
 
 				// The threshold arrays hold pairs in the order low, high per channel. So i*2+1 is
 				// the high key and i*2 is the low key. Reordering these arrays swaps the two
 				// lines.
-				this._plotEc.PlotControl.SetOrAddThreshold(nameAsString, trackThreshValues[i * 2 + 1].ToString(), trackThreshValues[i * 2].ToString());
+				this._plotEc.PlotControl.SetOrAddThreshold(nameAsString, trackThreshValues[i * 2 + 1].ToString(), trackThreshValues[i * 2].ToString(), PlotCtrl.ThreshSel.Both);
 			}
 
 			// This is how we subscribe to our Observable.
 			var plotEc = this._allObservable
 				.Cast<BaseObsVal>()
 				.Where(obsval => obsval.NameType == this._obderen294X.tAtomValues)
-				.Where(obsval => (Mem2947.AtomValues)obsval.OName <= Mem2947.AtomValues.Ctb2)
+				.Where(obsval => (Mem2947.AtomValues)obsval.OName <= Mem2947.AtomValues.TB2Phy)
 				.ObserveOn(this._context)
 				// Finally perform your action as specified above.
 				.Subscribe(this.UpdatePlotEc);
@@ -152,8 +152,8 @@ namespace OBDEREN2947_8_9_GUI
 
 			var listEcTrackThresh = new List<Mem2947.AtomValues>
 			{
-				Mem2947.AtomValues.CThreshL1, Mem2947.AtomValues.CThreshH1, Mem2947.AtomValues.EThreshL1, Mem2947.AtomValues.EThreshH1,
-				Mem2947.AtomValues.CThreshL2, Mem2947.AtomValues.CThreshH2, Mem2947.AtomValues.EThreshL2, Mem2947.AtomValues.EThreshH2
+				Mem2947.AtomValues.C1TLPhy, Mem2947.AtomValues.C1THPhy, Mem2947.AtomValues.E1TLPhy, Mem2947.AtomValues.E1THPhy,
+				Mem2947.AtomValues.C2TLPhy, Mem2947.AtomValues.C2THPhy, Mem2947.AtomValues.E2TLPhy, Mem2947.AtomValues.E2THPhy
 			};
 			var plotEcTrackThresh = this._allObservable
 				.Cast<BaseObsVal>()
@@ -236,28 +236,28 @@ namespace OBDEREN2947_8_9_GUI
 		private void MakePlotsIvpt2947()
 		{
 			// Convenience arrays holding values needed for (re)setting the plot.
-			var nameValues = new[] { Mem2947.AtomValues.I, Mem2947.AtomValues.V, Mem2947.AtomValues.P, Mem2947.AtomValues.Temp, Mem2947.AtomValues.Vcc };
+			var nameValues = new[] { Mem2947.AtomValues.IPhy, Mem2947.AtomValues.VPhy, Mem2947.AtomValues.PPhy, Mem2947.AtomValues.TEMPPhy, Mem2947.AtomValues.VDVCCPhy };
 			var trackThreshValues = new[]
 			{
-				Mem2947.AtomValues.IMin, Mem2947.AtomValues.IMax, Mem2947.AtomValues.VMin, Mem2947.AtomValues.VMax,
-				Mem2947.AtomValues.PMin, Mem2947.AtomValues.PMax, Mem2947.AtomValues.TempMin, Mem2947.AtomValues.TempMax, 
-				Mem2947.AtomValues.VccMin, Mem2947.AtomValues.VccMax
+				Mem2947.AtomValues.IMINPhy, Mem2947.AtomValues.IMAXPhy, Mem2947.AtomValues.VMINPhy, Mem2947.AtomValues.VMAXPhy,
+				Mem2947.AtomValues.PMINPhy, Mem2947.AtomValues.PMAXPhy, Mem2947.AtomValues.TEMPMINPhy, Mem2947.AtomValues.TEMPMAXPhy, 
+				Mem2947.AtomValues.VDVCCMINPhy, Mem2947.AtomValues.VDVCCMAXPhy
 			};
 			// The Vcc pair exists only to keep the i*2 indexing aligned with nameValues. No
 			// threshold is set for Vcc, because it is skipped below.
 			var threshValues = new[]
 			{
-				Mem2947.AtomValues.IThreshL, Mem2947.AtomValues.IThreshH, Mem2947.AtomValues.VThreshL, Mem2947.AtomValues.VThreshH,
-				Mem2947.AtomValues.PThreshL, Mem2947.AtomValues.PThreshH, Mem2947.AtomValues.TempThreshL, Mem2947.AtomValues.TempThreshH,
-				Mem2947.AtomValues.VccMin, Mem2947.AtomValues.VccMax
+				Mem2947.AtomValues.ITLPhy, Mem2947.AtomValues.ITHPhy, Mem2947.AtomValues.VTLPhy, Mem2947.AtomValues.VTHPhy,
+				Mem2947.AtomValues.PTLPhy, Mem2947.AtomValues.PTHPhy, Mem2947.AtomValues.TEMPTLPhy, Mem2947.AtomValues.TEMPTHPhy,
+				Mem2947.AtomValues.VDVCCMINPhy, Mem2947.AtomValues.VDVCCMAXPhy
 			};
 			var names = new[]
 			{
-				Mem2947.Description[(int)Mem2947.AtomValues.I],
-				Mem2947.Description[(int)Mem2947.AtomValues.V],
-				Mem2947.Description[(int)Mem2947.AtomValues.P],
-				Mem2947.Description[(int)Mem2947.AtomValues.Temp],
-				Mem2947.Description[(int)Mem2947.AtomValues.Vcc]
+				Mem2947.Description[(int)Mem2947.AtomValues.IPhy],
+				Mem2947.Description[(int)Mem2947.AtomValues.VPhy],
+				Mem2947.Description[(int)Mem2947.AtomValues.PPhy],
+				Mem2947.Description[(int)Mem2947.AtomValues.TEMPPhy],
+				Mem2947.Description[(int)Mem2947.AtomValues.VDVCCPhy]
 			};
 			// Vcc is the one channel with panning turned off.
 			var pans = new[] { true, true, true, true, false };
@@ -270,10 +270,10 @@ namespace OBDEREN2947_8_9_GUI
 			};
 			var axesUnits = new[]
 			{
-				Mem2947.AtomUnit[(int)Mem2947.AtomValues.I],
-				Mem2947.AtomUnit[(int)Mem2947.AtomValues.V],
-				Mem2947.AtomUnit[(int)Mem2947.AtomValues.P],
-				Mem2947.AtomUnit[(int)Mem2947.AtomValues.Temp]
+				Mem2947.AtomUnit[(int)Mem2947.AtomValues.IPhy],
+				Mem2947.AtomUnit[(int)Mem2947.AtomValues.VPhy],
+				Mem2947.AtomUnit[(int)Mem2947.AtomValues.PPhy],
+				Mem2947.AtomUnit[(int)Mem2947.AtomValues.TEMPPhy]
 			};
 			var axesDescription = new[] 
 			{ 
@@ -290,11 +290,11 @@ namespace OBDEREN2947_8_9_GUI
 			var tNameAsStringLabel = "t";
 
 			// Make the scope look nice.
-			this._plotIvpt.PlotControl.SetOrAddAxis("Time", "s", tNameAsStringLabel, "Bottom");
+			this._plotIvpt.PlotControl.SetOrAddAxis("Time", "s", tNameAsStringLabel, "Bottom", PlotCtrl.AxisType.Linear);
 
 			for (var i = 0; i < axesNames.Length; i++)
 			{
-				this._plotIvpt.PlotControl.SetOrAddAxis(axesDescription[i], axesUnits[i], axesNames[i], axesPos[i]);
+				this._plotIvpt.PlotControl.SetOrAddAxis(axesDescription[i], axesUnits[i], axesNames[i], axesPos[i], PlotCtrl.AxisType.Linear);
 			}
 
 			// Add channels to the scope
@@ -302,14 +302,14 @@ namespace OBDEREN2947_8_9_GUI
 			{
 				var tnameAsString = nameValues[i].ToString();
 
-				this._plotIvpt.PlotControl.SetOrAddChannel(names[i], tnameAsString, channelNames[i], tNameAsStringLabel);
+				this._plotIvpt.PlotControl.SetOrAddChannel(names[i], tnameAsString, channelNames[i], tNameAsStringLabel, PlotCtrl.LineSeriesType.Circular);
 				this._plotIvpt.PlotControl.SetXAxisPan(tnameAsString, pans[i]);
 				this._plotIvpt.PlotControl.SetYAxisPan(tnameAsString, pans[i]);
 				this._plotIvpt.PlotControl.SetOrAddTrack(tnameAsString, trackThreshValues[i * 2 + 1].ToString(), trackThreshValues[i * 2].ToString());
 				// Vcc gets min/max tracking only, without threshold lines.
-				if (nameValues[i] != Mem2947.AtomValues.Vcc)
+				if (nameValues[i] != Mem2947.AtomValues.VDVCCPhy)
 				{
-					this._plotIvpt.PlotControl.SetOrAddThreshold(tnameAsString, threshValues[i * 2 + 1].ToString(), threshValues[i * 2].ToString());
+					this._plotIvpt.PlotControl.SetOrAddThreshold(tnameAsString, threshValues[i * 2 + 1].ToString(), threshValues[i * 2].ToString(), PlotCtrl.ThreshSel.Both);
 				}
 			}
 
@@ -325,7 +325,7 @@ namespace OBDEREN2947_8_9_GUI
 			// This is how we subscribe to our Observable.
 			var listIvpt = new List<Mem2947.AtomValues>(5)
 			{
-				Mem2947.AtomValues.I, Mem2947.AtomValues.V, Mem2947.AtomValues.P, Mem2947.AtomValues.Temp, Mem2947.AtomValues.Vcc
+				Mem2947.AtomValues.IPhy, Mem2947.AtomValues.VPhy, Mem2947.AtomValues.PPhy, Mem2947.AtomValues.TEMPPhy, Mem2947.AtomValues.VDVCCPhy
 			};
 			var plotIvpt = this._allObservable
 				.Cast<BaseObsVal>()
@@ -340,11 +340,11 @@ namespace OBDEREN2947_8_9_GUI
 			// Threshold Stuff
 			var listIvptTrackThresh = new List<Mem2947.AtomValues>
 			{
-				Mem2947.AtomValues.IMin, Mem2947.AtomValues.IMax, Mem2947.AtomValues.IThreshL, Mem2947.AtomValues.IThreshH,
-				Mem2947.AtomValues.VMin, Mem2947.AtomValues.VMax, Mem2947.AtomValues.VThreshL, Mem2947.AtomValues.VThreshH,
-				Mem2947.AtomValues.PThreshL, Mem2947.AtomValues.PThreshH, Mem2947.AtomValues.PMin, Mem2947.AtomValues.PMax,
-				Mem2947.AtomValues.TempMin, Mem2947.AtomValues.TempMax, Mem2947.AtomValues.TempThreshL, Mem2947.AtomValues.TempThreshH,
-				Mem2947.AtomValues.VccMin, Mem2947.AtomValues.VccMax
+				Mem2947.AtomValues.IMINPhy, Mem2947.AtomValues.IMAXPhy, Mem2947.AtomValues.ITLPhy, Mem2947.AtomValues.ITHPhy,
+				Mem2947.AtomValues.VMINPhy, Mem2947.AtomValues.VMAXPhy, Mem2947.AtomValues.VTLPhy, Mem2947.AtomValues.VTHPhy,
+				Mem2947.AtomValues.PTLPhy, Mem2947.AtomValues.PTHPhy, Mem2947.AtomValues.PMINPhy, Mem2947.AtomValues.PMAXPhy,
+				Mem2947.AtomValues.TEMPMINPhy, Mem2947.AtomValues.TEMPMAXPhy, Mem2947.AtomValues.TEMPTLPhy, Mem2947.AtomValues.TEMPTHPhy,
+				Mem2947.AtomValues.VDVCCMINPhy, Mem2947.AtomValues.VDVCCMAXPhy
 			};
 			var plotIvptTrackThresh = this._allObservable
 				.Cast<BaseObsVal>()

@@ -13,13 +13,13 @@ using OBDEREN.Common;
 using OBDEREN.Common.Utils;
 using OBDEREN.Controls;
 using OBDEREN.Controls.Plots;
-using OBDEREN.ComInterfaces.ComBase;
+using static OBDEREN.ComInterfaces.ComBase;
 using OBDEREN.ComInterfaces;
 using OBDEREN.MixedSignalDevices;
 using OBDEREN.Observables.Messaging;
 using OBDEREN.Testbench;
 using MathNet.Numerics.LinearAlgebra;
-using OBDEREN.MixedSignalDevices.OBDEREN2947_8_9;
+using static OBDEREN.MixedSignalDevices.OBDEREN2947_8_9;
 using UnitsNet;
 using UnitsNet.Units;
 using WeifenLuo.WinFormsUI.Docking;
@@ -34,20 +34,20 @@ namespace OBDEREN2947_8_9_GUI
             HistoPlot.PlotControl.CSVExportKeyManipulation = key => key.Replace("_m", "_");
 
             for (int i = 0; i < _histoXKey.Length; i++)
-                HistoPlot.PlotControl.SetOrAddAxis("adc" + i, "", _histoXKey[i], "Bottom");
+                HistoPlot.PlotControl.SetOrAddAxis("adc" + i, "", _histoXKey[i], "Bottom", PlotCtrl.AxisType.BarCategory);
 
             // When both channels share one Y key, a single right axis is used; otherwise each
             // channel gets its own axis, left and right.
             if (_histoYKey[0] == _histoYKey[1])
-                HistoPlot.PlotControl.SetOrAddAxis("n", "", _histoYKey[0], "Right");
+                HistoPlot.PlotControl.SetOrAddAxis("n", "", _histoYKey[0], "Left", PlotCtrl.AxisType.BarValue);
             else
             {
-                HistoPlot.PlotControl.SetOrAddAxis("n0", "", _histoYKey[0], "Left");
-                HistoPlot.PlotControl.SetOrAddAxis("n1", "", _histoYKey[1], "Right");
+                HistoPlot.PlotControl.SetOrAddAxis("n0", "", _histoYKey[0], "Left", PlotCtrl.AxisType.BarValue);
+                HistoPlot.PlotControl.SetOrAddAxis("n1", "", _histoYKey[1], "Top", PlotCtrl.AxisType.BarValue);
             }
 
-            HistoSetChannel(Mem2947.AtomRegs.ACC1.ToString(), 0);
-            HistoSetChannel(Mem2947.AtomRegs.P1.ToString(), 0);
+            HistoSetChannel(Mem2947.AtomRegs.C1.ToString(), 0);
+            HistoSetChannel(Mem2947.AtomRegs.P.ToString(), 0);
             HistoPlot.PlotControl.RemoveChannelsMenuItem();
             HistoPlot.PlotControl.RemoveTrackersMenuItem();
             HistoPlot.PlotControl.RemoveThreshhMenuItem();
@@ -81,14 +81,14 @@ namespace OBDEREN2947_8_9_GUI
             HistoPlot.PlotControl.CSVExportKeyManipulation = key => key.Replace("_m", "_");
 
             for (int i = 0; i < _histoXKey.Length; i++)
-                HistoPlot.PlotControl.SetOrAddAxis("adc" + i, "", _histoXKey[i], "Bottom");
+                HistoPlot.PlotControl.SetOrAddAxis("adc" + i, "", _histoXKey[i], "Bottom", PlotCtrl.AxisType.BarCategory);
 
             if (_histoYKey[0] == _histoYKey[1])
-                HistoPlot.PlotControl.SetOrAddAxis("n", "", _histoYKey[0], "Right");
+                HistoPlot.PlotControl.SetOrAddAxis("n", "", _histoYKey[0], "Left", PlotCtrl.AxisType.BarValue);
             else
             {
-                HistoPlot.PlotControl.SetOrAddAxis("n0", "", _histoYKey[0], "Left");
-                HistoPlot.PlotControl.SetOrAddAxis("n1", "", _histoYKey[1], "Right");
+                HistoPlot.PlotControl.SetOrAddAxis("n0", "", _histoYKey[0], "Left", PlotCtrl.AxisType.BarValue);
+                HistoPlot.PlotControl.SetOrAddAxis("n1", "", _histoYKey[1], "Top", PlotCtrl.AxisType.BarValue);
             }
 
             HistoSetChannel("I1", 0);
@@ -101,8 +101,8 @@ namespace OBDEREN2947_8_9_GUI
             // These special registers are offered besides the atom registers. HistoSetChannel
             // accepts them through its SpecialRegs fallback.
             var additionalSpecialItems = new List<Mem2949.SpecialRegs> {
-                Mem2949.SpecialRegs.SSRELPWR1_0, Mem2949.SpecialRegs.SSRELPWR1_1,
-                Mem2949.SpecialRegs.SSRELPWR2_0, Mem2949.SpecialRegs.SSRELPWR2_1
+                Mem2949.SpecialRegs.FIFOI1, Mem2949.SpecialRegs.FIFOI2,
+                Mem2949.SpecialRegs.FIFOBAT, Mem2949.SpecialRegs.FIFOAUX
             };
             var items = Enum.GetNames(typeof(Mem2949.AtomRegs))
                 .Concat(additionalSpecialItems.Select(s => s.ToString()))
@@ -136,7 +136,7 @@ namespace OBDEREN2947_8_9_GUI
                 return false;
 
             // The channel is registered under the text the user typed, not the parsed enum name.
-            HistoPlot.PlotControl.SetOrAddChannel(channel, _histoChannelStr[index], _histoYKey[index], _histoXKey[index], PlotCtrl.LineSeriesType.VerticalBarSeries);
+            HistoPlot.PlotControl.SetOrAddChannel(channel, _histoChannelStr[index], _histoYKey[index], _histoXKey[index], PlotCtrl.LineSeriesType.Histogram);
             // Do not show identical histograms in plot (same channel)
             var compObj = _histoChannelObj.FirstOrDefault();
             // Both histogram slots must hold the same register value for the second one to be
@@ -214,7 +214,7 @@ namespace OBDEREN2947_8_9_GUI
             _clearAllPlotsSucceeded = true;
         }
 
-        private void ZoomFitAllPlots(PlotCtrl.ZoomType zoomType = PlotCtrl.ZoomType.XYAxes)
+        private void ZoomFitAllPlots(PlotCtrl.ZoomType zoomType = PlotCtrl.ZoomType.XyAxis)
         {
             IEnumerable<Scope> plotViews = new[] {_plotEc, _plotIvpt, _plotFifos, HistoPlot}; // Create new enumerable containing all possible scope controls
             if (_sparePlotViews != null) 
@@ -298,19 +298,19 @@ namespace OBDEREN2947_8_9_GUI
             //General register notification and control register notification actions
             var actionDict = new Dictionary<int, Action<byte>>
             {
-                {(int)Mem2949.SpecialRegs.OPCTL, x => mainOpCtrl.UpdateState(x)},
-                {(int)Mem2949.SpecialRegs.TBCTL, x => mainOpCtrl.UpdateTbc(_obderen294X.Tbc.Pre, _obderen294X.Tbc.Div, _obderen294X.ExternalClock, _obderen294X.GetDictInternalClock)},
+                {(int)Mem2949.SpecialRegs.OPCTRL, x => mainOpCtrl.UpdateState(x)},
+                {(int)Mem2949.Regs.TBCTRL, x => mainOpCtrl.UpdateTbc(_obderen294X.Tbc.Pre, _obderen294X.Tbc.Div, _obderen294X.ExternalClock, _obderen294X.GetDictInternalClock)},
             };
 
             if (_obderen294X.Derivate == Derivates.OBDEREN2949)
             {
                 mainOpCtrl.AddAdjustUpdateButton();
 
-                actionDict.Add((int)Mem2949.SpecialRegs.FACTL, x => mainOpCtrl.UpdateStateFastControl(x));
+                actionDict.Add((int)Mem2949.SpecialRegs.FACTRL, x => mainOpCtrl.UpdateStateFastControl(x));
                 // Register updates arrive as raw bytes and the byte is reinterpreted as the
                 // ADCCONF flags. The LSB units must be set before the AtomUnit entries are read
                 // below, since the plot axes and multimeter units are taken from them.
-                actionDict.Add((int)Mem2949.SpecialRegs.ADCCONF, x => {
+                actionDict.Add((int)Mem2949.Regs.ADCCONF, x => {
                     Mem2949.ADCCONF val = (Mem2949.ADCCONF)x;
 
                     // Set slot lsbs according to ADCCONF register
@@ -318,21 +318,21 @@ namespace OBDEREN2947_8_9_GUI
                     _obderen294X.SetPowerLSBunit(val);
 
                     // Set unit options for plot and multimeter
-                    var powerUnit1 = _obderen294X.AtomUnit[(int)Mem2949.AtomValues.SLOT1];
+                    var powerUnit1 = _obderen294X.AtomUnit[(int)Mem2949.AtomValues.SLOT1Phy];
                     var isPowerOneVolt = powerUnit1 == "V";
-                    var powerUnit2 = _obderen294X.AtomUnit[(int)Mem2949.AtomValues.SLOT2];
+                    var powerUnit2 = _obderen294X.AtomUnit[(int)Mem2949.AtomValues.SLOT2Phy];
                     var isPowerTwoVolt = powerUnit2 == "V";
-                    var ssv1 = _obderen294X.AtomUnit[(int)Mem2949.AtomValues.IVP0];
+                    var ssv1 = _obderen294X.AtomUnit[(int)Mem2949.AtomValues.P1Phy];
                     var isSsv1Volt = ssv1 == "V";
-                    var ssv2 = _obderen294X.AtomUnit[(int)Mem2949.AtomValues.IVP1];
+                    var ssv2 = _obderen294X.AtomUnit[(int)Mem2949.AtomValues.P2Phy];
                     var isSsv2Volt = ssv2 == "V";
 
                     // A slot read in volts goes to the V axis, otherwise to T. The power channels
                     // choose between V and P the same way.
-                    _plotIvpt.PlotControl.SetChannelYAxis(Mem2949.AtomValues.SLOT1.ToString(), isPowerOneVolt ? "V" : "T");
-                    _plotIvpt.PlotControl.SetChannelYAxis(Mem2949.AtomValues.SLOT2.ToString(), isPowerTwoVolt ? "V" : "T");
-                    _plotIvpt.PlotControl.SetChannelYAxis(Mem2949.AtomValues.IVP0.ToString(), isSsv1Volt ? "V" : "P");
-                    _plotIvpt.PlotControl.SetChannelYAxis(Mem2949.AtomValues.IVP1.ToString(), isSsv2Volt ? "V" : "P");
+                    _plotIvpt.PlotControl.SetChannelYAxis(Mem2949.AtomValues.SLOT1Phy.ToString(), isPowerOneVolt ? "V" : "T");
+                    _plotIvpt.PlotControl.SetChannelYAxis(Mem2949.AtomValues.SLOT2Phy.ToString(), isPowerTwoVolt ? "V" : "T");
+                    _plotIvpt.PlotControl.SetChannelYAxis(Mem2949.AtomValues.P1Phy.ToString(), isSsv1Volt ? "V" : "P");
+                    _plotIvpt.PlotControl.SetChannelYAxis(Mem2949.AtomValues.P2Phy.ToString(), isSsv2Volt ? "V" : "P");
 
                     var multimeterSlo1 = multimeterSlots.GetMultimeter("Slot 1");
                     var multimeterSlo2 = multimeterSlots.GetMultimeter("Slot 2");
@@ -346,12 +346,12 @@ namespace OBDEREN2947_8_9_GUI
 
                     mainOpCtrl.UpdateStateAdcConfig(x);
                 });
-                actionDict.Add((int)Mem2949.SpecialRegs.MUXSLOT0, x => mainOpCtrl.UpdateMuxSlotConfig(0, x));
-                actionDict.Add((int)Mem2949.SpecialRegs.MUXSLOT1, x => mainOpCtrl.UpdateMuxSlotConfig(1, x));
-                actionDict.Add((int)Mem2949.SpecialRegs.MUXSLOT2, x => mainOpCtrl.UpdateMuxSlotConfig(2, x));
-                actionDict.Add((int)Mem2949.SpecialRegs.MUXSLOT3, x => mainOpCtrl.UpdateMuxSlotConfig(3, x));
-                actionDict.Add((int)Mem2949.SpecialRegs.MUXSLOT4, x => mainOpCtrl.UpdateMuxSlotConfig(4, x));
-                actionDict.Add((int)Mem2949.SpecialRegs.MUXSLOT5, x => mainOpCtrl.UpdateMuxSlotConfig(5, x));
+                actionDict.Add((int)Mem2949.Regs.SLOT1MUXN, x => mainOpCtrl.UpdateMuxSlotConfig(0, x));
+                actionDict.Add((int)Mem2949.Regs.SLOT1MUXP, x => mainOpCtrl.UpdateMuxSlotConfig(1, x));
+                actionDict.Add((int)Mem2949.Regs.SLOT2MUXN, x => mainOpCtrl.UpdateMuxSlotConfig(2, x));
+                actionDict.Add((int)Mem2949.Regs.SLOT2MUXP, x => mainOpCtrl.UpdateMuxSlotConfig(3, x));
+                actionDict.Add((int)Mem2949.SpecialRegs.FAMUXN, x => mainOpCtrl.UpdateMuxSlotConfig(4, x));
+                actionDict.Add((int)Mem2949.SpecialRegs.FAMUXP, x => mainOpCtrl.UpdateMuxSlotConfig(5, x));
 
                 mainOpCtrl.MuxClear();
                 var items = Enum.GetValues(typeof(Mem2949.AuxMux))
@@ -367,7 +367,7 @@ namespace OBDEREN2947_8_9_GUI
                 mainOpCtrl.NTCClear();
                 mainOpCtrl.NTCPopulate(items2);
 
-                var atomNtcRsnsVals = new[] { Mem2949.AtomRegs.NTC1A, Mem2949.AtomRegs.NTC1B, Mem2949.AtomRegs.NTC1C, Mem2949.AtomRegs.NTC2A, Mem2949.AtomRegs.NTC2B, Mem2949.AtomRegs.NTC2C, Mem2949.AtomRegs.R2R, Mem2949.AtomRegs.RREF1, Mem2949.AtomRegs.RREF2 };
+                var atomNtcRsnsVals = new[] { Mem2949.AtomRegs.NTC1A, Mem2949.AtomRegs.NTC1B, Mem2949.AtomRegs.NTC1C, Mem2949.AtomRegs.NTC2A, Mem2949.AtomRegs.NTC2B, Mem2949.AtomRegs.NTC2C, Mem2949.AtomRegs.RSRATIO, Mem2949.AtomRegs.RREF1, Mem2949.AtomRegs.RREF2 };
                 // Only double values of the NTC, R2R and RREF atom registers update the resistor
                 // and NTC parameters; other types are ignored.
                 var d3 = _allObservable.Cast<BaseObsVal>()
@@ -418,20 +418,20 @@ namespace OBDEREN2947_8_9_GUI
                 {
                     switch ((AlertSlaveResponse)x.OName)
                     {
-                        case AlertSlaveResponse.NoSlaveTimeout:
+                        case AlertSlaveResponse.NoResponse:
                             mainOpCtrl.AraForeColor = Color.Red;
                             mainOpCtrl.AraResponse = "No slave response!";
                             break;
-                        case AlertSlaveResponse.InterfaceIsNotAnAra:
+                        case AlertSlaveResponse.NotInI2CMode:
                             mainOpCtrl.AraForeColor = Color.Black;
                             mainOpCtrl.AraResponse = "Ara not available in SPI mode";
                             break;
-                        case AlertSlaveResponse.ForeginSlave:
+                        case AlertSlaveResponse.OtherAddress:
                             mainOpCtrl.AraForeColor = Color.DarkOrange;
                             mainOpCtrl.AraResponse =
                                 $"Response from other slave at address 0x{(byte) x.OVal:X}";
                             break;
-                        case AlertSlaveResponse.SameSlave:
+                        case AlertSlaveResponse.OwnAddress:
                             mainOpCtrl.AraForeColor = Color.Green;
                             mainOpCtrl.AraResponse =
                                 $"Response from OBDEREN2947 at address 0x{(byte) x.OVal:X}";

@@ -206,30 +206,30 @@ namespace OBDEREN2947_8_9_GUI
         private void reportLSBsToolStripMenuItem_Click(object sender, EventArgs e)
         {
             this._infoBox.FixedWidthFont = true;
-            this._infoBox.ShowDialog("LSB Report", _obderen294X.ReportLSBs(OBDEREN2947_8_9.ReportLSBsType.LSBInfo));
+            this._infoBox.ShowDialog("LSB Report", _obderen294X.ReportLSBs(OBDEREN2947_8_9.ReportLSBsType.FixedMacros));
         }
 
         private void reportRegistersToolStripMenuItem_Click(object sender, EventArgs e)
         {
             this._infoBox.FixedWidthFont = true;
             // The Current, Power and Voltage sections are joined with newlines into one dialog.
-            var report = _obderen294X.ReportRegisters(OBDEREN2947_8_9.RegReportType.Current, true);
-            report += Environment.NewLine + _obderen294X.ReportRegisters(OBDEREN2947_8_9.RegReportType.Power, true);
-            report += Environment.NewLine + _obderen294X.ReportRegisters(OBDEREN2947_8_9.RegReportType.Voltage, true);
+            var report = _obderen294X.ReportRegisters(OBDEREN2947_8_9.RegReportType.RegistersOnly, true);
+            report += Environment.NewLine + _obderen294X.ReportRegisters(OBDEREN2947_8_9.RegReportType.AtomsOnly, true);
+            report += Environment.NewLine + _obderen294X.ReportRegisters(OBDEREN2947_8_9.RegReportType.AtomSubRegistersOnly, true);
             this._infoBox.ShowDialog("Register Report", report);
         }
 
         private void reportLSBsGenericToolStripMenuItem_Click(object sender, EventArgs e)
         {
             this._infoBox.FixedWidthFont = true;
-            this._infoBox.ShowDialog("Generic LSB Report", _obderen294X.ReportLSBs(OBDEREN2947_8_9.ReportLSBsType.LSBGeneric));
+            this._infoBox.ShowDialog("Generic LSB Report", _obderen294X.ReportLSBs(OBDEREN2947_8_9.ReportLSBsType.GenericMacros));
 
         }
 
         private void reportLSBsVarToolStripMenuItem_Click(object sender, EventArgs e)
         {
             this._infoBox.FixedWidthFont = true;
-            this._infoBox.ShowDialog("Variable LSB Report", _obderen294X.ReportLSBs(OBDEREN2947_8_9.ReportLSBsType.LSBVar));
+            this._infoBox.ShowDialog("Variable LSB Report", _obderen294X.ReportLSBs(OBDEREN2947_8_9.ReportLSBsType.Variable));
 
         }
 
@@ -288,15 +288,6 @@ namespace OBDEREN2947_8_9_GUI
                 new ObjectContainerStr<string>(TbBase.Parameters.GENERICATRIBUTES.ToString(), "")
             };
             Close();
-        }
- 
-        protected override void Dispose(bool disposing)
-        {
-            if (disposing && (components != null))
-            {
-                components.Dispose();
-            }
-            base.Dispose(disposing);
         }
     }
 }

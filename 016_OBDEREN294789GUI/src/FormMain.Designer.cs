@@ -61,12 +61,12 @@ namespace OBDEREN2947_8_9_GUI {
             this.statusStripMain = new System.Windows.Forms.StatusStrip();
             this.lableConnected = new System.Windows.Forms.ToolStripStatusLabel();
             this.flowLayoutPanel1 = new System.Windows.Forms.FlowLayoutPanel();
-            this.multimeterSlots = new MultimeterView();
-            this.multimeterCET1 = new MultimeterView();
-            this.multimeterCET2 = new MultimeterView();
-            this.multimeterT = new MultimeterView();
-            this.multimetersFast = new MultimeterView();
-            this.multimeterIVP0 = new MultimeterView();
+            this.multimeterSlots = new OBDEREN.Controls.Multimeter.MultimeterView();
+            this.multimeterCET1 = new OBDEREN.Controls.Multimeter.MultimeterView();
+            this.multimeterCET2 = new OBDEREN.Controls.Multimeter.MultimeterView();
+            this.multimeterT = new OBDEREN.Controls.Multimeter.MultimeterView();
+            this.multimetersFast = new OBDEREN.Controls.Multimeter.MultimeterView();
+            this.multimeterIVP0 = new OBDEREN.Controls.Multimeter.MultimeterView();
             this.alerts = new OBDEREN.Controls.Alerts.Alerts();
             this.mainOpCtrl = new MainCtrl();
             this.MenuStripMain.SuspendLayout();
@@ -110,31 +110,31 @@ namespace OBDEREN2947_8_9_GUI {
             // 
             this.saveLayoutToolStripMenuItem.Name = "saveLayoutToolStripMenuItem";
             resources.ApplyResources(this.saveLayoutToolStripMenuItem, "saveLayoutToolStripMenuItem");
-            this.saveLayoutToolStripMenuItem.Click += new System.EventHandler(this.SaveLayoutToolStripMenuItemClick);
+            this.saveLayoutToolStripMenuItem.Click += new System.EventHandler(this.layoutToolStripMenuItem_Click);
             // 
             // loadLayoutToolStripMenuItem
             // 
             this.loadLayoutToolStripMenuItem.Name = "loadLayoutToolStripMenuItem";
             resources.ApplyResources(this.loadLayoutToolStripMenuItem, "loadLayoutToolStripMenuItem");
-            this.loadLayoutToolStripMenuItem.Click += new System.EventHandler(this.LoadLayoutToolStripMenuItemClick);
+            this.loadLayoutToolStripMenuItem.Click += new System.EventHandler(this.layoutToolStripMenuItem_Click);
             // 
             // setDefaultLayoutToolStripMenuItem
             // 
             this.setDefaultLayoutToolStripMenuItem.Name = "setDefaultLayoutToolStripMenuItem";
             resources.ApplyResources(this.setDefaultLayoutToolStripMenuItem, "setDefaultLayoutToolStripMenuItem");
-            this.setDefaultLayoutToolStripMenuItem.Click += new System.EventHandler(this.SetDefaultLayoutToolStripMenuItemClick);
+            this.setDefaultLayoutToolStripMenuItem.Click += new System.EventHandler(this.defaultLayoutToolStripMenuItem_Click);
             // 
             // getDefaultLayoutToolStripMenuItem
             // 
             this.getDefaultLayoutToolStripMenuItem.Name = "getDefaultLayoutToolStripMenuItem";
             resources.ApplyResources(this.getDefaultLayoutToolStripMenuItem, "getDefaultLayoutToolStripMenuItem");
-            this.getDefaultLayoutToolStripMenuItem.Click += new System.EventHandler(this.LoadDefaultLayoutToolStripMenuItemClick);
+            this.getDefaultLayoutToolStripMenuItem.Click += new System.EventHandler(this.defaultLayoutToolStripMenuItem_Click);
             // 
             // resetDefaultLayoutToolStripMenuItem
             // 
             this.resetDefaultLayoutToolStripMenuItem.Name = "resetDefaultLayoutToolStripMenuItem";
             resources.ApplyResources(this.resetDefaultLayoutToolStripMenuItem, "resetDefaultLayoutToolStripMenuItem");
-            this.resetDefaultLayoutToolStripMenuItem.Click += new System.EventHandler(this.ResetDefaultLayoutToolStripMenuItemClick);
+            this.resetDefaultLayoutToolStripMenuItem.Click += new System.EventHandler(this.defaultLayoutToolStripMenuItem_Click);
             // 
             // toolStripSeparator2
             // 
@@ -161,7 +161,7 @@ namespace OBDEREN2947_8_9_GUI {
             // 
             this.munBinIFRestart.Name = "munBinIFRestart";
             resources.ApplyResources(this.munBinIFRestart, "munBinIFRestart");
-            this.munBinIFRestart.Click += new System.EventHandler(this.arduinoBinIFRestart_Click);
+            this.munBinIFRestart.Click += new System.EventHandler(this.munBinIFRestart_Click);
             // 
             // restartExpert
             // 
@@ -179,14 +179,19 @@ namespace OBDEREN2947_8_9_GUI {
             // 
             this.exitToolStripMenuItem.Name = "exitToolStripMenuItem";
             resources.ApplyResources(this.exitToolStripMenuItem, "exitToolStripMenuItem");
-            this.exitToolStripMenuItem.Click += new System.EventHandler(this.ExitToolStripMenuItemClick);
+            this.exitToolStripMenuItem.Click += new System.EventHandler(this.exitToolStripMenuItem_Click);
             // 
             // MenuTools
             // 
             this.MenuTools.DropDownItems.AddRange(new System.Windows.Forms.ToolStripItem[] {
             this.setupToolStripMenuItem,
             this.tBCCalculatorToolStripMenuItem,
-            this.autoUpdateToolStripMenuItem});
+            this.autoUpdateToolStripMenuItem,
+            this.reportLSBsToolStripMenuItem,
+            this.reportLSBsVarToolStripMenuItem,
+            this.reportLSBsGenericToolStripMenuItem,
+            this.reportBitMasksToolStripMenuItem,
+            this.reportRegistersToolStripMenuItem});
             this.MenuTools.Name = "MenuTools";
             resources.ApplyResources(this.MenuTools, "MenuTools");
             // 
@@ -194,7 +199,7 @@ namespace OBDEREN2947_8_9_GUI {
             // 
             this.setupToolStripMenuItem.Name = "setupToolStripMenuItem";
             resources.ApplyResources(this.setupToolStripMenuItem, "setupToolStripMenuItem");
-            this.setupToolStripMenuItem.Click += new System.EventHandler(this.SetupToolStripMenuItemClick);
+            this.setupToolStripMenuItem.Click += new System.EventHandler(this.setupToolStripMenuItem_Click);
             // 
             // tBCCalculatorToolStripMenuItem
             // 
@@ -206,6 +211,8 @@ namespace OBDEREN2947_8_9_GUI {
             // 
             this.autoUpdateToolStripMenuItem.DropDownItems.AddRange(new System.Windows.Forms.ToolStripItem[] {
             this.toolStripSeparator1,
+            this.enableToolStripMenuItem,
+            this.updateTimeToolStripTextBox,
             this.toolStripTextBoxNum,
             this.toolStripMenuItem2,
             this.toolStripMenuItem3});
@@ -245,7 +252,6 @@ namespace OBDEREN2947_8_9_GUI {
             // enableToolStripMenuItem
             // 
             this.enableToolStripMenuItem.Checked = true;
-            this.enableToolStripMenuItem.CheckOnClick = true;
             this.enableToolStripMenuItem.Name = "enableToolStripMenuItem";
             resources.ApplyResources(this.enableToolStripMenuItem, "enableToolStripMenuItem");
             this.enableToolStripMenuItem.Checked = true;
@@ -422,9 +428,9 @@ namespace OBDEREN2947_8_9_GUI {
         private MainCtrl mainOpCtrl;
         private System.Windows.Forms.StatusStrip statusStripMain;
         private System.Windows.Forms.ToolStripStatusLabel lableConnected;
-        private MultimeterView multimeterIVP0;
-        private MultimeterView multimeterCET1;
-        private MultimeterView multimeterT;
+        private OBDEREN.Controls.Multimeter.MultimeterView multimeterIVP0;
+        private OBDEREN.Controls.Multimeter.MultimeterView multimeterCET1;
+        private OBDEREN.Controls.Multimeter.MultimeterView multimeterT;
         private System.Windows.Forms.ToolStripMenuItem saveLayoutToolStripMenuItem;
         private System.Windows.Forms.ToolStripMenuItem loadLayoutToolStripMenuItem;
         private System.Windows.Forms.ToolStripMenuItem setDefaultLayoutToolStripMenuItem;
@@ -436,7 +442,7 @@ namespace OBDEREN2947_8_9_GUI {
         private System.Windows.Forms.ToolStripMenuItem exitToolStripMenuItem;
         private System.Windows.Forms.ToolStripMenuItem resetDefaultLayoutToolStripMenuItem;
         private System.Windows.Forms.ToolStripSeparator toolStripMenuItem1;
-        private MultimeterView multimeterCET2;
+        private OBDEREN.Controls.Multimeter.MultimeterView multimeterCET2;
         private System.Windows.Forms.ToolStripMenuItem reportLSBsToolStripMenuItem;
         private System.Windows.Forms.ToolStripMenuItem reportRegistersToolStripMenuItem;
         private System.Windows.Forms.ToolStripMenuItem reportLSBsGenericToolStripMenuItem;

@@ -19,7 +19,7 @@ using OBDEREN.Testbench;
 using System.IO;
 using System.Reactive.Disposables;
 using System.Threading;
-using MathNet.Numerics;
+using Fit = MathNet.Numerics.Fit;
 using OBDEREN.Common.Measures;
 using OBDEREN.Controls;
 using OBDEREN.Controls.Resources;
@@ -90,7 +90,7 @@ namespace OBDEREN2947_8_9_GUI {
         private ToolStripItem[] _defaultAutoUpdateMenuItems;
         private OBDEREN2947_8_9.AutoUpdateGroups[] _otherFasts;
         private bool _autoUpdateRunning;
-        readonly string[] _fifoChaStrings = { "FIFO0", "FIFO1", "FIFO2", "FIFO3", "FIFO4", "FIFO5" };
+        readonly string[] _fifoChaStrings = { "FIFOI1", "FIFOI2", "FIFOBAT", "FIFOAUX" };
         const int _histoChannelCount = 2;
         readonly List<object> _histoChannelObj = new List<object>();
         bool _clearAllPlotsSucceeded;
@@ -116,6 +116,8 @@ namespace OBDEREN2947_8_9_GUI {
         /// case.
         /// </summary>
         public static bool CheckExtendedModeEnableString(string inStr) {
+            // The unlock texts may be empty (no text); an empty input must not match them.
+            if (string.IsNullOrEmpty(inStr)) return false;
             return inStr == Resources.Resources2947_8_9.EnableExtendedHiddenText || 
                    inStr == Resources.Resources2947_8_9.EnableExtendedLinearDesigner || 
                    string.Compare(inStr, Resources.Resources2947_8_9.EnableExpertHiddenText, StringComparison.InvariantCultureIgnoreCase) == 0;
@@ -231,6 +233,8 @@ namespace OBDEREN2947_8_9_GUI {
                 Theme = _dockPanelTheme,
             };
             Controls.Add(_dockPanel);
+            // Docked last, so the panel fills what the main operation panel leaves too.
+            _dockPanel.BringToFront();
 
             Controls.Add(statusStripMain);
             Controls.Add(MenuStripMain);

@@ -34,16 +34,16 @@ namespace OBDEREN2947_8_9_GUI
             // absent.
             _dictChannelIndex = new Dictionary<object, ChannelIndex>
             {
-                { Mem2949.AtomValues.EC_MEAS_COULOMBS_1_, new ChannelIndex { Channel = 0, Index =0} },
-                { Mem2949.AtomValues.EC_MEAS_ENERGY_1_, new ChannelIndex { Channel = 0, Index =1} },
-                { Mem2949.AtomValues.EC_MEAS_TIME_1_, new ChannelIndex { Channel = 0, Index =2} },
-                { Mem2949.AtomValues.EC_MEAS_COULOMBS_2_, new ChannelIndex { Channel = 1, Index =0} },
-                { Mem2949.AtomValues.EC_MEAS_ENERGY_2_, new ChannelIndex { Channel = 1, Index =1} },
-                { Mem2949.AtomValues.EC_MEAS_TIME_2_, new ChannelIndex { Channel = 1, Index =2} },
-                { Mem2949.AtomValues.EC_MEAS_COULOMBS_3_, new ChannelIndex { Channel = 2, Index =0} },
-                { Mem2949.AtomValues.EC_MEAS_TIME_3_, new ChannelIndex { Channel = 2, Index =2} },
-                { Mem2949.AtomValues.EC_MEAS_ENERGY_4_, new ChannelIndex { Channel = 3, Index =1} },
-                { Mem2949.AtomValues.EC_MEAS_TIME_4_, new ChannelIndex { Channel = 3, Index =2} },
+                { Mem2949.AtomValues.C1Phy, new ChannelIndex { Channel = 0, Index =0} },
+                { Mem2949.AtomValues.E1Phy, new ChannelIndex { Channel = 0, Index =1} },
+                { Mem2949.AtomValues.TB1Phy, new ChannelIndex { Channel = 0, Index =2} },
+                { Mem2949.AtomValues.C2Phy, new ChannelIndex { Channel = 1, Index =0} },
+                { Mem2949.AtomValues.E2Phy, new ChannelIndex { Channel = 1, Index =1} },
+                { Mem2949.AtomValues.TB2Phy, new ChannelIndex { Channel = 1, Index =2} },
+                { Mem2949.AtomValues.C3Phy, new ChannelIndex { Channel = 2, Index =0} },
+                { Mem2949.AtomValues.TB3Phy, new ChannelIndex { Channel = 2, Index =2} },
+                { Mem2949.AtomValues.E4Phy, new ChannelIndex { Channel = 3, Index =1} },
+                { Mem2949.AtomValues.TB4Phy, new ChannelIndex { Channel = 3, Index =2} },
             };
             // FlagsFull marks which slots must arrive before a channel is complete: bit 1 is
             // charge, 2 is energy, 4 is time, matching the Index values above. Channel 3 needs 1|4
@@ -53,91 +53,91 @@ namespace OBDEREN2947_8_9_GUI
                 new ValueEc { Tscetb = new [] { _timestampedDefault, _timestampedDefault, _timestampedDefault },
                     Cetb = new double[3], Flags = 0
                     ,FlagsFull = 1|2|4
-                    ,CKey = Mem2949.AtomValues.EC_MEAS_COULOMBS_1_.ToString()
-                    ,EKey = Mem2949.AtomValues.EC_MEAS_ENERGY_1_.ToString()
+                    ,CKey = Mem2949.AtomValues.C1Phy.ToString()
+                    ,EKey = Mem2949.AtomValues.E1Phy.ToString()
                 },
                 new ValueEc { Tscetb = new [] { _timestampedDefault, _timestampedDefault, _timestampedDefault },
                     Cetb = new double[3], Flags = 0
                     ,FlagsFull = 1|2|4
-                    ,CKey = Mem2949.AtomValues.EC_MEAS_COULOMBS_2_.ToString()
-                    ,EKey = Mem2949.AtomValues.EC_MEAS_ENERGY_2_.ToString()
+                    ,CKey = Mem2949.AtomValues.C2Phy.ToString()
+                    ,EKey = Mem2949.AtomValues.E2Phy.ToString()
                 },
                 new ValueEc { Tscetb = new [] { _timestampedDefault, _timestampedDefault, _timestampedDefault },
                     Cetb = new double[3], Flags = 0
                     ,FlagsFull = 1|4
-                    ,CKey = Mem2949.AtomValues.EC_MEAS_COULOMBS_3_.ToString()
+                    ,CKey = Mem2949.AtomValues.C3Phy.ToString()
                     ,EKey = null
                 },
                 new ValueEc { Tscetb = new [] { _timestampedDefault, _timestampedDefault, _timestampedDefault },
                     Cetb = new double[3], Flags = 0
                     ,FlagsFull = 2|4
                     ,CKey = null
-                    ,EKey = Mem2949.AtomValues.EC_MEAS_ENERGY_4_.ToString()
+                    ,EKey = Mem2949.AtomValues.E4Phy.ToString()
                 },
             };
 
-            _plotEc.PlotControl.SetOrAddAxis("Charge", _obderen294X.AtomUnit[(int)Mem2949.AtomValues.EC_MEAS_COULOMBS_1_], "C", "Left", PlotCtrl.AxisType.Linear, "g3");
-            _plotEc.PlotControl.SetOrAddAxis("Energy", _obderen294X.AtomUnit[(int)Mem2949.AtomValues.EC_MEAS_ENERGY_1_], "E", "Right", PlotCtrl.AxisType.Linear, "g3");
-            _plotEc.PlotControl.SetOrAddAxis("Time 1", _obderen294X.AtomUnit[(int)Mem2949.AtomRegs.EC_MEAS_TIME_1_], $"{ Mem2949.AtomRegs.EC_MEAS_TIME_1_ }", "Bottom", PlotCtrl.AxisType.Linear, "g3");
-            _plotEc.PlotControl.SetOrAddAxis("Time 2", _obderen294X.AtomUnit[(int)Mem2949.AtomRegs.EC_MEAS_TIME_2_], $"{ Mem2949.AtomRegs.EC_MEAS_TIME_2_ }", "Bottom", PlotCtrl.AxisType.Linear, "g3");
-            _plotEc.PlotControl.SetOrAddAxis("Time 3", _obderen294X.AtomUnit[(int)Mem2949.AtomRegs.EC_MEAS_TIME_3_], $"{ Mem2949.AtomRegs.EC_MEAS_TIME_3_ }", "Bottom", PlotCtrl.AxisType.Linear, "g3");
-            _plotEc.PlotControl.SetOrAddAxis("Time 4", _obderen294X.AtomUnit[(int)Mem2949.AtomRegs.EC_MEAS_TIME_4_], $"{ Mem2949.AtomRegs.EC_MEAS_TIME_4_ }", "Bottom", PlotCtrl.AxisType.Linear, "g3");
+            _plotEc.PlotControl.SetOrAddAxis("Charge", _obderen294X.AtomUnit[(int)Mem2949.AtomValues.C1Phy], "C", "Left", PlotCtrl.AxisType.Linear, "g3");
+            _plotEc.PlotControl.SetOrAddAxis("Energy", _obderen294X.AtomUnit[(int)Mem2949.AtomValues.E1Phy], "E", "Right", PlotCtrl.AxisType.Linear, "g3");
+            _plotEc.PlotControl.SetOrAddAxis("Time 1", _obderen294X.AtomUnit[(int)Mem2949.AtomRegs.TB1], $"{ Mem2949.AtomRegs.TB1 }", "Bottom", PlotCtrl.AxisType.Linear, "g3");
+            _plotEc.PlotControl.SetOrAddAxis("Time 2", _obderen294X.AtomUnit[(int)Mem2949.AtomRegs.TB2], $"{ Mem2949.AtomRegs.TB2 }", "Bottom", PlotCtrl.AxisType.Linear, "g3");
+            _plotEc.PlotControl.SetOrAddAxis("Time 3", _obderen294X.AtomUnit[(int)Mem2949.AtomRegs.TB3], $"{ Mem2949.AtomRegs.TB3 }", "Bottom", PlotCtrl.AxisType.Linear, "g3");
+            _plotEc.PlotControl.SetOrAddAxis("Time 4", _obderen294X.AtomUnit[(int)Mem2949.AtomRegs.TB4], $"{ Mem2949.AtomRegs.TB4 }", "Bottom", PlotCtrl.AxisType.Linear, "g3");
 
-            _plotEc.PlotControl.SetOrAddChannel("Charge 1", $"{ Mem2949.AtomValues.EC_MEAS_COULOMBS_1_ }", "C", $"{ Mem2949.AtomRegs.EC_MEAS_TIME_1_ }", PlotCtrl.LineSeriesType.Line);
-            _plotEc.PlotControl.SetOrAddChannel("Charge 2", $"{ Mem2949.AtomValues.EC_MEAS_COULOMBS_2_ }", "C", $"{ Mem2949.AtomRegs.EC_MEAS_TIME_2_ }", PlotCtrl.LineSeriesType.Line);
-            _plotEc.PlotControl.SetOrAddChannel("Charge 3", $"{ Mem2949.AtomValues.EC_MEAS_COULOMBS_3_ }", "C", $"{ Mem2949.AtomRegs.EC_MEAS_TIME_3_ }", PlotCtrl.LineSeriesType.Line);
-            _plotEc.PlotControl.SetOrAddChannel("Energy 1", $"{ Mem2949.AtomValues.EC_MEAS_ENERGY_1_ }", "E", $"{ Mem2949.AtomRegs.EC_MEAS_TIME_1_ }", PlotCtrl.LineSeriesType.Line);
-            _plotEc.PlotControl.SetOrAddChannel("Energy 2", $"{ Mem2949.AtomValues.EC_MEAS_ENERGY_2_ }", "E", $"{ Mem2949.AtomRegs.EC_MEAS_TIME_2_ }", PlotCtrl.LineSeriesType.Line);
-            _plotEc.PlotControl.SetOrAddChannel("Energy 4", $"{ Mem2949.AtomValues.EC_MEAS_ENERGY_4_ }", "E", $"{ Mem2949.AtomRegs.EC_MEAS_TIME_4_ }", PlotCtrl.LineSeriesType.Line);
+            _plotEc.PlotControl.SetOrAddChannel("Charge 1", $"{ Mem2949.AtomValues.C1Phy }", "C", $"{ Mem2949.AtomRegs.TB1 }", PlotCtrl.LineSeriesType.Circular);
+            _plotEc.PlotControl.SetOrAddChannel("Charge 2", $"{ Mem2949.AtomValues.C2Phy }", "C", $"{ Mem2949.AtomRegs.TB2 }", PlotCtrl.LineSeriesType.Circular);
+            _plotEc.PlotControl.SetOrAddChannel("Charge 3", $"{ Mem2949.AtomValues.C3Phy }", "C", $"{ Mem2949.AtomRegs.TB3 }", PlotCtrl.LineSeriesType.Circular);
+            _plotEc.PlotControl.SetOrAddChannel("Energy 1", $"{ Mem2949.AtomValues.E1Phy }", "E", $"{ Mem2949.AtomRegs.TB1 }", PlotCtrl.LineSeriesType.Circular);
+            _plotEc.PlotControl.SetOrAddChannel("Energy 2", $"{ Mem2949.AtomValues.E2Phy }", "E", $"{ Mem2949.AtomRegs.TB2 }", PlotCtrl.LineSeriesType.Circular);
+            _plotEc.PlotControl.SetOrAddChannel("Energy 4", $"{ Mem2949.AtomValues.E4Phy }", "E", $"{ Mem2949.AtomRegs.TB4 }", PlotCtrl.LineSeriesType.Circular);
 
-            _plotEc.PlotControl.SetXAxisPan($"{ Mem2949.AtomValues.EC_MEAS_COULOMBS_1_ }", true);
-            _plotEc.PlotControl.SetXAxisPan($"{ Mem2949.AtomValues.EC_MEAS_COULOMBS_2_ }", true);
-            _plotEc.PlotControl.SetXAxisPan($"{ Mem2949.AtomValues.EC_MEAS_COULOMBS_3_ }", true);
-            _plotEc.PlotControl.SetXAxisPan($"{ Mem2949.AtomValues.EC_MEAS_ENERGY_1_ }", true);
-            _plotEc.PlotControl.SetXAxisPan($"{ Mem2949.AtomValues.EC_MEAS_ENERGY_2_ }", true);
-            _plotEc.PlotControl.SetXAxisPan($"{ Mem2949.AtomValues.EC_MEAS_ENERGY_4_ }", true);
-            _plotEc.PlotControl.SetYAxisPan($"{ Mem2949.AtomValues.EC_MEAS_COULOMBS_1_ }", true);
-            _plotEc.PlotControl.SetYAxisPan($"{ Mem2949.AtomValues.EC_MEAS_COULOMBS_2_ }", true);
-            _plotEc.PlotControl.SetYAxisPan($"{ Mem2949.AtomValues.EC_MEAS_COULOMBS_3_ }", true);
-            _plotEc.PlotControl.SetYAxisPan($"{ Mem2949.AtomValues.EC_MEAS_ENERGY_1_ }", true);
-            _plotEc.PlotControl.SetYAxisPan($"{ Mem2949.AtomValues.EC_MEAS_ENERGY_2_ }", true);
-            _plotEc.PlotControl.SetYAxisPan($"{ Mem2949.AtomValues.EC_MEAS_ENERGY_4_ }", true);
+            _plotEc.PlotControl.SetXAxisPan($"{ Mem2949.AtomValues.C1Phy }", true);
+            _plotEc.PlotControl.SetXAxisPan($"{ Mem2949.AtomValues.C2Phy }", true);
+            _plotEc.PlotControl.SetXAxisPan($"{ Mem2949.AtomValues.C3Phy }", true);
+            _plotEc.PlotControl.SetXAxisPan($"{ Mem2949.AtomValues.E1Phy }", true);
+            _plotEc.PlotControl.SetXAxisPan($"{ Mem2949.AtomValues.E2Phy }", true);
+            _plotEc.PlotControl.SetXAxisPan($"{ Mem2949.AtomValues.E4Phy }", true);
+            _plotEc.PlotControl.SetYAxisPan($"{ Mem2949.AtomValues.C1Phy }", true);
+            _plotEc.PlotControl.SetYAxisPan($"{ Mem2949.AtomValues.C2Phy }", true);
+            _plotEc.PlotControl.SetYAxisPan($"{ Mem2949.AtomValues.C3Phy }", true);
+            _plotEc.PlotControl.SetYAxisPan($"{ Mem2949.AtomValues.E1Phy }", true);
+            _plotEc.PlotControl.SetYAxisPan($"{ Mem2949.AtomValues.E2Phy }", true);
+            _plotEc.PlotControl.SetYAxisPan($"{ Mem2949.AtomValues.E4Phy }", true);
 
-            _plotEc.PlotControl.SetOrAddThreshold($"{ Mem2949.AtomValues.EC_MEAS_COULOMBS_1_ }", $"{ Mem2949.AtomValues.CUT_C1 }", $"{ Mem2949.AtomValues.CLT_C1 }", PlotCtrl.ThreshSel.Top);
-            _plotEc.PlotControl.SetOrAddThreshold($"{ Mem2949.AtomValues.EC_MEAS_COULOMBS_2_ }", $"{ Mem2949.AtomValues.CUT_C2 }", $"{ Mem2949.AtomValues.CLT_C2 }", PlotCtrl.ThreshSel.Top);
-            _plotEc.PlotControl.SetOrAddThreshold($"{ Mem2949.AtomValues.EC_MEAS_COULOMBS_3_ }", $"{ Mem2949.AtomValues.CUT_C3 }", $"{ Mem2949.AtomValues.CLT_C3 }", PlotCtrl.ThreshSel.Top);
-            _plotEc.PlotControl.SetOrAddThreshold($"{ Mem2949.AtomValues.EC_MEAS_ENERGY_1_ }", $"{ Mem2949.AtomValues.CUT_E1 }", $"{ Mem2949.AtomValues.CLT_E1 }", PlotCtrl.ThreshSel.Top);
-            _plotEc.PlotControl.SetOrAddThreshold($"{ Mem2949.AtomValues.EC_MEAS_ENERGY_2_ }", $"{ Mem2949.AtomValues.CUT_E2 }", $"{ Mem2949.AtomValues.CLT_E2 }", PlotCtrl.ThreshSel.Top);
-            _plotEc.PlotControl.SetOrAddThreshold($"{ Mem2949.AtomValues.EC_MEAS_ENERGY_4_ }", $"{ Mem2949.AtomValues.CUT_E4 }", $"{ Mem2949.AtomValues.CLT_E4 }", PlotCtrl.ThreshSel.Top);
+            _plotEc.PlotControl.SetOrAddThreshold($"{ Mem2949.AtomValues.C1Phy }", $"{ Mem2949.AtomValues.C1THPhy }", $"{ Mem2949.AtomValues.C1TLPhy }", PlotCtrl.ThreshSel.High);
+            _plotEc.PlotControl.SetOrAddThreshold($"{ Mem2949.AtomValues.C2Phy }", $"{ Mem2949.AtomValues.C2THPhy }", $"{ Mem2949.AtomValues.C2TLPhy }", PlotCtrl.ThreshSel.High);
+            _plotEc.PlotControl.SetOrAddThreshold($"{ Mem2949.AtomValues.C3Phy }", $"{ Mem2949.AtomValues.C3THPhy }", $"{ Mem2949.AtomValues.C3TLPhy }", PlotCtrl.ThreshSel.High);
+            _plotEc.PlotControl.SetOrAddThreshold($"{ Mem2949.AtomValues.E1Phy }", $"{ Mem2949.AtomValues.E1THPhy }", $"{ Mem2949.AtomValues.E1TLPhy }", PlotCtrl.ThreshSel.High);
+            _plotEc.PlotControl.SetOrAddThreshold($"{ Mem2949.AtomValues.E2Phy }", $"{ Mem2949.AtomValues.E2THPhy }", $"{ Mem2949.AtomValues.E2TLPhy }", PlotCtrl.ThreshSel.High);
+            _plotEc.PlotControl.SetOrAddThreshold($"{ Mem2949.AtomValues.E4Phy }", $"{ Mem2949.AtomValues.E4THPhy }", $"{ Mem2949.AtomValues.E4TLPhy }", PlotCtrl.ThreshSel.High);
         
              // Updates are moved onto the UI context before they reach the plot control.
              var c = _allObservable
                 .Cast<BaseObsVal>()
                 .Where(obsval => obsval.NameType == _obderen294X.tAtomValues)
-                .Where(obsval => (int) obsval.OName <= (int)Mem2949.AtomValues.EC_MEAS_TIME_4_)
+                .Where(obsval => (int) obsval.OName <= (int)Mem2949.AtomValues.TB4Phy)
                 .ObserveOn(_context).Subscribe(UpdatePlotEc);
             // Subscriptions go into _compDisp so they are disposed together with the form.
             _compDisp.Add(c);
 
             var listEcTrackThresh = new List<Mem2949.AtomValues>
             {
-                { Mem2949.AtomValues.CLT_C1 },
-                { Mem2949.AtomValues.CUT_C1 },
+                { Mem2949.AtomValues.C1TLPhy },
+                { Mem2949.AtomValues.C1THPhy },
 
-                { Mem2949.AtomValues.CLT_E1 },
-                { Mem2949.AtomValues.CUT_E1 },
+                { Mem2949.AtomValues.E1TLPhy },
+                { Mem2949.AtomValues.E1THPhy },
 
-                { Mem2949.AtomValues.CLT_C2 },
-                { Mem2949.AtomValues.CUT_C2 },
+                { Mem2949.AtomValues.C2TLPhy },
+                { Mem2949.AtomValues.C2THPhy },
 
-                { Mem2949.AtomValues.CLT_E2 },
-                { Mem2949.AtomValues.CUT_E2 },
+                { Mem2949.AtomValues.E2TLPhy },
+                { Mem2949.AtomValues.E2THPhy },
 
-                { Mem2949.AtomValues.CLT_C3 },
-                { Mem2949.AtomValues.CUT_C3 },
+                { Mem2949.AtomValues.C3TLPhy },
+                { Mem2949.AtomValues.C3THPhy },
 
-                { Mem2949.AtomValues.CLT_E4 },
-                { Mem2949.AtomValues.CUT_E4 },
+                { Mem2949.AtomValues.E4TLPhy },
+                { Mem2949.AtomValues.E4THPhy },
 
             };
              var e = _allObservable
@@ -180,7 +180,7 @@ namespace OBDEREN2947_8_9_GUI
             var comPort = con ? _testbench.ComB.ComPort : _notConnected;
             // In SPI mode the slave address is left out of the status text; every other mode shows
             // it in hex, e.g. 0x6C for a value of 108.
-            var serNumHexSlaveAdr = comMode == ComBase.SerMode.Spi ? "" : $", slave address 0x{slaveAddress:X}";
+            var serNumHexSlaveAdr = comMode == ComBase.SerMode.SPI ? "" : $", slave address 0x{slaveAddress:X}";
             var connectString = con ? $"Connected via {comPort} to device over {comMode}{serNumHexSlaveAdr} ({_testbench.ComB.GetType().Name})" : comPort;
             var lbl = con ? connectString : _notConnected;
             // update all the following in this GUI context
@@ -322,7 +322,7 @@ namespace OBDEREN2947_8_9_GUI
             // The ARA settings below apply only to the OBDEREN2947.
             if (_obderen294X.Derivate != OBDEREN2947_8_9.Derivates.OBDEREN2947) return;
 
-            var ara = _testbench.ComB.DeviceSerial == ComBase.SerMode.Isospi;
+            var ara = _testbench.ComB.DeviceSerial == ComBase.SerMode.I2C;
             mainOpCtrl.AraEnable = ara;
             if (!ara) mainOpCtrl.AraResponse = "Ara not available in SPI mode";
         }

@@ -29,7 +29,7 @@ namespace OBDEREN2947_8_9_GUI
         {
             // Only full cell-voltage arrays are handled here; any other command or a null array
             // leaves the displays unchanged.
-            if (val.Name != OBDEREN2947_8_9.CmdCode68xx.cell_monitor_voltages || (double[])val.Val == null)
+            if (val.Name != OBDEREN2947_8_9.CmdCode68xx.ADCV || (double[])val.Val == null)
                 return;
 
             int ic = 0; ;
@@ -147,7 +147,7 @@ namespace OBDEREN2947_8_9_GUI
       // other cells are switched on from the plot.
       bool visible = (plotScope.PlotControl.ChannelCount == 0);
 
-      plotScope.PlotControl.SetOrAddChannel(plotTitle, plotName, "V", "t", PlotCtrl.LineSeriesType.DyDx);
+      plotScope.PlotControl.SetOrAddChannel(plotTitle, plotName, "V", "t", PlotCtrl.LineSeriesType.Circular);
       plotScope.PlotControl.SetXAxisPan(plotName, true);
       plotScope.PlotControl.SetYAxisPan(plotName, true);
 
@@ -286,7 +286,7 @@ namespace OBDEREN2947_8_9_GUI
             // Enable auto-update of DC2814A cell measuremnts if available
             if (_obderen294X.IsoDaisyChainLength68xx > 0)
             {
-                var tsmAutoUpdate = _toolStripAutoUpdateDict.Where(kv => kv.Value == OBDEREN2947_8_9.AutoUpdateGroups.DC2814A).Select(kv => kv.Key).FirstOrDefault();
+                var tsmAutoUpdate = _toolStripAutoUpdateDict.Where(kv => kv.Value == OBDEREN2947_8_9.AutoUpdateGroups.CellMonitors).Select(kv => kv.Key).FirstOrDefault();
 
                 // The handler is called only while the group is unchecked, since clicking a
                 // checked group would switch it off.
