@@ -186,6 +186,9 @@ namespace OBDEREN2947_8_9_GUI {
             }
 
             autoUpdateToolStripMenuItem.DropDownItems.AddRange(_defaultAutoUpdateMenuItems.Where(o => !(o is ToolStripSeparator)).ToArray());
+            // Mono takes the text boxes out of the drop-down on Clear and does not put them back.
+            foreach (var host in _defaultAutoUpdateMenuItems.OfType<ToolStripControlHost>().Where(h => h.Control.Parent == null))
+                autoUpdateToolStripMenuItem.DropDown.Controls.Add(host.Control);
             autoUpdateToolStripMenuItem.DropDown.Closing += autoUpdateMenuDropDowns_Closing;
             autoUpdateToolStripMenuItem.DropDown.Opening += autoUpdateMenuDropDowns_Opening;
             enableToolStripMenuItem.MouseDown += autoUpdateMenuPreventClosing_MouseDown;
@@ -193,7 +196,7 @@ namespace OBDEREN2947_8_9_GUI {
         }
         void autoUpdateMenuDropDowns_Opening(object sender, CancelEventArgs e) {
             var pairFastAll = _toolStripAutoUpdateDict.FirstOrDefault(x => x.Value == AutoUpdateGroups.All);
-            if (pairFastAll.Key != null && _obderen294X.Derivate == Derivates.OBDEREN2947) {
+            if (pairFastAll.Key != null && _obderen294X.Derivate == Derivates.OBDEREN2949) {
                 var fastOthers = _toolStripAutoUpdateDict.Where(x => _otherFasts.Contains(x.Value));
                 // While fast mode is on, "All" is forced checked and the other fast groups are
                 // greyed out. The enable item's state is saved and restored around the forced
@@ -275,10 +278,10 @@ namespace OBDEREN2947_8_9_GUI {
                 }
 
                 Func<bool> method;
-                // On OBDEREN2947, while the fast-channel setting reports enabled, the "All" group has
+                // On OBDEREN2949, while the fast-channel setting reports enabled, the "All" group has
                 // to be checked. The click handler is called rather than setting Checked, so the
                 // device also receives the AutoUpdateChange.
-                if (_obderen294X.Derivate == Derivates.OBDEREN2947 && _obderen294X.GetDictFastSSHTEnabled) {
+                if (_obderen294X.Derivate == Derivates.OBDEREN2949 && _obderen294X.GetDictFastSSHTEnabled) {
                     var fastPair = _toolStripAutoUpdateDict.FirstOrDefault(x => x.Value == AutoUpdateGroups.All);
                     if (fastPair.Key != null) {
                         if (!fastPair.Key.Checked) {

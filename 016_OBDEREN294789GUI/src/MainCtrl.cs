@@ -141,7 +141,7 @@ namespace OBDEREN2947_8_9_GUI
 
         private static GroupBox Group(string text, params Control[] controls)
         {
-            var flow = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoSize = true, FlowDirection = FlowDirection.TopDown };
+            var flow = new FlowLayoutPanel { Location = new Point(3, 16), AutoSize = true, FlowDirection = FlowDirection.TopDown };
             flow.Controls.AddRange(controls);
             var group = new GroupBox { Text = text, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink };
             group.Controls.Add(flow);
@@ -345,10 +345,15 @@ namespace OBDEREN2947_8_9_GUI
             _connectInfo.Show();
         }
 
+        /// <summary>The sense resistor in ohms; setting it also applies it to the device.</summary>
         public string Rsns
         {
             get { return _rsns.Text; }
-            set { _rsns.Text = value; }
+            set
+            {
+                _rsns.Text = value;
+                WriteRsns();
+            }
         }
 
         public bool AraEnable

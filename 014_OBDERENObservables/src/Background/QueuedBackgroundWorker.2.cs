@@ -330,8 +330,10 @@ namespace OBDEREN.Observables.Background
         public void EnqueueRun(Func<bool> call, TimeSpan idleTime)
         {
             // Periodic items repeat after the idle time, and the flag lets ChangeCurrentIdleTime
-            // override this idle time.
-            var workItem = new WorkItem(call, idleTime, WorkItem.WorkItemFlags.Periodic | WorkItem.WorkItemFlags.OverrideOnUpdateIdleTime);
+            // override this idle time. Like every periodic item they give way to queued work and
+            // resume after it.
+            var workItem = new WorkItem(call, idleTime, WorkItem.WorkItemFlags.CanBeResumed | WorkItem.WorkItemFlags.CanBePostponed |
+                WorkItem.WorkItemFlags.Periodic | WorkItem.WorkItemFlags.OverrideOnUpdateIdleTime);
             EnqueueRun(workItem);
         }
 
@@ -446,6 +448,8 @@ namespace OBDEREN.Observables.Background
             lock (_queue)
             {
                 _queue.Clear();
+                // A periodic item that gave way to queued work is pending too.
+                _canceledWorkItem = null;
             }
         }
 

@@ -206,7 +206,10 @@ Add cell monitors
 Sets the number of cell monitors on the isoSPI daisy chain, adds their cell voltage meters and plots and arranges them.
 Number of cell monitors
 1
-Device.IsoDaisyChainLength68xx = {0}; GUI.CellMonitorAddMultimeters(); GUI.CellMonitorAddPlots(); GUI.UpdateLayoutForCellMonitors();
+/// <RunCSCode>
+Device.IsoDaisyChainLength68xx = {0};
+/// </RunCSCode>
+GUI.CellMonitorAddMultimeters(); GUI.CellMonitorAddPlots(); GUI.UpdateLayoutForCellMonitors();
 </COMMAND>
 ";
     }
