@@ -127,6 +127,30 @@ namespace OBDEREN.Tests
         }
 
         [Fact]
+        public void MultimeterMaxAndMinShowTheTrackerRegisters()
+        {
+            using (var board = new DemoBoard("OBDEREN2949", "dc590", "0x40 10 00 F0 00\n0x90 00 4E 20\n"))
+            {
+                var form = Start("OBDEREN2949", board, out var tb);
+                try
+                {
+                    var dev = (OBDEREN2947_8_9)tb.DeviceB;
+                    MeasureContinuously(form, dev, OBDEREN2947_8_9.AutoUpdateGroups.TrackersMinMax);
+                    var dmm = Field<MultimeterView>(form, "multimeterIVP0").GetMultimeter("Current 1");
+                    Assert.True(WaitFor(() => dmm.Max != 0 && dmm.Min != 0));
+                    Assert.Equal(new[] { dev.GetDictPhyValue("I1MAX"), dev.GetDictPhyValue("I1MIN") }, new[] { dmm.Max, dmm.Min });
+                    Assert.True(Find<Label>(dmm, "Max:").Visible);
+                    // Charge has no tracker registers: its meter shows no Max/Min.
+                    Assert.False(Find<Label>(Field<MultimeterView>(form, "multimeterCET1").GetMultimeter("Charge 1"), "Max:").Visible);
+                }
+                finally
+                {
+                    Close(form, tb);
+                }
+            }
+        }
+
+        [Fact]
         public void ContinuousButtonWritesTheContinuousBit()
         {
             using (var board = new DemoBoard("OBDEREN2949", "dc590", ""))
