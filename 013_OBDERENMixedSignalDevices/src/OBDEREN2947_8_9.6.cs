@@ -88,10 +88,11 @@ namespace OBDEREN.MixedSignalDevices
 							   : Enum.ToObject(tRegDevice, alsb.Key).ToString());
 				var macroAtomName = string.Format("{1}_LSB_{0}", atomName, type);
 				var macroAtomUnit = this.AtomUnit[alsb.Key];
-				// Variable output uses the stored LSB without clock factor because the factor is
-				// appended as a C expression; fixed output bakes the current ClockFactor into the
-				// number.
-				var lsbPhy = variable ? alsb.Value : GetPhyLsb(alsb.Key);
+				// Variable output uses the stored LSB (the alternate one where set, as GetPhyLsb)
+				// without clock factor because the factor is appended as a C expression; fixed
+				// output bakes the current ClockFactor into the number.
+				double altLsb;
+				var lsbPhy = !variable ? GetPhyLsb(alsb.Key) : _altAtomLsb != null && _altAtomLsb.TryGetValue(alsb.Key, out altLsb) ? altLsb : alsb.Value;
 				var lsbPhyStr1 = lsbPhy.ToString("g6", CultureInfo.InvariantCulture);
 				var lsbPhyStr2 = lsbPhy.ToString("0.#####e+00", CultureInfo.InvariantCulture);
 				// Picks the shorter of the general and exponent forms; EnforceDouble then makes

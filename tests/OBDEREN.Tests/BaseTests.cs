@@ -31,13 +31,13 @@ namespace OBDEREN.Tests
 
     public class BaseTests
     {
-        private static List<ObsVal<object, object>> Run(QueuedBackgroundWorker bw, string commands)
+        private static List<ObsVal<object, object>> Run(QueuedBackgroundWorker bw, string commands, bool commandsAsText = true)
         {
             var got = new List<ObsVal<object, object>>();
             var done = new ManualResetEventSlim();
             using (bw.Observable.Subscribe(m => { lock (got) got.Add(m); }))
             {
-                Assert.True(bw.EnqueueRunFromFile(commands, true, null, r => { done.Set(); return r; }));
+                Assert.True(bw.EnqueueRunFromFile(commands, commandsAsText, null, r => { done.Set(); return r; }));
                 Assert.True(done.Wait(TimeSpan.FromSeconds(60)), "command run did not finish");
                 SpinWait.SpinUntil(() => !bw.IsBusy, 5000);
             }
@@ -113,6 +113,26 @@ namespace OBDEREN.Tests
                               + "/// <RunIronPythonCode>\nprint('py', 7 / 2)\n/// </RunIronPythonCode>\n");
             Assert.Contains("cs 42", bench.Said);
             Assert.Contains(got, m => "S".Equals(m.OName) && "py 3.5".Equals(m.OVal));
+        }
+
+        [Fact]
+        public void PythonFileAsTheCommandFileRunsOnceAndFinishes()
+        {
+            var bw = new QueuedBackgroundWorker();
+            bw.AddExecutionObject("Tb", new ScriptBench { BackgrWorker = bw });
+            var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".py");
+            File.WriteAllText(path, "print('from file')\n");
+            try
+            {
+                var got = Run(bw, path, false);
+                Assert.Single(got, m => "from file".Equals(m.OVal));
+                Assert.Contains(got, m => ("Finished execution of: " + Path.GetFileName(path)).Equals(m.OVal));
+                Assert.DoesNotContain(got, m => m.OVal is string s && s.StartsWith("An error occurred"));
+            }
+            finally
+            {
+                File.Delete(path);
+            }
         }
 
         [Fact]

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Globalization;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using OBDEREN.ComInterfaces;
@@ -221,6 +222,19 @@ namespace OBDEREN.Tests
             Assert.Contains("#define OBDEREN2947_VAL_I 0x090", dev.ReportRegisters(OBDEREN2947_8_9.RegReportType.AtomsOnly, true));
             Assert.Contains("#define OBDEREN2947_LSB_I        3e-03", dev.ReportLSBs(OBDEREN2947_8_9.ReportLSBsType.Variable));
             Assert.Contains("#define OBDEREN2947_BM_STATIP_IH 0x1", dev.ReportBitMasks(true));
+
+            // The sense resistor's LSB (alternate table) in all three reports; C1 without the clock factor in the variable ones.
+            dev = new OBDEREN2947_8_9();
+            dev.SetDerivative(OBDEREN2947_8_9.Derivates.OBDEREN2949);
+            dev.NormalizePhysicalUnits();
+            dev.SetRsnsSingleShunt(100e-6);
+            string Lsb(OBDEREN2947_8_9.ReportLSBsType type, string atom) =>
+                dev.ReportLSBs(type).Split('\n').Single(l => l.StartsWith("#define OBDEREN2949_LSB_" + atom + " ")).Substring(33).Trim();
+            var fixedI1 = Lsb(OBDEREN2947_8_9.ReportLSBsType.FixedMacros, "I1");
+            Assert.Equal(0.0095, double.Parse(fixedI1, CultureInfo.InvariantCulture), 12);
+            Assert.Equal(new[] { fixedI1, fixedI1 }, new[] { Lsb(OBDEREN2947_8_9.ReportLSBsType.Variable, "I1"), Lsb(OBDEREN2947_8_9.ReportLSBsType.GenericMacros, "I1") });
+            var c1 = double.Parse(Lsb(OBDEREN2947_8_9.ReportLSBsType.FixedMacros, "C1"), CultureInfo.InvariantCulture) / dev.ClockFactor;
+            Assert.Equal($"({c1.ToString("g6", CultureInfo.InvariantCulture)} * OBDEREN2949_TBFAC)", Lsb(OBDEREN2947_8_9.ReportLSBsType.Variable, "C1"));
         }
 
         /// <summary>

@@ -236,6 +236,7 @@ namespace OBDEREN.Common.MethodParse
                 if (_streamList.IsListNullOrEmpty() || _currentStreamIndex < 0)
                 {
                     _line = null;
+                    FileChange = false;
                     return null;
                 }
                 while (_currentStreamIndex >= 0)
