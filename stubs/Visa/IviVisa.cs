@@ -39,7 +39,7 @@ namespace Ivi.Visa
 
         public void Write(string data)
         {
-            _session.WriteRaw(MessageBasedSession.Latin1.GetBytes(data));
+            _session.WriteRaw(MessageBasedSession.Latin1.GetBytes(data), _session.SendEndEnabled);
         }
     }
 
@@ -75,7 +75,7 @@ namespace Ivi.Visa
             Write(data + (char)_session.TerminationCharacter);
         }
 
-        /// <summary>Sends the buffered text. Sockets and serial lines have no END signal, so sendEnd changes nothing on the wire.</summary>
+        /// <summary>Sends the buffered text, with END where sendEnd is set (only TCPIP INSTR sessions have one).</summary>
         public void FlushWrite(bool sendEnd)
         {
             if (_writeBuffer.Length == 0)
@@ -84,7 +84,7 @@ namespace Ivi.Visa
             }
             var bytes = MessageBasedSession.Latin1.GetBytes(_writeBuffer.ToString());
             _writeBuffer.Clear();
-            _session.WriteRaw(bytes);
+            _session.WriteRaw(bytes, sendEnd);
         }
 
         /// <summary>Reads up to and including a newline, or up to the end of a read (END / termination character).</summary>

@@ -1,9 +1,12 @@
 // Stand-in for the Keysight.Visa part of the VISA library, which cannot be had here.
 // Only the members that OBDEREN.Instruments (ComVisa) calls. Sessions move real bytes:
 //   TCPIP[n]::host::port::SOCKET  a TCP connection to host:port (e.g. an instrument on 127.0.0.1:5025);
+//   TCPIP[n]::host[::port]::INSTR a TCP connection to host:port (port 5025, the SCPI raw port, where the
+//                                 field before INSTR is no number); the END of a write is sent as a
+//                                 newline, and a read ends at a newline, so each is one message;
 //   ASRL<n>::INSTR                 serial port COM<n> (Windows) or /dev/ttyS<n-1> (elsewhere);
 //   ASRL<port>::INSTR              serial port <port>, e.g. ASRL/dev/ttyUSB0::INSTR (9600 baud, 8N1).
-// Every other resource (GPIB, USB, TCPIP ...::INSTR) needs a driver this stand-in lacks and throws.
+// Every other resource (GPIB, USB) needs a driver this stand-in lacks and throws.
 namespace Keysight.Visa
 {
     using Ivi.Visa;
@@ -39,6 +42,8 @@ namespace Keysight.Visa
         private readonly TcpClient _tcp;
         private readonly SerialPort _serial;
         private readonly Stream _stream;
+        // TCPIP INSTR: messages end with a newline (the stand-in's END).
+        private readonly bool _newlineEnd;
         private readonly byte[] _received = new byte[4096];
         private int _receivedPos;
         private int _receivedCount;
@@ -59,13 +64,17 @@ namespace Keysight.Visa
             {
                 resourceType = SessionType.TCPIP_SOCKET;
             }
+            else if (name.StartsWith("TCPIP") && (parts.Length == 3 || parts.Length == 4) && name.EndsWith("::INSTR"))
+            {
+                resourceType = SessionType.TCPIP_INSTR;
+            }
             else if (name.StartsWith("ASRL") && parts.Length == 2 && name.EndsWith("::INSTR"))
             {
                 resourceType = SessionType.ASRL_INSTR;
             }
             else
             {
-                throw new NotSupportedException($"VISA stand-in: cannot open \"{resourceName}\"; only TCPIP[n]::host::port::SOCKET and ASRL...::INSTR resources are supported (GPIB, USB and VXI-11/HiSLIP need a driver this stand-in lacks).");
+                throw new NotSupportedException($"VISA stand-in: cannot open \"{resourceName}\"; only TCPIP[n]::host::port::SOCKET, TCPIP[n]::host[::port]::INSTR and ASRL...::INSTR resources are supported (GPIB and USB need a driver this stand-in lacks).");
             }
             if (sessionType != resourceType)
             {
@@ -77,11 +86,14 @@ namespace Keysight.Visa
                 Lock(name, openTimeoutMs);
             }
             _lockName = name;
+            _newlineEnd = resourceType == SessionType.TCPIP_INSTR;
             try
             {
-                if (resourceType == SessionType.TCPIP_SOCKET)
+                if (resourceType != SessionType.ASRL_INSTR)
                 {
-                    if (!int.TryParse(parts[2], out int port))
+                    int port = 5025;
+                    bool portGiven = !_newlineEnd || parts.Length == 4 && parts[2].Length > 0 && parts[2].All(char.IsDigit);
+                    if (portGiven && !int.TryParse(parts[2], out port))
                     {
                         throw new ArgumentException($"VISA stand-in: \"{parts[2]}\" in \"{resourceName}\" is no port number.");
                     }
@@ -127,7 +139,7 @@ namespace Keysight.Visa
         public MessageBasedFormattedIO FormattedIO { get; }
         public MessageBasedRawIO RawIO { get; }
 
-        /// <summary>Kept for the caller; sockets and serial lines have no END signal to send.</summary>
+        /// <summary>Whether a write sends END; only TCPIP INSTR sessions have one (a newline).</summary>
         public bool SendEndEnabled { get; set; } = true;
         public byte TerminationCharacter { get; set; } = (byte)'\n';
         /// <summary>When set, a read ends at the termination character (serial reads always do).</summary>
@@ -171,16 +183,21 @@ namespace Keysight.Visa
             _serial?.Close();
         }
 
-        internal void WriteRaw(byte[] data)
+        internal void WriteRaw(byte[] data, bool end)
         {
+            if (_newlineEnd && end && (data.Length == 0 || data[data.Length - 1] != '\n'))
+            {
+                data = data.Concat(new[] { (byte)'\n' }).ToArray();
+            }
             _stream.Write(data, 0, data.Length);
             _stream.Flush();
         }
 
         /// <summary>
         /// One read of at most count bytes (at least one). It ends at the termination character when
-        /// TerminationCharacterEnabled is set (serial: always); on a socket it also ends when nothing
-        /// more has arrived (the socket END rule). end tells whether it ended for one of those reasons.
+        /// TerminationCharacterEnabled is set (serial: always) and, on a TCPIP INSTR session, at a newline
+        /// (END); on a socket it also ends when nothing more has arrived (the socket END rule). end tells
+        /// whether it ended for one of those reasons.
         /// </summary>
         internal byte[] ReadRaw(int count, out bool end)
         {
@@ -189,7 +206,7 @@ namespace Keysight.Visa
             {
                 if (_receivedPos == _receivedCount)
                 {
-                    if (_tcp != null && data.Count > 0 && _tcp.Available == 0)
+                    if (_tcp != null && !_newlineEnd && data.Count > 0 && _tcp.Available == 0)
                     {
                         end = true;
                         return data.ToArray();
@@ -198,7 +215,7 @@ namespace Keysight.Visa
                 }
                 byte b = _received[_receivedPos++];
                 data.Add(b);
-                if (b == TerminationCharacter && (TerminationCharacterEnabled || _serial != null))
+                if (b == TerminationCharacter && (TerminationCharacterEnabled || _serial != null) || _newlineEnd && b == '\n')
                 {
                     end = true;
                     return data.ToArray();
@@ -255,7 +272,7 @@ namespace Keysight.Visa
     }
 
     /// <summary>
-    /// Finds the serial ports of this machine as ASRL resources. TCPIP SOCKET resources cannot be
+    /// Finds the serial ports of this machine as ASRL resources. TCPIP resources cannot be
     /// discovered and are not listed; they open all the same.
     /// </summary>
     public class ResourceManager
