@@ -87,6 +87,20 @@ namespace OBDEREN.Controls
       this.Controls = ViewDropDownMenuItems.Select(x => (Control) x.Tag).ToArray();
 
       DropDownMenuRemoveTags(ViewDropDownMenuItems);
+      for (var i = 0; i < this.Controls.Length; i++)
+      {
+        var item = ViewDropDownMenuItems[i] as ToolStripMenuItem;
+        var thisControl = this.Controls[i];
+        if (item == null) continue;
+        item.Click += (s, e) =>
+        {
+          item.Checked = !item.Checked;
+          if (item.Checked)
+            thisControl.Show();
+          else
+            thisControl.Hide();
+        };
+      }
       return ViewDropDownMenuItems;
     }
 
