@@ -270,7 +270,7 @@ namespace OBDEREN.ComInterfaces
 
         /// <summary>
         /// The reply is 10 bytes, read as five little-endian 16-bit values; a short read from
-        /// ReadBlocking makes the indexing below throw.
+        /// ReadBlocking is reported as an error and null is returned.
         /// </summary>
         public short[] ReadFastSSHT()
         {
@@ -297,6 +297,11 @@ namespace OBDEREN.ComInterfaces
             // Read even after a wrong echo so that the 10 reply bytes do not remain in the input
             // buffer.
             var result = ReadBlocking(10);
+            if (result.Length < 10)
+            {
+                PublishMessage(MsgType.Error, "ReadFastSSHT: got only {0} bytes", result.Length);
+                return null;
+            }
 
             return new[]
             {
