@@ -25,9 +25,6 @@ namespace OBDEREN.ComInterfaces
         public void Open()
         {
             PublishMessage(MsgType.Error,"Open port is not supported for the bypass version of ComMunduino");
-            base.Open();
-            Open(new System.IO.Ports.SerialPort());
-            base.Open("test");
         }
 
         /// <summary>
