@@ -404,10 +404,9 @@ namespace OBDEREN.ComInterfaces
             if (!CheckComErrors())
                 return int.MinValue;
 
-            FlushWriteQueue();
-
             try
             {
+                FlushWriteQueue();
                 var r = SerPort.ReadByte();
 
                 if (_verbose)
@@ -419,6 +418,7 @@ namespace OBDEREN.ComInterfaces
                 _errorTimeStamps.Add(DateTime.Now);
                 if (ComErrorReporting)
                     PublishMessage(MsgType.Error, "Com ReadByte failed:" + ex.Message);
+                DiscardWriteQueue();
                 return int.MinValue;
             }
         }
@@ -428,10 +428,9 @@ namespace OBDEREN.ComInterfaces
             if (!CheckComErrors())
                 return null;
 
-            FlushWriteQueue();
-
             try
             {
+                FlushWriteQueue();
                 var r = SerPort.ReadLine();
 
                 if (_verbose)
@@ -443,6 +442,7 @@ namespace OBDEREN.ComInterfaces
                 _errorTimeStamps.Add(DateTime.Now);
                 if (ComErrorReporting)
                     PublishMessage(MsgType.Error, "Com ReadLine failed:" + ex.Message);
+                DiscardWriteQueue();
                 return null;
             }
         }
@@ -553,10 +553,9 @@ namespace OBDEREN.ComInterfaces
             if (!CheckComErrors())
                 return int.MinValue;
 
-            FlushWriteQueue();
-
             try
             {
+                FlushWriteQueue();
                 var r = SerPort.Read(buffer, offset, count);
                 if (_verbose)
                     PublishMessage(MsgType.Debug, "Read:0x{0}", buffer.SubArray(offset, count).ByteArrayToHex());
@@ -567,6 +566,7 @@ namespace OBDEREN.ComInterfaces
                 _errorTimeStamps.Add(DateTime.Now);
                 if (ComErrorReporting)
                     PublishMessage(MsgType.Error, "Com read buffer failed:" + ex.Message);
+                DiscardWriteQueue();
                 return int.MinValue;
             }
         }
@@ -576,10 +576,9 @@ namespace OBDEREN.ComInterfaces
             if (!CheckComErrors())
                 return null;
 
-            FlushWriteQueue();
-
             try
             {
+                FlushWriteQueue();
                 var r = SerPort.ReadTo(value);
                 if (_verbose)
                     PublishMessage(MsgType.Debug, "ReadTo:{0}", r);
@@ -587,7 +586,7 @@ namespace OBDEREN.ComInterfaces
             }
             catch (Exception ex)
             {
-
+                DiscardWriteQueue();
                 // Whatever is in the receive buffer is consumed and returned as a partial result,
                 // so those bytes are lost to later reads.
                 var cnt = SerPort.BytesToRead;
