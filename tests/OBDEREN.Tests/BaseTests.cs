@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -99,7 +100,17 @@ namespace OBDEREN.Tests
         {
             var bw = new QueuedBackgroundWorker();
             bw.AddExecutionObject("Counter", new Counter());
-            Run(bw, command);
+            // Command files write a decimal point whatever the culture of the machine.
+            var culture = CultureInfo.DefaultThreadCurrentCulture;
+            CultureInfo.DefaultThreadCurrentCulture = CultureInfo.GetCultureInfo("de-DE");
+            try
+            {
+                Run(bw, command);
+            }
+            finally
+            {
+                CultureInfo.DefaultThreadCurrentCulture = culture;
+            }
             Assert.Equal(passes, bw.TestResult);
         }
 

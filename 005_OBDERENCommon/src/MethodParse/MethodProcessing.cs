@@ -667,12 +667,12 @@ namespace OBDEREN.Common.MethodParse
             return int.Parse(DefinesDictionary[def]);
         }
         /// <summary>
-        /// double.Parse follows the current culture, so the decimal separator depends on the
-        /// machine settings.
+        /// The value is read with the invariant culture, so '.' is the decimal separator as in
+        /// command parameters.
         /// </summary>
         public static double GetDefDouble(string def)
         {
-            return double.Parse(DefinesDictionary[def]);
+            return double.Parse(DefinesDictionary[def], CultureInfo.InvariantCulture);
         }
 
         public static BindingFlags GetMethodBindingFlags = BindingFlags.IgnoreCase | BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public;
@@ -1256,7 +1256,7 @@ namespace OBDEREN.Common.MethodParse
                 // anything else an int. For example, "2.5", "7L" and "7" give 2.5, 7L and 7. A bad
                 // number throws here instead of setting error.
                 return paraValue.Contains(DecimalPoint)
-                    ? (object)double.Parse(paraValue)
+                    ? (object)double.Parse(paraValue, CultureInfo.InvariantCulture)
                     : (paraValue.EndsWith("L", StringComparison.OrdinalIgnoreCase)
                         ? (object)long.Parse(paraValue.Substring(0, paraValue.Length - 1))
                         : int.Parse(paraValue)
@@ -1279,7 +1279,11 @@ namespace OBDEREN.Common.MethodParse
                     paraValue = paraValue.RemoveIntegralSuffixes();
                 }
                 error = "";
-                return method.Invoke(null, new object[] { paraValue });
+                // Numbers are read with the invariant culture, so '.' is their decimal point.
+                var invariantParse = paraType.IsPrimitive ? paraType.GetMethod("Parse", new[] { typeof(string), typeof(IFormatProvider) }) : null;
+                return invariantParse != null
+                    ? invariantParse.Invoke(null, new object[] { paraValue, CultureInfo.InvariantCulture })
+                    : method.Invoke(null, new object[] { paraValue });
             }
             catch (Exception ex)
             {
