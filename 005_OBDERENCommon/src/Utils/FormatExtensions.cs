@@ -32,9 +32,9 @@ namespace OBDEREN.Common.Utils
         {
             EngineeringStruct eng = new EngineeringStruct();
             // Rounds log10 down to a multiple of 3. For 4700, log10 is 3.67, so Exp is 3 and Val
-            // is 4.7. For 0.0047, log10 is -2.33, so Exp is -3 and Val is 4.7. Only values above
-            // zero have a finite log10.
-            eng.Exp = (int)(Math.Floor(Math.Log10(value)/3)*3);
+            // is 4.7. For 0.0047, log10 is -2.33, so Exp is -3 and Val is 4.7. A negative value takes
+            // the Exp of its magnitude, and zero gets Exp 0.
+            eng.Exp = value == 0.0 ? 0 : (int)(Math.Floor(Math.Log10(Math.Abs(value))/3)*3);
             eng.Val = value*Math.Pow(10.0, eng.Exp*-1.0);
             // Exponentially adjust to greater than 1000 because Floor fucks up everything when the result drops Below 1.0, and makes it negative again.
             if (eng.Val >= 1000.0)
