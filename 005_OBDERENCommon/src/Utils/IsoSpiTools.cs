@@ -97,7 +97,7 @@ namespace OBDEREN.Common.Utils {
             if (!System.IO.File.Exists(path)) {
                 return new float[0];
             }
-            System.IO.FileStream fstr = System.IO.File.Open(path, System.IO.FileMode.Open);
+            System.IO.FileStream fstr = System.IO.File.Open(path, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite);
             System.IO.BinaryReader br = new System.IO.BinaryReader(fstr);
             long len = fstr.Length - _skipLeadingBytes;
             long end_pos = fstr.Length;
@@ -352,7 +352,7 @@ namespace OBDEREN.Common.Utils {
                         if (!_allowPosReturnPulse && result1.IsReturnPulse && result1.Kind != IsoSpiPulse.ClkNotMosi) {
                             result1.FailureMessage = result1.FailureMessage + "return pulse can only be negative;";
                         }
-                        if (_allowPosReturnPulse && result1.IsCsPulse()) {
+                        if (_allowPosReturnPulse && result1.IsReturnPulse && result1.IsCsPulse()) {
                             result1.FailureMessage = result1.FailureMessage + "return pulse can only be a short pulse, not the long CS pulse;";
                         }
                         if (result2.HasFailureMessage()) {
