@@ -98,7 +98,8 @@ namespace OBDEREN.Common.Utils
 
         public int IndexOf(T item)
         {
-            return IndexI2E(_list.IndexOf(item));
+            int index = _list.IndexOf(item);
+            return index < 0 ? index : IndexI2E(index);
         }
 
         /// <summary>
@@ -135,7 +136,7 @@ namespace OBDEREN.Common.Utils
         {
             // Insert, RemoveAt and Remove work only before the limit is reached; shifting items
             // would break the slot rotation.
-            if (!_limitReached)
+            if (!_limitReached && _list.Count < _maxCapacity)
             {
                 _list.Insert(index, item);
             }
