@@ -405,6 +405,14 @@ namespace OBDEREN.Tests
             atom.CellFormat = RegInfo.Format.Phy;
             Assert.True(atom.ConvertFromCellFormat(-1.5, out shown, out value));
             Assert.Equal(-1.5, value);
+
+            // A 48-bit unsigned atom: a negative decimal saturates at zero, binary shows its bits.
+            var time = new RegInfo(dev, 0x90, true, true, atomSize: 6, atomSigned: false) { CellFormat = RegInfo.Format.Dec };
+            Assert.True(time.ConvertFromCellFormat(-1L, out shown, out value));
+            Assert.Equal(0UL, value);
+            time.CellFormat = RegInfo.Format.Bin;
+            Assert.True(time.ConvertToCellFormat(5UL, out text));
+            Assert.Equal("0b101", text);
         }
 
         #endregion

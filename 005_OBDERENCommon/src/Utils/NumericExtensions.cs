@@ -49,9 +49,20 @@ namespace OBDEREN.Common.Utils
                 var minVal = minValueField.GetValue(null);
 
                 var valType = value.GetType();
-                var minValT = System.Convert.ChangeType(minVal, valType);
+                object minValT, maxValObj;
+                try
+                {
+                    minValT = System.Convert.ChangeType(minVal, valType);
+                    maxValObj = System.Convert.ChangeType(maxVal, valType);
+                }
+                catch (OverflowException)
+                {
+                    val = System.Convert.ToDouble(value);
+                    minValT = System.Convert.ToDouble(minVal);
+                    maxValObj = System.Convert.ToDouble(maxVal);
+                }
 
-                var maxValT = System.Convert.ChangeType(maxVal, valType) as IComparable;
+                var maxValT = maxValObj as IComparable;
                 var minValCT = minValT as IComparable;
                 if (maxValT == null) return 0;
                 if (minValCT == null) return 0;
@@ -82,7 +93,7 @@ namespace OBDEREN.Common.Utils
             long mantissa = (bits) & IEEEFloatDef.F64MantMask;
 
             //compress exponent
-            long exponentEncShift = exponentEnc + def.DiffFromF64Exp;
+            long exponentEncShift = exponentEnc == 0 ? 0 : exponentEnc + def.DiffFromF64Exp;
             // The rebiased exponent is not clamped, so a double whose exponent falls outside the
             // target range spills into the sign bit or wraps instead of saturating.
             exponentEncShift <<= def.MantBits;
