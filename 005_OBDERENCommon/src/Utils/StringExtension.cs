@@ -700,7 +700,7 @@ namespace OBDEREN.Common.Utils {
                 int openChar;
                 // if it's before parenthesis open, the tag is valid
                 openChar = s.IndexOf(open, i);
-                if (openChar == -1)
+                if (openChar == -1 || tagChar < openChar)
                     return tagChar;
                 // open char was found. so index is open +1...
                 i = openChar + 1;
@@ -773,8 +773,9 @@ namespace OBDEREN.Common.Utils {
 
         /// <summary>
         /// A string is treated as hex. Other values use Convert.ToString(value, 2), which exists
-        /// only for byte, short, int and long; for other types bin stays null. sizeInBytes keeps
-        /// only the low 8*n bits.
+        /// for byte, short, int and long and is reached by widening from sbyte, ushort and uint;
+        /// ulong goes through its 64-bit pattern, and for other types bin stays null. sizeInBytes
+        /// keeps only the low 8*n bits.
         /// </summary>
         public static string ToBinString(this object inVal, byte sizeInBytes = 0) {
             string bin = null;
@@ -787,6 +788,8 @@ namespace OBDEREN.Common.Utils {
                 new[] {type, typeof(int)});
             if (methodInfo != null)
                 bin = (string) methodInfo.Invoke(null, new[] {inVal, 2});
+            else if (inVal is ulong)
+                bin = Convert.ToString(unchecked((long) (ulong) inVal), 2);
 
             if (sizeInBytes > 0 && bin.Length > 8 * sizeInBytes)
                 bin = bin.Substring(bin.Length - 8 * sizeInBytes);
