@@ -41,7 +41,7 @@ namespace OBDEREN.Controls.Alerts
 		public Image GetImage(SourceGrid.CellContext cellContext)
 		{
 			var val = cellContext.Value;
-			if (!_dictValIm.ContainsKey(val))
+			if (val == null || !_dictValIm.ContainsKey(val))
 				return _defaultImage;
 			return _dictValIm[val];
 		}
