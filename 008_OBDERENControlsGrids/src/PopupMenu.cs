@@ -128,10 +128,9 @@ namespace OBDEREN.Controls.Grids
         private void MenuExport_Click(object sender, EventArgs e)
         {
             var column = _theGrid.CompleteRange.GetCellsPositions();
-            // The array has a fixed 68 slots indexed by grid row, so a grid with more than 68 rows
-            // throws IndexOutOfRangeException here; rows never visited stay null and print as
-            // blank lines.
-            var stringBuilders = new string[68];
+            // The array has one slot per grid row, indexed by row number; rows never visited stay
+            // null and print as blank lines.
+            var stringBuilders = new string[_theGrid.Rows.Count];
             var prev = "";
             var prevCol =string.Empty;
             string[] prevRow = {};
