@@ -1919,9 +1919,9 @@ namespace OBDEREN.Controls.Plots
             MyHistogram histo = GetHistogram(key);
             if (histo == null)
                 return;
-            // Histogram values are truncated toward zero to int. This path does not set
-            // _refreshRequired, unlike the other update paths.
+            // Histogram values are truncated toward zero to int.
             histo.Add((int) yVal);
+            _refreshRequired = true;
         }
 
         public void PlotIndicator(bool invalid)
@@ -1956,6 +1956,7 @@ namespace OBDEREN.Controls.Plots
             if(histo == null)
                 return;
             histo.Add(yVals);
+            _refreshRequired = true;
         }
         public void UpdateHisto(string key, int val)
         {
