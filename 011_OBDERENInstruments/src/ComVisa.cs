@@ -118,7 +118,7 @@ namespace OBDEREN.Instruments {
         public enum ConfVoltRangeSpecial { MIN, MAX, AUTO, DEF }
 
         public void ConfVolt(ConfCpl cpl, double rng) {
-            string query = "CONF:VOLT:" + cpl.ToString() + string.Format(" {0}", rng);
+            string query = "CONF:VOLT:" + cpl.ToString() + string.Format(CultureInfo.InvariantCulture, " {0}", rng);
             Write(query);
         }
 
@@ -128,7 +128,7 @@ namespace OBDEREN.Instruments {
         }
 
         public void ConfCurrent(ConfCpl cpl, double rng) {
-            string query = "CONF:CURR:" + cpl.ToString() + string.Format(" {0}", rng);
+            string query = "CONF:CURR:" + cpl.ToString() + string.Format(CultureInfo.InvariantCulture, " {0}", rng);
             Write(query);
         }
 
@@ -203,7 +203,7 @@ namespace OBDEREN.Instruments {
         }
 
         public void WriteArgs(string format, params object[] args) {
-            string dataToWrite = string.Format(format, args);
+            string dataToWrite = string.Format(CultureInfo.InvariantCulture, format, args);
             if (SendTerminationCharacterEnabled) {
                 FormattedIO.WriteLine(dataToWrite);
             } else {
