@@ -434,6 +434,7 @@ namespace OBDEREN.MixedSignalBoards
             {
                 return true;
             }
+            FPGACheckCom();
             var ret = _comFpgavcp.LoadRomFromFile(ihex, memSize);
             FPGALoaded = ret;
             return ret;
