@@ -1052,11 +1052,11 @@ namespace OBDEREN.MixedSignalDevices
 			{
 				var ret = new ChkHandShakeResultClass();
 				// With no non-zero handshake byte there is nothing to check order against, so the
-				// result returns early with only NoEOC set. This also needs HasHS to be true,
-				// since NonZeroHandShakeBytes is null otherwise.
-				if (NonZeroHandShakeBytes.Length == 0)
+				// result returns early with only NoEOC set. The same applies when HasHS is false,
+				// since NonZeroHandShakeBytes is null then.
+				if (!HasHS || NonZeroHandShakeBytes.Length == 0)
 				{
-					ret.ErrMessage = string.Format("No end of conversion tag found! (HS bytes: {0})", HandShakeBytes.EnumerableToString());
+					ret.ErrMessage = string.Format("No end of conversion tag found! (HS bytes: {0})", (HandShakeBytes ?? new HandShakeByte[0]).EnumerableToString());
 					ret.ResultFlags = ChkHandShakeResult.NoEOC;
 					return ret;
 				}
