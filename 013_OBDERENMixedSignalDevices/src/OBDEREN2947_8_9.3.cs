@@ -273,13 +273,13 @@ namespace OBDEREN.MixedSignalDevices
 		/// </summary>
 		public TaggedObject Cmd_RdCmd68xx(int length, byte devAddr, CmdCode68xx cmd, bool adjRegsCtrl, bool obderen68xxOnly) {
 			// Broadcast is address 0; when adjRegsCtrl is set, a broadcast read re-sends the
-			// register 255 write even when RDCV mode is already on, so broadcast reads enabled
-			// earlier by a direct write still get the config refresh.
+			// register 255 write even when RDCV mode is already on, if broadcast read is not
+			// enabled yet.
 			bool isBrCast = devAddr == 0;
 			TaggedObject ret = null;
 			RdCmd68xxInfo decodeRdCmd68xxDataFlags = obderen68xxOnly ? RdCmd68xxInfo.Obderen68xxOnly : 0;
 			if (adjRegsCtrl) {
-				if (!GetDictRdcvMode || (isBrCast && GetDictBrCastRdEn)) {
+				if (!GetDictRdcvMode || (isBrCast && !GetDictBrCastRdEn)) {
 					if (obderen68xxOnly)
 						throw new Exception("Cmd_RdCmd68xx: obderen68xxOnly together with adjRegsCtrl no possible!");
 					decodeRdCmd68xxDataFlags |= RdCmd68xxInfo.RegsCtrlAdjusted;
@@ -578,7 +578,14 @@ namespace OBDEREN.MixedSignalDevices
 					object obj = Enum.IsDefined(tRegDevice, addrRead) ? Enum.ToObject(tRegDevice, addrRead) : "0x" + addrRead.ToString("X");
 					PublishMessage(MsgType.Error, "Couldn't read specified number of bytes starting at " + obj + " expected " + lengthRead + " bytes got " + regsRead.Length + " bytes");
 					// A short read stops the loop and returns only this transaction's bytes.
-					// Replies of later transactions stay queued.
+					// Replies of later transactions are dequeued and dropped.
+					for (int k = i; k < total; k++)
+					{
+						_ICom.Ret_WriteAndRead();
+						var rest = _ICom.LastDequeuedTag.Tag as ObjectContainer<int, int, PayloadSet[], CmdCode68xx, byte>;
+						for (int j = 1; rest != null && j < rest.Obj1.Length; j++)
+							_ICom.Ret_WriteAndRead();
+					}
 					return regsRead;
 				}
 				if (pecErrorShort)
