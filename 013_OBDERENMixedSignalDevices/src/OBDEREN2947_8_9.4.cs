@@ -131,15 +131,15 @@ namespace OBDEREN.MixedSignalDevices
             string adjustment = null;
 
             // An explicit qualifier is used only when it is smaller than the full read length. An
-            // auto qualifier is derived from rdBytes only when padding added bytes.
+            // auto qualifier is set only when padding added bytes, and reads all but the padding.
             if (MosiReadNBytesQualifier > 0 && MosiReadNBytesQualifier < totalBytesToRead)
             {
                 adjustment = "Adjust";
             }
-            else if (AutoMosiAsReadQualifier && rdBytes < totalBytesToRead)
+            else if (AutoMosiAsReadQualifier && rdBytesIncr > 0)
             {
                 adjustment = "Auto adjust";
-                MosiReadNBytesQualifier = rdBytes;
+                MosiReadNBytesQualifier = totalBytesToRead - rdBytesIncr;
             }
 
             mosiAdjusted = adjustment != null;
@@ -736,9 +736,9 @@ namespace OBDEREN.MixedSignalDevices
                 {
                     bool vregup = true;
 
-                    // The loop runs over IsoDaisyChainLength2949 entries, but reads the image for
+                    // The loop runs over IsoDaisyChainLength68xx entries and reads the image for
                     // the 68xx chain.
-                    for (byte ii = 0; ii < IsoDaisyChainLength2949; ii++)
+                    for (byte ii = 0; ii < IsoDaisyChainLength68xx; ii++)
                     {
                         var tmp = GetDict68xxReg(ii, 0, CmdCode68xx.RDCFGA);
                         vregup &= (tmp & 0x04) == 0x04;
