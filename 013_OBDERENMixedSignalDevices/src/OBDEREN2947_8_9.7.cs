@@ -78,6 +78,13 @@ namespace OBDEREN.MixedSignalDevices
 
 					if (publishData) PublishMessage("DCMD", spiData);
 
+					if (spiData.mosi.Length < 5)
+					{
+						PublishMessage(MsgType.Error, "DCMD frame too short, no mode byte");
+						PublishMessage("DCMD", spiData);
+						continue;
+					}
+
 					byte dcmdModeByte = spiData.mosi[4];
 
 					// The low two bits and bits 3..4 together form a 4-bit size code; e.g. mode
