@@ -606,9 +606,9 @@ namespace OBDEREN.MixedSignalDevices
                 return lengthOk;
             }
 
-            // ReadSpecialRegs returns null for an unknown derivate or a failed read, and .Length
-            // would then throw.
-            var sprOk = ReadSpecialRegs().Length != 0;
+            // ReadSpecialRegs returns null for an unknown derivate or a failed read, which counts
+            // as a failed special row read.
+            var sprOk = (ReadSpecialRegs()?.Length ?? 0) != 0;
             if (!sprOk)
             {
                 PublishMessage(MsgType.Error, "ReadWholePage: Could not read special row!");
@@ -1449,8 +1449,8 @@ namespace OBDEREN.MixedSignalDevices
 
             // normalize to 0x0000
             addr &= this._pageMask;
-            // select second page to read
-            if (GetDictPage)
+            // select second page to read; the page switch in the payload makes it the target page
+            if (pageSel ? dictPage : GetDictPage)
             {
                 addr |= _pageSize;
             }
