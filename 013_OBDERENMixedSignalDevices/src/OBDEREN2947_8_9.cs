@@ -645,12 +645,12 @@ namespace OBDEREN.MixedSignalDevices {
 					for (byte vcell_idx = 0; vcell_idx < 3;vcell_idx++) {
 						var voltage = GetDict68xxRdcvVolt(ic_idx, vcell_idx, rdcvx);
 						cellVoltages[idx++] = voltage;
+						// Stops publishing a chip's cells once the index reaches
+						// CellMonitorCellCount; the array slots stay aligned at 3 per RDCV.
+						if(cellMonitorvoltagesIdx >= CellMonitorCellCount) continue;
 						var dmmKey = String.Format(AutoUpdateCellMonitorsDmmFormat,ic_idx,cellMonitorvoltagesIdx);
 						PublishMessage(dmmKey,
 							new ObjectContainer<double, DateTime>(voltage,LastAdcvTimestamp));
-						// Stops publishing a chip's cells once the index reaches
-						// CellMonitorCellCount, but break only leaves the inner 3-cell loop.
-						if(cellMonitorvoltagesIdx >= CellMonitorCellCount) break;
 						cellMonitorvoltagesIdx++;
 					}
 				}
