@@ -266,6 +266,14 @@ namespace OBDEREN.MixedSignalDevices
                 return result;
             }
 
+            private static byte sw_byp_read_into(byte[] l_data)
+            {
+                byte[] rd_data = new byte[3];
+                var result = sw_byp_read(l_data[0], rd_data);
+                Array.Copy(rd_data, 0, l_data, 1, 3);
+                return result;
+            }
+
             /// <summary>
             /// Same layout as sw_byp_write, except the payload is the 24-bit conversion of data and
             /// the command is 0x05.
@@ -349,7 +357,7 @@ namespace OBDEREN.MixedSignalDevices
                 result |= sw_byp_prom_rden();
 
                 l_data[0] = 0x50;
-                result |= sw_byp_read(l_data[0], (l_data.Skip(1)).ToArray());
+                result |= sw_byp_read_into(l_data);
 
 
                 prom_field[0] = l_data[0x03];
@@ -367,12 +375,12 @@ namespace OBDEREN.MixedSignalDevices
 
 
                 l_data[0] = 0x53;
-                result |= sw_byp_read(l_data[0], (l_data.Skip(1)).ToArray());
+                result |= sw_byp_read_into(l_data);
                 prom_field[0] = l_data[0x02];
                 prom_field[0x02] = (byte)((prom_field[0x00] & 0xF8) >> 0x03);
 
                 l_data[0] = 0x57;
-                result |= sw_byp_read(l_data[0], (l_data.Skip(1)).ToArray());
+                result |= sw_byp_read_into(l_data);
                 prom_field[0] = l_data[0x02];
                 // Combines bits 1..3 of the new byte, shifted up to bits 5..7, with the five bits
                 // already held in prom_field[2].
@@ -392,7 +400,7 @@ namespace OBDEREN.MixedSignalDevices
 
 
                 l_data[0] = 0x54;
-                result |= sw_byp_read(l_data[0], (l_data.Skip(1)).ToArray());
+                result |= sw_byp_read_into(l_data);
                 prom_field[0] = l_data[0x02];
                 prom_field[0x01] = (byte)(prom_field[0x00] & 0x0F);
 
@@ -408,12 +416,12 @@ namespace OBDEREN.MixedSignalDevices
 
 
                 l_data[0] = 0x54;
-                result |= sw_byp_read(l_data[0], (l_data.Skip(1)).ToArray());
+                result |= sw_byp_read_into(l_data);
                 prom_field[0] = l_data[0x02];
                 prom_field[0x01] = (byte)(prom_field[0x00] & 0x70);
 
                 l_data[0] = 0x55;
-                result |= sw_byp_read(l_data[0], (l_data.Skip(1)).ToArray());
+                result |= sw_byp_read_into(l_data);
                 prom_field[0] = l_data[0x02];
                 prom_field[0x01] = (byte)(prom_field[0x01] | ((prom_field[0x00] & 0x01) << 0x03));
 
@@ -430,12 +438,12 @@ namespace OBDEREN.MixedSignalDevices
 
 
                 l_data[0] = 0x55;
-                result |= sw_byp_read(l_data[0], (l_data.Skip(1)).ToArray());
+                result |= sw_byp_read_into(l_data);
                 prom_field[0] = l_data[0x02];
                 prom_field[0x02] = (byte)((prom_field[0x00] & 0xFC) >> 0x02);
 
                 l_data[0] = 0x56;
-                result |= sw_byp_read(l_data[0], (l_data.Skip(1)).ToArray());
+                result |= sw_byp_read_into(l_data);
                 prom_field[0] = l_data[0x03];
                 prom_field[0x02] = (byte)(prom_field[0x02] | ((prom_field[0x00] & 0x02) << 0x06));
                 prom_field[0x01] = (byte)((prom_field[0x00] & 0x7C) >> 0x02);
@@ -451,7 +459,7 @@ namespace OBDEREN.MixedSignalDevices
 
 
                 l_data[0] = 0x56;
-                result |= sw_byp_read(l_data[0], (l_data.Skip(1)).ToArray());
+                result |= sw_byp_read_into(l_data);
                 prom_field[0] = l_data[0x02];
                 prom_field[0x01] = (byte)((prom_field[0x00] & 0x78) >> 0x03);
 
@@ -465,7 +473,7 @@ namespace OBDEREN.MixedSignalDevices
 
 
                 l_data[0] = 0x56;
-                result |= sw_byp_read(l_data[0], (l_data.Skip(1)).ToArray());
+                result |= sw_byp_read_into(l_data);
                 prom_field[0] = l_data[0x02];
                 prom_field[0x01] = (byte)((prom_field[0x00] & 0x07) << 0x01);
 
@@ -495,7 +503,7 @@ namespace OBDEREN.MixedSignalDevices
 
                 result = patch_trim_ana_regs();
                 l_data[0] = 0x7A;
-                result |= sw_byp_read(l_data[0], (l_data.Skip(1)).ToArray());
+                result |= sw_byp_read_into(l_data);
                 l_data[0x01] |= 0x02;
                 result |= sw_byp_write(l_data[0], (l_data.Skip(1)).ToArray());
                 return result;
