@@ -64,7 +64,13 @@ namespace OBDEREN.Observables.Background
                 // commands that follow.
                 if (SingleStep)
                 {
-                    if (GetUserInputStr(lstr.Tag + $"// SingleStep enabled, HIT ENTER or type 'exit'").Trim().ToLower().Equals("exit"))
+                    var input = GetUserInputStr(lstr.Tag + $"// SingleStep enabled, HIT ENTER or type 'exit'");
+                    if (input == null)
+                    {
+                        InsideProcessLateReturns = false;
+                        return false;
+                    }
+                    if (input.Trim().ToLower().Equals("exit"))
                     {
                         SingleStep = false;
                     }
