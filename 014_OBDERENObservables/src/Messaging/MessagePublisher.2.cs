@@ -1530,9 +1530,9 @@ namespace OBDEREN.Observables.Messaging
             var rVal = true;
             foreach (var file in files)
             {
-                // Ignore entries are compared against the full path strings that
-                // Directory.GetFiles returns, not against bare file names.
-                if(ignoreFiles != null && ignoreFiles.Contains(file))
+                // Ignore entries are compared against both the full path strings that
+                // Directory.GetFiles returns and the bare file names.
+                if(ignoreFiles != null && (ignoreFiles.Contains(file) || ignoreFiles.Contains(Path.GetFileName(file))))
                     continue;
                 if(BackupFile(file, destDirectory, destAutoRename, zipped, delete) == null)
                     rVal = false;
@@ -1857,6 +1857,8 @@ namespace OBDEREN.Observables.Messaging
         public void SetTempNTCModelCubicSpline(string ntcMPN)
         {
             var ntc = LoadNTCTable(ntcMPN);
+            if (ntc == null)
+                return;
             //already set to IntplCubicSpline?
             if(ntc.IntplType == Res2Temp.InterpolationType.IntplCubicSpline)
                 return;
@@ -1876,6 +1878,8 @@ namespace OBDEREN.Observables.Messaging
         public void SetTempNTCModelSteinhartHart(string ntcMPN, double rgc)
         {
             var ntc = LoadNTCTable(ntcMPN);
+            if (ntc == null)
+                return;
             if(!ntc.RgcChange(rgc) && ntc.IntplType == Res2Temp.InterpolationType.CustomModel)
                 return;
  
@@ -1905,6 +1909,8 @@ namespace OBDEREN.Observables.Messaging
         public void SetTempNTCModelSteinhartHartAlt(string ntcMPN, double rRef)
         {
             var ntc = LoadNTCTable(ntcMPN);
+            if (ntc == null)
+                return;
             //already set to Custom Model set?
             if(ntc.IntplType == Res2Temp.InterpolationType.CustomModel)
                 return;
@@ -1931,6 +1937,8 @@ namespace OBDEREN.Observables.Messaging
         public void SetTempNTCModelSteinhartHartSQTC(string ntcMPN, bool preFix)
         {
             var ntc = LoadNTCTable(ntcMPN);
+            if (ntc == null)
+                return;
             //already set to Custom Model set?
             if(ntc.IntplType == Res2Temp.InterpolationType.CustomModel)
                 return;
@@ -1956,7 +1964,7 @@ namespace OBDEREN.Observables.Messaging
         }
         public void ResetTempNTCModel(string ntcMPN)
         {
-            LoadNTCTable(ntcMPN).ClrCustomModel();
+            LoadNTCTable(ntcMPN)?.ClrCustomModel();
         }
 
         /// <summary>
@@ -1966,7 +1974,7 @@ namespace OBDEREN.Observables.Messaging
         public double[] GetTempNTCModelSteinhartHartPars(string ntcMPN)
         {
             var ntc = LoadNTCTable(ntcMPN);
-            if (ntc.IntplType == Res2Temp.InterpolationType.CustomModel)
+            if (ntc?.IntplType == Res2Temp.InterpolationType.CustomModel)
                 return ntc.GetCustomModelPars();
             PublishMessage(MsgType.Error,"SteinhartHart model not yet initialized, call some SetTempNTCModelStein... first");
             return null;
