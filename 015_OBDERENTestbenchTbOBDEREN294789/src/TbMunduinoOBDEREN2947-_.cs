@@ -14,6 +14,8 @@ public class Script_Dummy_New : IGetAction
         // Template body that only shows the typed members a script can reach. The cast gives the
         // locals their type, and the method returns null.
         OBDEREN.Testbench.TbOBDEREN2947_8_9.TbMunduinoOBDEREN2947_8_9 Info = (OBDEREN.Testbench.TbOBDEREN2947_8_9.TbMunduinoOBDEREN2947_8_9)null;
+        if (Info == null)
+            return null;
         var dev = Info.Device;
         var board=Info.Board;
         var com = Info.Com;
