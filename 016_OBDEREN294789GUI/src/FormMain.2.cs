@@ -163,14 +163,15 @@ namespace OBDEREN2947_8_9_GUI {
                 autoUpdateToolStripMenuItem.DropDownItems.CopyTo(_defaultAutoUpdateMenuItems, 0);
             }
             autoUpdateToolStripMenuItem.DropDownItems.Clear();
+            _toolStripAutoUpdateDict.Clear();
             foreach (var pair in _obderen294X.AutoUpdateGroupsEnum) {
                 AutoUpdateGroups group = pair.Key;
                 var menu = new ToolStripMenuItem(pair.Value);
                 menu.Click += autoUpdateGroupsToolStripMenuItem_Click;
                 menu.MouseDown += autoUpdateMenuPreventClosing_MouseDown;
                 autoUpdateToolStripMenuItem.DropDownItems.Add(menu);
-                // Add throws on a duplicate key. Menu items are created fresh on each call, but
-                // the dictionary itself is never cleared here.
+                // Add throws on a duplicate key. Menu items are created fresh on each call, and
+                // the dictionary is cleared above.
                 _toolStripAutoUpdateDict.Add(menu, group);
             }
             // Separators go first, ahead of the optional FIFO text box. The remaining default
@@ -189,9 +190,13 @@ namespace OBDEREN2947_8_9_GUI {
             // Mono takes the text boxes out of the drop-down on Clear and does not put them back.
             foreach (var host in _defaultAutoUpdateMenuItems.OfType<ToolStripControlHost>().Where(h => h.Control.Parent == null))
                 autoUpdateToolStripMenuItem.DropDown.Controls.Add(host.Control);
+            autoUpdateToolStripMenuItem.DropDown.Closing -= autoUpdateMenuDropDowns_Closing;
             autoUpdateToolStripMenuItem.DropDown.Closing += autoUpdateMenuDropDowns_Closing;
+            autoUpdateToolStripMenuItem.DropDown.Opening -= autoUpdateMenuDropDowns_Opening;
             autoUpdateToolStripMenuItem.DropDown.Opening += autoUpdateMenuDropDowns_Opening;
+            enableToolStripMenuItem.MouseDown -= autoUpdateMenuPreventClosing_MouseDown;
             enableToolStripMenuItem.MouseDown += autoUpdateMenuPreventClosing_MouseDown;
+            enableToolStripMenuItem.Click -= autoUpdateGroupsToolStripMenuItem_Click;
             enableToolStripMenuItem.Click += autoUpdateGroupsToolStripMenuItem_Click;
         }
         void autoUpdateMenuDropDowns_Opening(object sender, CancelEventArgs e) {
