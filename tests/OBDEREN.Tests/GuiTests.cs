@@ -17,7 +17,7 @@ using Xunit;
 namespace OBDEREN.Tests
 {
     /// <summary>
-    /// The main window (016): start arguments and program name, and the window itself started on a
+    /// The main window: start arguments and program name, and the window itself started on a
     /// bench against the demo board stand-in (needs a display and LD_PRELOAD=stubs/board/ptyshim.so).
     /// </summary>
     [Collection("Views")]

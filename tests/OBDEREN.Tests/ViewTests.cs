@@ -193,7 +193,7 @@ namespace OBDEREN.Tests
 
         #endregion
 
-        #region 002 multimeter
+        #region multimeter
 
         [Fact]
         public void MultimeterShowsTheValueInTheUnitPickedFromItsMenu()
@@ -244,7 +244,7 @@ namespace OBDEREN.Tests
 
         #endregion
 
-        #region 008 register grid
+        #region register grid
 
         [Fact]
         public void RegisterGridShowsTheDeviceRegistersOnTwoPages()
@@ -417,7 +417,7 @@ namespace OBDEREN.Tests
 
         #endregion
 
-        #region 006 alerts
+        #region alerts
 
         [Fact]
         public void AlertsShowTheStatusBitsAndLatchPastAlertsUntilCleared()
@@ -474,7 +474,7 @@ namespace OBDEREN.Tests
 
         #endregion
 
-        #region 009 plots
+        #region plots
 
         private static Scope PlotIvpt()
         {
