@@ -517,15 +517,14 @@ namespace OBDEREN.ComInterfaces
 
             int idx = 0;
 
-            bool iTimeout = false;
+            bool complete = false;
             bool cancelPending = false;
             DateTime cancelTime = DateTime.MaxValue;
             while (true)
             {
                 idx += SerPort.Read(buffer, idx, length - idx);
-                // Despite its name, iTimeout is true when the buffer is complete.
-                iTimeout = idx == length;
-                if (iTimeout)
+                complete = idx == length;
+                if (complete)
                     break;
 
                 if (cancelPending)
@@ -542,7 +541,7 @@ namespace OBDEREN.ComInterfaces
                 SleepSilent(1);
             }
 
-            if (iTimeout)
+            if (complete)
                 return buffer;
 
             return buffer.Take(idx).ToArray();

@@ -243,7 +243,7 @@ namespace OBDEREN.Controls
             const string ENDTAB = "</TAB>";
             string name = null,
                    descr = null,
-                   tmpl = null,
+                   defaults = null,
                    inputs = null;
             string cmd = "";
             bool cmdFound = false;
@@ -266,7 +266,7 @@ namespace OBDEREN.Controls
                 {
                     name = null;
                     descr = null;
-                    tmpl = null;
+                    defaults = null;
                     inputs = null;
                     cmd = "";
                     cmdFound = true;
@@ -277,7 +277,7 @@ namespace OBDEREN.Controls
                     // A command is added only when all four header lines were read and at least
                     // one template line follows. Each template line keeps its trailing newline,
                     // including the last.
-                    if (name != null && descr != null && tmpl != null && inputs != null && !String.IsNullOrEmpty(cmd))
+                    if (name != null && descr != null && defaults != null && inputs != null && !String.IsNullOrEmpty(cmd))
                     {
                         string[] inputParams;
                         // An empty line means no fields. Split on an empty string would give one
@@ -291,21 +291,20 @@ namespace OBDEREN.Controls
                             inputParams = inputs.Split(',');
                         }
                         string[] inputDefaults;
-                        // Despite its name, tmpl holds the defaults line here. The template itself
-                        // is cmd.
-                        if (String.IsNullOrEmpty(tmpl))
+                        // The template itself is cmd.
+                        if (String.IsNullOrEmpty(defaults))
                         {
                             inputDefaults = new string[0];
                         }
                         else
                         {
-                            inputDefaults = tmpl.Split(',');
+                            inputDefaults = defaults.Split(',');
                         }
                         AddCommand(name, descr, cmd, inputParams, inputDefaults, tabName);
                     }
                     name = null;
                     descr = null;
-                    tmpl = null;
+                    defaults = null;
                     inputs = null;
                     cmd = "";
                     cmdFound = false;
@@ -319,8 +318,8 @@ namespace OBDEREN.Controls
                         descr = ln.Trim('-', ' ', '\t');
                     else if (inputs == null)
                         inputs = ln.Trim('-', ' ', '\t');
-                    else if (tmpl == null)
-                        tmpl = ln.Trim('-', ' ', '\t');
+                    else if (defaults == null)
+                        defaults = ln.Trim('-', ' ', '\t');
                     else
                         cmd += ln + Environment.NewLine;
                 }

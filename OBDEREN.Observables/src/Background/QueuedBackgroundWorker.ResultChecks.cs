@@ -194,9 +194,9 @@ namespace OBDEREN.Observables.Background
                 {
                     // The expectation is converted toward the result's runtime type first, so that
                     // e.g. an integer expectation can equal a double result under Equals.
-                    if ((object)result != null)
+                    if (result != null)
                         expectedResult = ConvertExtension.TryConvertBestChoice(expectedResult, result.GetType());
-                    if (!object.Equals((object)result, (object)expectedResult))
+                    if (!object.Equals(result, expectedResult))
                     {
                         _messagePublisher.PublishMessage(resultMsg,
                             "Result check mismatch, got:" + GetResultString(result) +
