@@ -307,10 +307,12 @@ namespace OBDEREN.ComInterfaces {
                 var curConnectState = IsOpen && _connected;
                 // The event fires on any getter call that observes a change, so polling
                 // IsConnected is how a dropped port gets reported; _oldConnectState is updated
-                // after raising.
+                // before raising, so a handler that reads IsConnected does not raise it again.
                 if (curConnectState != _oldConnectState)
+                {
+                    _oldConnectState = curConnectState;
                     RaiseConnectedChangedEvent(curConnectState, null);
-                _oldConnectState = curConnectState;
+                }
                 return curConnectState;
             }
             protected set {

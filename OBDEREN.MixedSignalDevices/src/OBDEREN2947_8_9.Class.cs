@@ -1536,10 +1536,11 @@ namespace OBDEREN.MixedSignalDevices
         /// <returns>read result, null in case of an error</returns>
         public FastSSHTSet Ret_ReadRDCVHs()
         {
-            // The raw reply is not used directly. The result comes from the cache, which the
-            // return call is expected to have filled.
+            // The raw reply is not used directly. The result comes from the cache, and only a set
+            // that this return call filed is returned.
+            var count = FastSSHTList.Count;
             var b = Ret_RdCmd68xx();
-            return GetDictRdcv(-1);
+            return FastSSHTList.Count > count ? GetDictRdcv(-1) : null;
         }
 
 

@@ -599,9 +599,9 @@ namespace OBDEREN.MixedSignalDevices
 			ADCVAX = 0x046F, ADCVSC = 0x0467,
 
 			CLRCELL = 0x0711, CLRAUX = 0x0712, CLRSTAT = 0x0713, PLADC = 0x0714, DIAGN = 0x0715, 
-			WRCOMM = 0x0721, RDCOMM = 0x0722, STCOMM = 0x0722,
+			WRCOMM = 0x0721, RDCOMM = 0x0722, STCOMM = 0x0723,
 
-			None68xx = 0x0723,     // Unused marker
+			None68xx = 0x0724,     // Unused marker
 			}
 
 		/// <summary>

@@ -112,7 +112,11 @@ namespace OBDEREN.Tests
             // I on page 0, the charge 1 high threshold on page 1 (both chips)
             using (var board = new DemoBoard(chip, proto, "0x90 12 34 56\n0x100 7F 01\n"))
             {
+                // A handler may read IsConnected; the change is reported once.
+                var seen = new System.Collections.Generic.List<bool>();
+                board.Com.ConnectedChangedEvent += (s, connected, e) => seen.Add(board.Com.IsConnected);
                 Assert.True(board.Connect());
+                Assert.Equal(new[] { true }, seen);
 
                 Assert.True(board.Dev.ReadAllPages());
                 Assert.Equal(new byte[] { 0x12, 0x34, 0x56 }, board.Dev.GetDictRegs(0x90, 3));
@@ -121,6 +125,19 @@ namespace OBDEREN.Tests
                 Assert.True(board.Dev.WriteReg(0x101, 0x5A));
                 board.Dev.SetDict(0x101, 0);
                 Assert.Equal(0x5A, board.Dev.ReadReg(0x101));
+            }
+        }
+
+        [Fact]
+        public void FastRdcvReadWithoutAValidAnswerGivesNoSet()
+        {
+            // The stand-in answers 68xx reads with 0xFF, so the PECs fail.
+            using (var board = new DemoBoard("OBDEREN2949", "dc590", ""))
+            {
+                Assert.True(board.Connect());
+                Assert.True(board.Dev.ReadAllPages());
+                board.Dev.FastSSHTList.Add(new OBDEREN2947_8_9.FastSSHTSet(new byte[8], 0, 0, DateTime.Now));
+                Assert.Null(board.Dev.ReadRDCVHs(true));
             }
         }
 
