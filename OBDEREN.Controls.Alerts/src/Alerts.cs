@@ -391,7 +391,7 @@ namespace OBDEREN.Controls.Alerts
                 {
                     headerIndex = 0;
                 }
-                else if (tag[1].Equals(regEnumVal))
+                else if (regEnumVal.Equals(tag[1]))
                 {
                     headerIndex = AlertIndex;
                     isStatus = true;

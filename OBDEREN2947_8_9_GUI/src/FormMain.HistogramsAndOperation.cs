@@ -47,7 +47,7 @@ namespace OBDEREN2947_8_9_GUI
             }
 
             HistoSetChannel(Mem2947.AtomRegs.C1.ToString(), 0);
-            HistoSetChannel(Mem2947.AtomRegs.P.ToString(), 0);
+            HistoSetChannel(Mem2947.AtomRegs.P.ToString(), 1);
             HistoPlot.PlotControl.RemoveChannelsMenuItem();
             HistoPlot.PlotControl.RemoveTrackersMenuItem();
             HistoPlot.PlotControl.RemoveThreshhMenuItem();

@@ -445,6 +445,17 @@ namespace OBDEREN.Tests
                 All(alerts).OfType<System.Windows.Forms.Button>().Single(b => b.Text == "Clear Icons").PerformClick();
                 Assert.Equal(CheckState.Unchecked, ih[1].Value);
             }
+
+            // A header without alert register beside the next block's header on the same row.
+            var blocks = new AlertsView { MaximumRows = 6 };
+            var status = Enum.ToObject(dev.tRegDevice, 0x82);
+            blocks.PopulateGrid(Enum.ToObject(dev.tRegDevice, 0x8A), null, "M", null, dev.BitMasks[0x8A], dev.BitMasks[0x8A], null, null);
+            blocks.PopulateGrid(Enum.ToObject(dev.tRegDevice, 0x8B), status, "M", "A", dev.BitMasks[0x8A], dev.BitMasks[0x82], null, null);
+            using (Host(blocks))
+            {
+                blocks.UpdateBits(status, 0x01, true);
+                Assert.Equal(new object[] { true, CheckState.Checked }, BitCells(All(blocks).OfType<Grid>().Single(), dev, 0x82, 0x01).Select(c => c.Value));
+            }
         }
 
         [Fact]
@@ -572,6 +583,7 @@ namespace OBDEREN.Tests
             // As FormMain.InitPlotCtrl creates the decoder; "isoSPI open..." then loads the file.
             var scope = new Scope { BackColor = SystemColors.Control, Name = "PlotIsoSPIDecoder", TabIndex = 0, Tag = "isoSPI decoder" };
             var capture = IsoSpiCapture(0xA5);
+            var second = IsoSpiCapture(0x5A);
             try
             {
                 using (Host(scope))
@@ -588,11 +600,18 @@ namespace OBDEREN.Tests
                     Assert.Contains(scope.PltTbl.Table.Rows.Cast<DataGridViewRow>(), r => r.DataBoundItem == frame);
                     // The level trace: the idle start, then three level changes for each of the 10 pulses.
                     Assert.Equal(31, scope.PlotControl.GetChannelData("ChBKey").Count);
+
+                    // A second capture replaces the first in the bound table.
+                    Assert.True(scope.LoadPlotTable(second));
+                    scope.ShowPlotTable();
+                    Assert.Single(scope.PltTbl.Grouper.Groups, g => g.Value.ToString().Contains("M:0x5A S:0xFF"));
+                    Assert.DoesNotContain(scope.PltTbl.Grouper.Groups, g => g.Value.ToString().Contains("M:0xA5"));
                 }
             }
             finally
             {
                 File.Delete(capture);
+                File.Delete(second);
             }
         }
 

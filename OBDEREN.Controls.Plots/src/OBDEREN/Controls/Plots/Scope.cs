@@ -227,6 +227,7 @@ namespace OBDEREN.Controls.Plots
 
             RefreshRealScopeData(t1, t2);
 
+            PltTbl.Table.DataSource = null;
             PltTbl.Table.Rows.Clear();
             PltTbl.Table.Columns.Clear();
 
